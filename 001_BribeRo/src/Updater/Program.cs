@@ -41,7 +41,7 @@ internal static class Program
             runner.Startup();
             // Startup runs before Check. The first argument is true only when --install is among
             // the arguments.
-            runner.Check(args.Contains("--install"), settle: true, CancellationToken.None);
+            runner.Check(args.Contains("--install"), requested: true, CancellationToken.None);
             return 0;
         }
         ServiceBase.Run(new UpdaterService());
