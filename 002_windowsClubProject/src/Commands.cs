@@ -14,7 +14,6 @@ using log4net.Config;
 using System.Reflection;
 using System.IO;
 using System.IO.Ports;
-using System.Windows.Forms;
 using System.Net.NetworkInformation;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -24,7 +23,6 @@ using windowsClubProject.Properties;
 using System.Threading.Tasks;
 using System.Text.Json;
 using System.Net.Http;
-using Tmds.Usb;
 using windowsClubProject;
 
 namespace windowsClubProject

@@ -18,7 +18,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
-using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using windowsClubProject.ResxFiles;
 

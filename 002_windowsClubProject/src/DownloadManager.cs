@@ -11,7 +11,6 @@
 using System;
 using System.Threading;
 using windowsClubProject;
-using windowsClubProject.CommunicationHelpers;
 
 
 namespace windowsClubProject

@@ -269,7 +269,7 @@ public static class BandFirmwareUpdater
         var total = firmware.Package.Images.Sum(i => (long)i.Bin.Length);
         long before = 0; int lastImage = 0;
         var runner = new DfuRunner(dongle, firmware.Package, address,
-          windowSize: 8, log: report, progress: (index, count, name, done, size) =>
+          prn: 8, log: report, progress: (index, count, name, done, size) =>
           {
             // When the runner moves to the next image, the finished image's length is added to
             // before. With images of 100 and 50 bytes the total is 150, and 20 bytes into the
