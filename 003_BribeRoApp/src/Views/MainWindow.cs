@@ -21,7 +21,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using windowsClubProject.Platform;
-using BribeRo.Core;
 
 namespace BribeRo.App.Views;
 
@@ -747,8 +746,8 @@ public sealed class MainWindow : Window
 			// A band of 0 means the tile holds no wristband, so nothing happens.
 			if (band == 0) return;
 			string? swimData = null;
-			// swimData is filled in by the core through ref, alongside the text that is returned.
-			string? clicked = windowsClubProject.MainForm.BandClicked(band, ref swimData);
+			// swimData is filled in by the core through out, alongside the text that is returned.
+			string? clicked = windowsClubProject.MainForm.BandClicked(band, out swimData);
 			if (clicked != null) userInfoLabel.Text = clicked;
 			// The text stays for 15 seconds in band test mode, otherwise for 5.
 			RestartGuiTimer(windowsClubProject.Platform.BandTest.On ? 15000 : 5000);
@@ -904,7 +903,7 @@ public sealed class MainWindow : Window
 	}
 
 	// Closing while swims are still transferring asks for confirmation.
-	public void CloseForExit() => closingForExit = true;
+	public void CloseForExit() { closingForExit = true; Close(); }
 
 	/// <summary>
 	/// The close is cancelled before the first await, because the cancel flag is read when this
