@@ -244,7 +244,7 @@ namespace windowsClubProject.Platform
         }
 
         // --- an installed package's version, via dpkg; null when it isn't installed
-        private static string PackageVersion(string package)
+        internal static string PackageVersion(string package)
         {
             // The format prints status and version joined by '|', for example "install ok
             // installed|1.2.3".
@@ -286,7 +286,7 @@ namespace windowsClubProject.Platform
         }
 
         // stdout, or null on timeout/failure. A hung command is killed along with its children.
-        private static string RunCommand(string file, IEnumerable<string> args, TimeSpan timeout)
+        internal static string RunCommand(string file, IEnumerable<string> args, TimeSpan timeout)
         {
             try
             {

@@ -35,8 +35,7 @@ namespace windowsClubProject.Platform
         // "15.50.5 running", "15.50.5 not running" or "not installed"; "" until the first probe
         public static string TeamViewer { get; private set; } = "";
 
-        // Tailscale's own state ("Running", "Stopped", "NeedsLogin", ...), "not running" or
-        // "not installed"
+        // Tailscale's own state ("Running", "Stopped", "NeedsLogin", ...) or "not running"
         public static string Tailscale { get; private set; } = "";
 
         // "ok" or "needs repair" (dpkg's audit); "" on Windows
@@ -108,7 +107,7 @@ namespace windowsClubProject.Platform
             }
             else
             {
-                version = PackageVersion("teamviewer-host") ?? PackageVersion("teamviewer");
+                version = LinuxPatchCheck.PackageVersion("teamviewer-host") ?? LinuxPatchCheck.PackageVersion("teamviewer");
                 running = ProcessRunning("teamviewerd");
             }
             if (string.IsNullOrEmpty(version)) return "not installed";
@@ -120,11 +119,10 @@ namespace windowsClubProject.Platform
             string tool = OperatingSystem.IsWindows()
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Tailscale", "tailscale.exe")
                 : "tailscale";
-            // A missing tool can't be started (null); a stopped daemon makes it fail.
-            (int exit, string output)? result = RunCommand(tool, new[] { "status", "--json" });
-            if (result == null) return "not installed";
-            if (result.Value.exit != 0) return "not running";
-            try { return (string)JObject.Parse(result.Value.output)["BackendState"] ?? "unknown"; }
+            // A missing tool can't be started and a stopped daemon makes it fail: both give null.
+            string output = LinuxPatchCheck.RunCommand(tool, new[] { "status", "--json" }, TimeSpan.FromSeconds(30));
+            if (output == null) return "not running";
+            try { return (string)JObject.Parse(output)["BackendState"] ?? "unknown"; }
             catch { return "unknown"; }
         }
 
@@ -132,9 +130,9 @@ namespace windowsClubProject.Platform
         // when all are sound.
         private static string PackagesState()
         {
-            (int exit, string output)? result = RunCommand("dpkg", new[] { "--audit" });
-            if (result == null || result.Value.exit != 0) return "unknown";
-            return result.Value.output.Trim().Length == 0 ? "ok" : "needs repair";
+            string output = LinuxPatchCheck.RunCommand("dpkg", new[] { "--audit" }, TimeSpan.FromSeconds(30));
+            if (output == null) return "unknown";
+            return output.Trim().Length == 0 ? "ok" : "needs repair";
         }
 
         private static bool RebootPending()
@@ -161,41 +159,6 @@ namespace windowsClubProject.Platform
             Process[] found = Process.GetProcessesByName(name);
             foreach (Process p in found) p.Dispose();
             return found.Length > 0;
-        }
-
-        // An installed package's version, via dpkg; null when it isn't installed
-        private static string PackageVersion(string package)
-        {
-            (int exit, string output)? result = RunCommand("dpkg-query", new[] { "-W", "-f=${Status}|${Version}", package });
-            if (result == null || result.Value.exit != 0) return null;
-            string[] f = result.Value.output.Trim().Split('|');
-            return f.Length == 2 && f[0].Contains("install ok installed") && f[1].Length > 0 ? f[1] : null;
-        }
-
-        // Exit code and stdout (exit -1 after 30 seconds); null when the command can't be started
-        private static (int exit, string output)? RunCommand(string file, string[] args)
-        {
-            try
-            {
-                ProcessStartInfo psi = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
-                foreach (string a in args) psi.ArgumentList.Add(a);
-                // untranslated output
-                psi.Environment["LC_ALL"] = "C";
-                using (Process p = Process.Start(psi))
-                {
-                    if (p == null) return null;
-                    Task<string> read = p.StandardOutput.ReadToEndAsync();
-                    p.StandardError.ReadToEndAsync();
-                    if (!p.WaitForExit(30000))
-                    {
-                        // A command that hangs counts as failed.
-                        try { p.Kill(true); } catch { }
-                        return (-1, "");
-                    }
-                    return (p.ExitCode, read.Result);
-                }
-            }
-            catch { return null; }
         }
     }
 }
