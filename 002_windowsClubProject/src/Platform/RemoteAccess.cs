@@ -59,7 +59,7 @@ namespace windowsClubProject.Platform
         {
             if (!probed) return "";
             string text = "";
-            if (!TeamViewer.EndsWith(" running") && Tailscale != "Running") text += "[No remote access]";
+            if ((!TeamViewer.EndsWith(" running") || TeamViewer.EndsWith(" not running")) && Tailscale != "Running") text += "[No remote access]";
             if (Packages == "needs repair") text += "[OS packages need repair]";
             return text;
         }
