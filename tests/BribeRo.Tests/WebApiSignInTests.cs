@@ -1,0 +1,110 @@
+/*
+ * Joining the web API, through the program's own code with the web API stand-in as the server:
+ * the setup window's licence-key registration (refused by the stand-in, as every registration is),
+ * and the docking station's sign-in in the web browser (PKCE), whose token the API may later
+ * revoke. The test plays the operator's browser where the program opens one.
+ */
+using System.Net;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using BribeRo.App.Views;
+using WebApiStub;
+using windowsClubProject;
+using windowsClubProject.Platform;
+using windowsClubProject.Properties;
+using Xunit;
+using static BribeRo.Tests.WebApiJobsTests;
+
+namespace BribeRo.Tests;
+
+[Collection("core")]
+public sealed class WebApiSignInTests : IDisposable
+{
+    private readonly Action<string> systemBrowser = DockAuth.OpenBrowser;
+    private StandInServer api;
+
+    public void Dispose()
+    {
+        DockAuth.OpenBrowser = systemBrowser;
+        api?.Dispose();
+        InternetTest.internetResult = false;
+        MainForm.HIDAttachedState = false;
+    }
+
+    /// <summary>
+    /// The operator's browser: opens the sign-in page through the proxy, logs in, and follows
+    /// the API's redirect back to the program's loopback listener.
+    /// </summary>
+    private Action<string> Browser(string login, string password) => url => Task.Run(async () =>
+    {
+        using var web = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy("http://127.0.0.1:" + api.Port), AllowAutoRedirect = false });
+        (await web.GetAsync(url)).EnsureSuccessStatusCode();
+        var answer = await web.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = login, ["password"] = password }));
+        using var local = new HttpClient(new SocketsHttpHandler { UseProxy = false });
+        await local.GetAsync(answer.Headers.Location);
+    });
+
+    [Fact]
+    public void RefusedRegistrationResetsPoolAndTokenToZero()
+    {
+        api = StartApi(Seed());
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WebApiSignInTests).Assembly);
+        session.Dispatch(async () =>
+        {
+            var setup = new SetupWindow();
+            setup.Show();
+            setup.GetLogicalDescendants().OfType<TextBox>().First().Text = "ABC123";
+            var register = setup.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Register");
+            // The window's own once-a-second check enables Register when the internet test has passed.
+            for (int i = 0; i < 50 && !register.IsEnabled; i++) { await Task.Delay(100); }
+            register.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (int i = 0; i < 150 && Settings.Default.pool_ID != "0"; i++) { await Task.Delay(100); }
+            // Closing the refusal message; closing the setup window would end the program.
+            foreach (Window message in setup.OwnedWindows.ToList()) { message.Close(); }
+            setup.Hide();
+            return true;
+        }, CancellationToken.None).Wait(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(("0", "0"), (Settings.Default.pool_ID, Settings.Default.access_Token));
+        lock (api.State)
+        {
+            Assert.Equal("ABC123", Assert.Single(api.State.Registrations).LicenceKey);
+        }
+    }
+
+    [Fact]
+    public void SignInStoresADockTokenAndARevokedTokenNeedsSigningInAgain()
+    {
+        api = StartApi(Seed());
+        DockAuth.OpenBrowser = Browser("op", "pw");
+
+        var signIn = DockAuth.SignInAsync();
+        Assert.True(signIn.Wait(TimeSpan.FromSeconds(30)));
+
+        Assert.True(signIn.Result.Ok, signIn.Result.Message);
+        Assert.StartsWith("stdk_", Settings.Default.dockToken);
+        Assert.Equal((WebApiJobsTests.Dock, false), (Settings.Default.dockTokenSerial, DockAuth.SignInNeeded));
+
+        api.State.Revoke(Settings.Default.dockTokenId);
+        ApiHealthPost.NewHealthPost();
+
+        Assert.True(DockAuth.SignInNeeded);
+        Assert.Equal("", Settings.Default.dockToken);
+    }
+
+    [Fact]
+    public void SignInTheOperatorRefusesStoresNoToken()
+    {
+        api = StartApi(Seed());
+        DockAuth.OpenBrowser = Browser("op", "wrong");
+
+        var signIn = DockAuth.SignInAsync();
+        Assert.True(signIn.Wait(TimeSpan.FromSeconds(30)));
+
+        Assert.Equal((false, "The operator did not allow this docking station."), (signIn.Result.Ok, signIn.Result.Message));
+        Assert.Equal("", Settings.Default.dockToken);
+        Assert.Empty(api.State.Tokens);
+    }
+}
