@@ -19,6 +19,7 @@ public static class DockCycle
     /// <summary>Sends one status cycle through DockParseHID; returns the band list it published.</summary>
     public static List<BandData> Send(params DockEntry[] bands)
     {
+        Settings.Default.activateFilter = false;   // keep every dock number's bands
         var report = new byte[65];
         report[1] = HIDReports.DOCK_CONNECT_STATUS_1;
         // Dock header: address, band count, bays on, supply 4970 (12 V) and current low byte
