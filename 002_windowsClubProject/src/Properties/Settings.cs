@@ -39,10 +39,11 @@ namespace windowsClubProject.Properties
         /// </summary>
         private string file;
 
-        // Pool registration and web API access. "" is not registered; SetupWindow stores "0" in
-        // both after a failed registration.
+        // Pool registration and web API access. An access token of "0" is not registered
+        // (MainForm.NeedsRegistration opens SetupWindow), as a first start and a failed
+        // registration leave it; the clearsettings command blanks both.
         public string pool_ID { get; set; } = "";
-        public string access_Token { get; set; } = "";
+        public string access_Token { get; set; } = "0";
         public string xAPIKey { get; set; } = "";
         public bool dockAuthOnly { get; set; } = false;
         public bool dockSignInNeeded { get; set; } = false;

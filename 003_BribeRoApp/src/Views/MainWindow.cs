@@ -903,7 +903,9 @@ public sealed class MainWindow : Window
 	}
 
 	// Closing while swims are still transferring asks for confirmation.
-	public void CloseForExit() { closingForExit = true; Close(); }
+	// The close is posted: an exit raised inside another window's event (a dialog's Closed) would
+	// otherwise close this window while that one is still listed as open, and the app stays running.
+	public void CloseForExit() { closingForExit = true; Dispatcher.UIThread.Post(Close); }
 
 	/// <summary>
 	/// The close is cancelled before the first await, because the cancel flag is read when this

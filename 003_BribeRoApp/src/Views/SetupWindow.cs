@@ -76,7 +76,8 @@ public sealed class SetupWindow : Window
         StackPanel buttons = new() { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 20, HorizontalAlignment = HorizontalAlignment.Right }; buttons.Children.Add(update); buttons.Children.Add(cancel); buttons.Children.Add(saveButton); root.Children.Add(buttons);
         // DisplayInternetTest runs before CheckRequirementsMet on each tick because the check
         // reads the apiStatus text that the display step writes.
-        Content = root; timer.Tick += (_, _) => { DisplayInternetTest(); CheckRequirementsMet(); }; Opened += (_, _) =>{ DisplayInternetTest(); timer.Start(); }; Closing += (_, e) => { if (!registered){ e.Cancel = true; Application.Exit(); } };
+        // The exit closes the main window, which closes this window too: that close goes through.
+        Content = root; timer.Tick += (_, _) => { DisplayInternetTest(); CheckRequirementsMet(); }; Opened += (_, _) =>{ DisplayInternetTest(); timer.Start(); }; Closing += (_, e) => { if (!registered && e.CloseReason != WindowCloseReason.OwnerWindowClosing){ e.Cancel = true; Application.Exit(); } };
     }
     /// <summary>
     /// A switch raises IsCheckedChanged on both radio buttons, so this runs twice, and each run
