@@ -62,6 +62,7 @@ public sealed class WebApiJobsTests : IDisposable
     public void Dispose()
     {
         api?.Dispose();
+        Settings.Default.manualProxy = false;
         InternetTest.internetResult = false;
         MainForm.HIDAttachedState = false;
     }

@@ -29,6 +29,7 @@ public sealed class WebApiSignInTests : IDisposable
     {
         DockAuth.OpenBrowser = systemBrowser;
         api?.Dispose();
+        Settings.Default.manualProxy = false;
         InternetTest.internetResult = false;
         MainForm.HIDAttachedState = false;
     }
