@@ -3,7 +3,8 @@
  * mount namespace of stubs/run-with-stand-ins.sh. The first argument picks the device:
  *   mk4     the MK4 dock on USB HID (master tower, optionally a second tower)   Mk4Dock.cs
  *   reader  a card reader on a serial port                                     CardReader.cs
- * Each takes its orders through its control socket (Control.cs).
+ * Each takes its orders through its control socket (Control.cs); "send <name> <command...>"
+ * passes one command to a running stand-in and prints its answer.
  */
 namespace DeviceStubs
 {
@@ -15,8 +16,12 @@ namespace DeviceStubs
             {
                 case "mk4": return Mk4Dock.Run(args);
                 case "reader": return CardReader.Run(args);
+                case "send" when args.Length > 2:
+                    string answer = Control.Send(args[1], string.Join(' ', args[2..]));
+                    Console.WriteLine(answer);
+                    return answer != null && answer.StartsWith("ok") ? 0 : 1;
                 default:
-                    Console.Error.WriteLine("usage: DeviceStubs mk4|reader [options]");
+                    Console.Error.WriteLine("usage: DeviceStubs mk4|reader [options] | send <name> <command...>");
                     return 2;
             }
         }
