@@ -4,7 +4,8 @@
  * ParseBandStatus and DockCommandsMK4 speak to them. Each board is a pseudo-terminal bind-mounted
  * at /dev/hidrawN with a sysfs entry naming its USB ids (SysfsDevice.cs), so the program finds and
  * opens it through LinuxHidPlatform. The program writes 65 bytes (report id 0 + 64) and reads one
- * 64-byte report back for every write.
+ * 64-byte report back for every write; as on the USB interrupt endpoint, at most one report a
+ * millisecond.
  *
  * The master answers with its status stream, one report per write: the 20-byte dock header
  * (type 1), then 50 reports of band entries (type 2, 100 entries of 25 bytes), then, while a
@@ -104,6 +105,8 @@ namespace DeviceStubs
         {
             var pending = new byte[WriteSize * 4];
             int have = 0;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            double last = 0;
             while (pty.MasterFd >= 0)
             {
                 int n;
@@ -116,6 +119,8 @@ namespace DeviceStubs
                     have -= WriteSize;
                     byte[] report;
                     lock (gate) report = reply(payload);
+                    if (clock.Elapsed.TotalMilliseconds - last < 1) Thread.Sleep(1);
+                    last = clock.Elapsed.TotalMilliseconds;
                     try { pty.Write(report); } catch { return; }
                 }
             }

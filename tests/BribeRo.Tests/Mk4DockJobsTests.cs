@@ -77,7 +77,8 @@ public class Mk4DockJobsTests
 
         string peer = "C4-4D-4B-00-00-47";
         string uploaded = Path.Combine(AppPaths.Upload, peer + "_0.bin");   // first use
-        Mk4DockRig.Until(() => File.Exists(uploaded), 20000, "the swim in Upload/");
+        // Downloads wait 20 s after an activation (HIDPauseDownload).
+        Mk4DockRig.Until(() => File.Exists(uploaded), 30000, "the swim in Upload/");
         Assert.False(File.Exists(Path.Combine(AppPaths.Download, peer + ".bin")));
         Assert.False(File.Exists(Path.Combine(AppPaths.Download, peer + "meta.bin")));
         var swim = File.ReadAllBytes(uploaded);
@@ -131,7 +132,7 @@ public class Mk4DockJobsTests
     }
 
     /// <summary>A card at the reader stand-in, or typed at the main window followed by Enter.</summary>
-    static void Swipe(string input, string card)
+    internal static void Swipe(string input, string card)
     {
         SwipeReceived.lastSwipeTime = DateTime.MinValue;                    // a swipe from an earlier test is not this member's
         if (input == "reader")
@@ -144,7 +145,7 @@ public class Mk4DockJobsTests
     }
 
     /// <summary>The swipe text and band id of the card's session row, or null.</summary>
-    static (string, string)? Row(string card)
+    internal static (string, string)? Row(string card)
     {
         using var db = new SqliteConnection(Settings.Default.Database2ConnectionString);
         db.Open();
