@@ -89,6 +89,7 @@ public class Mk4DockJobsTests
         Decompressor.MK4decompress(uploaded, csvFolder, "CB08");
         Decompressor.DecompressCB08(240, false, false);
         var last = File.ReadAllLines(Path.Combine(csvFolder, peer + "_0.bin.csv")).Last().Split(',');
+        Directory.Delete(csvFolder, true);
         Assert.Equal("6", last[12]);
         Assert.Contains("band71:bay=4,mode=0,used=1,pages=0", dock.Send("state"));
         Assert.Equal(("Band Redocked", peer + ":71:40:0"), Row(card));

@@ -29,7 +29,11 @@ static class Mk4DockRig
             if (Environment.GetEnvironmentVariable("STANDINS_DEVICES") == null)
                 throw new InvalidOperationException("run the tests with stubs/run-with-stand-ins.sh");
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MELVIZA_DATA_DIR")))
-                Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", Directory.CreateTempSubdirectory("mk4dock").FullName);
+            {
+                string root = Directory.CreateTempSubdirectory("mk4dock").FullName;
+                Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", root);
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch { } };
+            }
             reader = StandIn.Start("reader", "--name", "mk4reader");
             var s = Settings.Default;
             s.dockLegacyMode = "MK4";
