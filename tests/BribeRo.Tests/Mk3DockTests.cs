@@ -76,7 +76,7 @@ public sealed class Mk3DockTests : IDisposable
         SwipeReceived.lastSwipeTime = DateTime.MinValue;
         dock.Send("dock 4201 11");
         Start(ComPort.ComPortThread, ComPort.ComPortReset);
-        Start(SwipeReceived.CheckSwipeThread, SwipeReceived.CheckSwipeReset);
+        DeviceStandIn.StartSwipeThread();
         DeviceStandIn.Until(() => ParseBandStatus.bestBand.peerAddress != null && ParseBandStatus.bestBand.bandID == 11, 10, "the band is offered");
 
         foreach (char c in "5551234") MainForm.KeyboardChar(c);
