@@ -1,0 +1,1 @@
+namespace BribeRo.Tests; [Xunit.CollectionDefinition("core", DisableParallelization = true)] public class CoreCollection { }
