@@ -835,7 +835,7 @@ namespace windowsClubProject
 
             //Reset has been triggered, Close the Com Port
 
-            if (portOpen == false)
+            if (portOpen == true)
             {
                 ClosePort();
             }
