@@ -71,8 +71,8 @@ public sealed class Mk3DockTests : IDisposable
     [Fact]
     public void SwipeActivatesTheBestBand()
     {
+        WebApiJobsTests.ConfigurePaidPool();
         Settings.Default.pool_ID = "2101";
-        Settings.Default.serviceExpiryDate = DateTime.Today.AddYears(1);
         SwipeReceived.lastSwipeTime = DateTime.MinValue;
         dock.Send("dock 4201 11");
         Start(ComPort.ComPortThread, ComPort.ComPortReset);

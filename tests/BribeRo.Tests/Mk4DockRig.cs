@@ -35,10 +35,10 @@ static class Mk4DockRig
                 AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch { } };
             }
             reader = StandIn.Start("reader", "--name", "mk4reader");
+            WebApiJobsTests.ConfigurePaidPool();
             var s = Settings.Default;
             s.dockLegacyMode = "MK4";
             if (!int.TryParse(s.pool_ID, out _)) s.pool_ID = "4321";
-            s.serviceExpiryDate = DateTime.Today.AddYears(1);
             s.useComPort = true;
             s.comPortReader = reader.Send("path").Substring(3);
             AppPaths.EnsureFolders();

@@ -59,6 +59,23 @@ public sealed class WebApiJobsTests : IDisposable
         return api;
     }
 
+    /// <summary>A pool whose subscription is paid, as the program learns it: its own pool-config
+    /// call answered by the stand-in from a seed of the tests' own that says paid.</summary>
+    internal static void ConfigurePaidPool()
+    {
+        string mode = Settings.Default.dockLegacyMode;
+        using (StartApi(Seed($$"""
+            , "subscription": {"paid": true, "until": "{{DateTime.Today.AddYears(1):yyyy-MM-dd}}"}
+            """)))
+        {
+            Assert.Equal(200, ApiConfig.ApiConfigAsync().Result);
+        }
+        Settings.Default.manualProxy = false;
+        Settings.Default.dockLegacyMode = mode;
+        InternetTest.internetResult = false;
+        MainForm.HIDAttachedState = false;
+    }
+
     public void Dispose()
     {
         api?.Dispose();
