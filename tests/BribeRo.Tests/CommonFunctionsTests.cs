@@ -4,27 +4,12 @@
  * and end-of-record texts of the health post and logs, the pool settings file written after a
  * change and read back at start, and the training plan block of the lane display packet.
  */
-using System.Runtime.CompilerServices;
 using System.Text;
 using windowsClubProject;
 using windowsClubProject.Properties;
 using Xunit;
 
 namespace BribeRo.Tests;
-
-static class RulesDataRoot
-{
-    // The core fixes its data root on first use, so the tests' root is set before any test runs.
-    [ModuleInitializer]
-    internal static void Init()
-    {
-        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MELVIZA_DATA_DIR")))
-            return;
-        string root = Directory.CreateTempSubdirectory("bribero-tests-").FullName;
-        Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", root);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
-    }
-}
 
 [Collection("core")]
 public class CommonFunctionsTests

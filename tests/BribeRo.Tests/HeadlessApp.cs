@@ -1,8 +1,7 @@
 /*
  * Runs the app's windows without a display: the app's own App class on Avalonia's headless
- * platform, readied as Program.Main readies it (the core's start-up, with the data folder in a
- * fresh temporary folder unless MELVIZA_DATA_DIR already names one). Every window that opens is
- * noted, so a test can answer the dialogs a job brings up.
+ * platform, readied as Program.Main readies it (the core's start-up, in the tests' data folder,
+ * TestDataRoot). Every window that opens is noted, so a test can answer the dialogs a job brings up.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -25,8 +24,6 @@ public static class HeadlessApp
         if (!started)
         {
             started = true;
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MELVIZA_DATA_DIR")))
-                Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", Directory.CreateTempSubdirectory("bribero-app-").FullName);
             windowsClubProject.Startup.Initialize();
             Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => { lock (Opened) Opened.Add(w); });
         }

@@ -17,21 +17,9 @@ namespace BribeRo.Tests;
 [Collection("core")]
 public class UpdateJobsTests
 {
-    static readonly Version Running;
-
-    static UpdateJobsTests()
-    {
-        // The run's data root is a temp folder, not the machine's, unless another test chose one.
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MELVIZA_DATA_DIR")))
-        {
-            string root = Directory.CreateTempSubdirectory("melviza-").FullName;
-            Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", root);
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch { } };
-        }
-        // The update script runs with the app's environment, so it logs where the app looks.
-        Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", AppPaths.Root);
-        Running = Version.Parse(Settings.Default.productVersion);
-    }
+    // The update script runs with the app's environment (MELVIZA_DATA_DIR, TestDataRoot), so it
+    // logs where the app looks.
+    static readonly Version Running = Version.Parse(Settings.Default.productVersion);
 
     static string Later(int by) => $"{Running.Major}.{Running.Minor}.{Math.Max(Running.Build, 0) + by}";
 
