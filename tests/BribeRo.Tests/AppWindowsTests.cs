@@ -131,6 +131,15 @@ static class Drive
 
     sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
 
+    /// <summary>Upload/ as finished uploads leave it, whatever other tests left there: its swims in
+    /// Posted/ and none counted as waiting.</summary>
+    public static void UploadsFinished()
+    {
+        foreach (string swim in Directory.GetFiles(AppPaths.Upload))
+            File.Move(swim, Path.Combine(AppPaths.Posted, Path.GetFileName(swim)), true);
+        Uploader.filesToUploadCount = 0;
+    }
+
     /// <summary>The tables the program creates at start, for tests that use the database.</summary>
     public static void Database()
     {
@@ -307,6 +316,9 @@ public class MainWindowJobsTests
     {
         Drive.Database();
         Settings.Default.dockLegacyMode = "MK4";
+        // The list is of the rows not posted yet; other tests' rows (an MK3 band id, which the
+        // MK4 list cannot read, among them) are posted first.
+        WebApiJobsTests.EarlierSwipesPosted();
         DatabaseQueries.WriteSwipeToDatabase("Band Activated OK", 0, 12, "AA-BB-CC-DD-EE-12", 3, "U-HISTORY", true, "2026/01/02 03:04:05", 2);
         File.WriteAllText(Path.Combine(AppPaths.Root, "active_wristbands.json"),
             "[{\"userCardId\":\"222S4071\",\"bandDockNumber\":5,\"swipeDateUtc\":\"2026-01-02T03:04:05Z\"}]");
@@ -383,6 +395,8 @@ public class PinAndSetupWindowTests
     [AvaloniaFact]
     public void PinWindowCloseClubMelvizaEndsTheAppAfterYes()
     {
+        Drive.UploadsFinished();
+        Assert.False(MainForm.HasPendingTransfers);
         var window = new PinWindow(() => { });
         window.Show();
         int mark = Drive.Mark();

@@ -2,9 +2,8 @@
  * Runs one of the device stand-ins (stubs/Devices) for a test, on a thread of the test process:
  * its device node and sysfs entry appear in the private mount namespace the tests run in
  * (stubs/run-with-stand-ins.sh), and the test drives it through its control socket. Also readies
- * the core as the program does at start-up, with the data folder in a fresh temporary folder unless
- * MELVIZA_DATA_DIR already names one, starts the program's swipe thread once, and waits for a
- * condition with a time limit.
+ * the core as the program does at start-up (in the tests' data folder, TestDataRoot), and waits
+ * for a condition with a time limit.
  */
 using DeviceStubs;
 using Xunit;
@@ -13,7 +12,7 @@ namespace BribeRo.Tests;
 
 public sealed class DeviceStandIn : IDisposable
 {
-    static bool coreReady, swipeThread;
+    static bool coreReady;
     readonly string name;
     readonly Task<int> run;
 
@@ -56,20 +55,9 @@ public sealed class DeviceStandIn : IDisposable
     {
         if (coreReady) return;
         coreReady = true;
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MELVIZA_DATA_DIR")))
-            Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", Directory.CreateTempSubdirectory("bribero-devices-").FullName);
         windowsClubProject.Startup.Initialize();
         windowsClubProject.DatabaseQueries.CreateSessionDataTable();
         windowsClubProject.DatabaseQueries.CreateBlockedBandsDataTable();
-    }
-
-    /// <summary>The program's swipe thread, started once for the test process as MainForm starts it
-    /// once for the program (its first ten seconds take no swipe); there must be only one.</summary>
-    public static void StartSwipeThread()
-    {
-        if (swipeThread) return;
-        swipeThread = true;
-        new Thread(windowsClubProject.SwipeReceived.CheckSwipeThread) { IsBackground = true }.Start();
     }
 
     /// <summary>Waits until condition holds; fails the test with what after seconds.</summary>

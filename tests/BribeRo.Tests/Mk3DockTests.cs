@@ -18,7 +18,7 @@ public sealed class Mk3DockTests : IDisposable
 {
     readonly DeviceStandIn dock;
     readonly string savedMode;
-    readonly List<(Thread Thread, ManualResetEvent Stop)> threads = new();
+    readonly ProgramLoops loops = new();
 
     public Mk3DockTests()
     {
@@ -31,16 +31,9 @@ public sealed class Mk3DockTests : IDisposable
         dock = DeviceStandIn.Start(Mk3Dock.Run, "--name", "mk3", "--node", "ttyUSB7", "--serial", "321");
     }
 
-    void Start(ThreadStart loop, ManualResetEvent stop)
-    {
-        var thread = new Thread(loop) { IsBackground = true };
-        threads.Add((thread, stop));
-        thread.Start();
-    }
-
     public void Dispose()
     {
-        foreach (var (thread, stop) in threads) { stop.Set(); thread.Join(5000); stop.Reset(); }
+        loops.Dispose();
         ComPort.ClosePort();
         ComPort.dockType = ComPort.DOCKTYPE_NONE;
         dock.Dispose();
@@ -52,7 +45,7 @@ public sealed class Mk3DockTests : IDisposable
     {
         dock.Send("dock 4101 7");
         dock.Send("dock 4102 9 120");
-        Start(ComPort.ComPortThread, ComPort.ComPortReset);
+        loops.Start(ComPort.ComPortThread, ComPort.ComPortReset);
 
         DeviceStandIn.Until(() => ParseBandStatus.publicBSD.Count == 2, 10, "both bands are listed");
         Assert.Equal((3, "/dev/ttyUSB7", 2), (ComPort.dockType, ComPort.dockPort, MainForm.LastDockImage));
@@ -71,12 +64,12 @@ public sealed class Mk3DockTests : IDisposable
     [Fact]
     public void SwipeActivatesTheBestBand()
     {
+        WebApiJobsTests.PaidPool();
         Settings.Default.pool_ID = "2101";
-        Settings.Default.serviceExpiryDate = DateTime.Today.AddYears(1);
         SwipeReceived.lastSwipeTime = DateTime.MinValue;
         dock.Send("dock 4201 11");
-        Start(ComPort.ComPortThread, ComPort.ComPortReset);
-        DeviceStandIn.StartSwipeThread();
+        loops.Start(ComPort.ComPortThread, ComPort.ComPortReset);
+        loops.Start(SwipeReceived.CheckSwipeThread, SwipeReceived.CheckSwipeReset);
         DeviceStandIn.Until(() => ParseBandStatus.bestBand.peerAddress != null && ParseBandStatus.bestBand.bandID == 11, 10, "the band is offered");
 
         foreach (char c in "5551234") MainForm.KeyboardChar(c);
@@ -95,7 +88,7 @@ public sealed class Mk3DockTests : IDisposable
         DatabaseQueries.WriteSwipeToDatabase("Band Activated OK", 4301, 12, "00-00-00-00-00-00", 21, "5554301", false,
             DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss"), 0);
         int session = DatabaseQueries.GetSessionDataID("1000430112");
-        Start(ComPort.ComPortThread, ComPort.ComPortReset);
+        loops.Start(ComPort.ComPortThread, ComPort.ComPortReset);
         DeviceStandIn.Until(() => ParseBandStatus.publicBSD.Any(b => b.serial == 4301), 10, "the band is listed");
 
         // 40 s of swim is 9600 bytes, two pages; the first page to come breaks off and is asked for again.

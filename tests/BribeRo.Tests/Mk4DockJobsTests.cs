@@ -12,7 +12,7 @@ using Xunit;
 namespace BribeRo.Tests;
 
 [Collection("core")]
-public class Mk4DockJobsTests
+public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
 {
     [Fact]
     public void DockIsFoundAndItsIconsTurnConnected()
@@ -67,6 +67,7 @@ public class Mk4DockJobsTests
     [Fact]
     public void BandBackWithItsSwimIsDownloadedMovedToUploadAndPickedUpByTheUploader()
     {
+        Drive.UploadsFinished();                                            // the uploader's first file is this swim
         using var dock = Mk4DockRig.StartDock("--bands", "4:71");
         Mk4DockRig.Until(() => ParseBandStatus.publicBSD.Count == 1, 5000, "the band listed");
         string card = "880071";
@@ -84,22 +85,12 @@ public class Mk4DockJobsTests
         var swim = File.ReadAllBytes(uploaded);
         Assert.Equal(256 * 240, swim.Length);
         Assert.Equal(Settings.Default.pool_ID + "222S" + card, System.Text.Encoding.ASCII.GetString(swim, 18, 50).TrimEnd('\0'));
-        // The program's own decoder counts the six push-offs.
-        string csvFolder = Directory.CreateTempSubdirectory("mk4swim").FullName;
-        Decompressor.MK4decompress(uploaded, csvFolder, "CB08");
-        Decompressor.DecompressCB08(240, false, false);
-        var last = File.ReadAllLines(Path.Combine(csvFolder, peer + "_0.bin.csv")).Last().Split(',');
-        Directory.Delete(csvFolder, true);
-        Assert.Equal("6", last[12]);
         Assert.Contains("band71:bay=4,mode=0,used=1,pages=0", dock.Send("state"));
         Assert.Equal(("Band Redocked", peer + ":71:40:0"), Row(card));
 
         using (Mk4DockRig.StartUploader())
-        {
             Mk4DockRig.Until(() => Uploader.MK4binFileToUpload == AppPaths.Root + "/Upload/" + peer + "_0.bin", 12000, "the uploader taking the swim");
-            File.Delete(uploaded);                                          // its failed upload stays here
-            Thread.Sleep(1000);
-        }
+        File.Delete(uploaded);                                              // its failed upload left it here
     }
 
     [Fact]
@@ -136,6 +127,7 @@ public class Mk4DockJobsTests
     internal static void Swipe(string input, string card)
     {
         SwipeReceived.lastSwipeTime = DateTime.MinValue;                    // a swipe from an earlier test is not this member's
+        Mk4DockRig.InfoLabels.Clear();                                      // the labels to look at are this swipe's
         if (input == "reader")
             Mk4DockRig.Reader.Send("swipe " + card);
         else

@@ -1,11 +1,13 @@
 /*
- * What the MK4 dock tests share: the program's own dock, swipe, download and reader threads,
- * started once for the test process with the settings a club would set (MK4 dock, card reader on
- * the stand-in's port), and the device stand-ins (stubs/Devices) started as processes in the
+ * What the MK4 dock tests share, as a class fixture: for the test class, the program's own HID
+ * (master, second tower and monitor), swipe, download and card reader loops, with the settings a
+ * club would set (MK4 dock, card reader on the stand-in's port, the pool paid for), stopped again
+ * when the class is done; and the device stand-ins (stubs/Devices) started as processes in the
  * private mount namespace that stubs/run-with-stand-ins.sh gives the tests.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Reflection;
 using DeviceStubs;
 using Xunit;
 using windowsClubProject;
@@ -13,70 +15,70 @@ using windowsClubProject.Properties;
 
 namespace BribeRo.Tests;
 
-static class Mk4DockRig
+public sealed class Mk4DockRig : IDisposable
 {
-    static readonly object gate = new();
-    static bool started, uploaderStarted;
     static StandIn reader;
+    readonly ProgramLoops loops = new();
     /// <summary>Every info label text the program has asked the main window to show.</summary>
     public static readonly ConcurrentQueue<string> InfoLabels = new();
+    static readonly Action<string, int> onInfoLabel = (text, _) => InfoLabels.Enqueue(text);
 
-    public static void Start()
+    public Mk4DockRig()
     {
-        lock (gate)
-        {
-            if (started) return;
-            if (Environment.GetEnvironmentVariable("STANDINS_DEVICES") == null)
-                throw new InvalidOperationException("run the tests with stubs/run-with-stand-ins.sh");
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MELVIZA_DATA_DIR")))
-            {
-                string root = Directory.CreateTempSubdirectory("mk4dock").FullName;
-                Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", root);
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch { } };
-            }
-            reader = StandIn.Start("reader", "--name", "mk4reader");
-            var s = Settings.Default;
-            s.dockLegacyMode = "MK4";
-            if (!int.TryParse(s.pool_ID, out _)) s.pool_ID = "4321";
-            s.serviceExpiryDate = DateTime.Today.AddYears(1);
-            s.useComPort = true;
-            s.comPortReader = reader.Send("path").Substring(3);
-            AppPaths.EnsureFolders();
-            MainForm.downloadPath = AppPaths.Download;
-            MainForm.uploadPath = AppPaths.Upload;
-            DatabaseQueries.CreateSessionDataTable();
-            MainForm.InfoLabelRequested += (text, _) => InfoLabels.Enqueue(text);
-            MainForm.StartHid();
-            foreach (ThreadStart job in new ThreadStart[] { SwipeReceived.CheckSwipeThread, DownloadManager.DownloaderThread, ReaderComPort.ReaderComPortThread })
-                new Thread(job) { IsBackground = true }.Start();
-            started = true;
-        }
+        if (Environment.GetEnvironmentVariable("STANDINS_DEVICES") == null)
+            throw new InvalidOperationException("run the tests with stubs/run-with-stand-ins.sh");
+        WebApiJobsTests.PaidPool();
+        reader = StandIn.Start("reader", "--name", "mk4reader");
+        var s = Settings.Default;
+        s.dockLegacyMode = "MK4";
+        s.useComPort = true;
+        s.comPortReader = reader.Send("path").Substring(3);
+        AppPaths.EnsureFolders();
+        MainForm.downloadPath = AppPaths.Download;
+        MainForm.uploadPath = AppPaths.Upload;
+        DatabaseQueries.CreateSessionDataTable();
+        MainForm.InfoLabelRequested += onInfoLabel;
+        // MainForm.StartHid's three loops (it starts them once a process, so they are started here
+        // as it starts them, each with the event its StopHid sets).
+        foreach (var (loop, stop) in new[] { ("ReadWriteThread", "ReadWriteThreadReset"), ("ReadWriteThreadSlave", "ReadWriteThreadSlaveReset"), ("HidMonitorThread", "HidMonitorReset") })
+            loops.Start(typeof(MainForm).GetMethod(loop, BindingFlags.NonPublic | BindingFlags.Static)!.CreateDelegate<ThreadStart>(),
+                (ManualResetEvent)typeof(MainForm).GetField(stop, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!);
+        loops.Start(SwipeReceived.CheckSwipeThread, SwipeReceived.CheckSwipeReset);
+        loops.Start(DownloadManager.DownloaderThread, DownloadManager.CheckDownloadManagerReset);
+        loops.Start(ReaderComPort.ReaderComPortThread, ReaderComPort.ReaderComPortReset);
     }
 
-    /// <summary>The uploader thread, started when a test has put a swim in Upload/ (its first pass
-    /// looks at once). Until Dispose, web API calls go through a proxy setting to a closed port on
-    /// this machine, so the swim's upload fails here.</summary>
+    public void Dispose()
+    {
+        loops.Dispose();
+        MainForm.InfoLabelRequested -= onInfoLabel;
+        reader.Dispose();
+    }
+
+    /// <summary>The uploader loop, started when a test has put a swim in Upload/ (its first pass
+    /// looks at once) and stopped on Dispose. Until then, web API calls go through a proxy setting
+    /// to a closed port on this machine, so the swim's upload fails here.</summary>
     public static IDisposable StartUploader()
     {
         var s = Settings.Default;
         var before = (s.manualProxy, MainForm.proxyHost, MainForm.proxyPort);
         (s.manualProxy, MainForm.proxyHost, MainForm.proxyPort) = (true, "127.0.0.1", "9");
-        lock (gate)
+        var uploader = new ProgramLoops();
+        uploader.Start(Uploader.UploaderThread, Uploader.UploaderReset);
+        return new Restore(() =>
         {
-            if (!uploaderStarted) new Thread(Uploader.UploaderThread) { IsBackground = true }.Start();
-            uploaderStarted = true;
-        }
-        return new Restore(() => (s.manualProxy, MainForm.proxyHost, MainForm.proxyPort) = before);
+            uploader.Dispose();
+            (s.manualProxy, MainForm.proxyHost, MainForm.proxyPort) = before;
+        });
     }
 
     sealed class Restore(Action undo) : IDisposable { public void Dispose() => undo(); }
 
-    public static StandIn Reader => reader;
+    internal static StandIn Reader => reader;
 
     /// <summary>An MK4 dock stand-in, seen connected and answering by the program.</summary>
-    public static StandIn StartDock(params string[] args)
+    internal static StandIn StartDock(params string[] args)
     {
-        Start();
         var dock = StandIn.Start("mk4", args);
         Until(() => MainForm.HIDAttachedState && MainForm.LastDockImage == 2, 5000, "the dock connected and answering");
         return dock;

@@ -10,13 +10,13 @@ using Xunit;
 namespace BribeRo.Tests;
 
 [Collection("core")]
-public class Mk4DockRulesTests
+public class Mk4DockRulesTests : IClassFixture<Mk4DockRig>
 {
     [Theory]
-    [InlineData("empty")]
-    [InlineData("battery")]
-    [InlineData("baysoff")]
-    public void WithNoBandOnOfferASwipeActivatesNothingAndSaysSo(string tower)
+    [InlineData("empty", "9950001")]
+    [InlineData("battery", "9970001")]
+    [InlineData("baysoff", "9960001")]
+    public void WithNoBandOnOfferASwipeActivatesNothingAndSaysSo(string tower, string card)
     {
         using var dock = Mk4DockRig.StartDock();
         if (tower == "battery") dock.Send("dock 1 91 0 3.6");               // below 3.7 V
@@ -27,7 +27,6 @@ public class Mk4DockRulesTests
         }
         Mk4DockRig.Until(() => ParseBandStatus.publicBSD.Count == (tower == "empty" ? 0 : 1)
             && (tower != "baysoff" || ParseBandStatus.publicBSD[0].power == 0), 5000, "the tower listed");
-        string card = "99" + tower.Length + "0001";
 
         Mk4DockJobsTests.Swipe("keyboard", card);
 

@@ -2,9 +2,9 @@
  * The web API jobs, each through the program's own classes with the web API stand-in
  * (stubs/WebApi) as the outside world: the program reaches it as its manual proxy on 127.0.0.1,
  * over TLS that it checks against the stand-in's authority (SSL_CERT_FILE, from setup.sh). Each
- * test starts its own stand-in with its own seed and reads the stand-in's state in-process.
+ * test starts its own stand-in with its own seed and reads the stand-in's state in-process. The dock
+ * tests get a paid pool the same way (PaidPool).
  */
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 using WebApiStub;
@@ -21,16 +21,6 @@ public sealed class WebApiJobsTests : IDisposable
     internal const string Pool = "42", PoolToken = "pool-42-token", HealthKey = "pool-42-health";
     internal static readonly byte[] Peer = { 0xAA, 0xBB, 0xCC, 0xDD, 0xEE, 0x42 };
     internal const string Dock = "AA-BB-CC-DD-EE-42";
-
-    /// <summary>The program's data root for this test run, unless the run names one.</summary>
-    [ModuleInitializer]
-    internal static void WebApiDataRoot()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MELVIZA_DATA_DIR")))
-        {
-            Environment.SetEnvironmentVariable("MELVIZA_DATA_DIR", Directory.CreateTempSubdirectory("bribero-tests-").FullName);
-        }
-    }
 
     /// <summary>A pool seed; extra is more of the pool's JSON ("key": value, ...).</summary>
     internal static string Seed(string extra = "", string commands = "")
@@ -62,22 +52,39 @@ public sealed class WebApiJobsTests : IDisposable
     public void Dispose()
     {
         api?.Dispose();
+        ApiStopped();
+    }
+
+    private static void ApiStopped()
+    {
         Settings.Default.manualProxy = false;
         InternetTest.internetResult = false;
         MainForm.HIDAttachedState = false;
     }
 
+    /// <summary>For the tests of jobs that a lapsed subscription stops: the pool's subscription paid
+    /// for a year, as the program stores it from its own pool-config call to the stand-in (the
+    /// seed, the tests' own, says paid). The dock's type stays as it was.</summary>
+    internal static void PaidPool()
+    {
+        string dockType = Settings.Default.dockLegacyMode;
+        using (StartApi(Seed($$"""
+            , "subscription": {"paid": true, "until": "{{DateTime.Today.AddYears(1):yyyy-MM-dd}}"}, "config": {"poolLengths": [25]}
+            """)))
+        {
+            Assert.Equal(200, ApiConfig.ApiConfigAsync().Result);
+        }
+        ApiStopped();
+        Settings.Default.dockLegacyMode = dockType;
+    }
+
     /// <summary>Runs one of the program's job loops until done() or 20 s, then stops it.</summary>
     private static void RunLoop(ThreadStart loop, ManualResetEvent reset, Func<bool> done)
     {
-        reset.Reset();
-        var thread = new Thread(loop) { IsBackground = true };
-        thread.Start();
+        using var loops = new ProgramLoops();
+        loops.Start(loop, reset);
         var until = DateTime.UtcNow.AddSeconds(20);
         while (!done() && DateTime.UtcNow < until) { Thread.Sleep(100); }
-        reset.Set();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
-        reset.Reset();
     }
 
     private static long SwipePosted(long row)
@@ -90,17 +97,21 @@ public sealed class WebApiJobsTests : IDisposable
         return (long)command.ExecuteScalar();
     }
 
+    /// <summary>Marks the session rows written so far posted, as the swipe post job leaves them.</summary>
+    internal static void EarlierSwipesPosted()
+    {
+        using var db = new SqliteConnection(Settings.Default.Database2ConnectionString);
+        db.Open();
+        using var posted = db.CreateCommand();
+        posted.CommandText = "UPDATE session_data SET swipe_posted = 1";
+        posted.ExecuteNonQuery();
+    }
+
     /// <summary>Writes a swipe row as the swipe job does, dated minutes ago; returns its id.</summary>
     private static long WriteSwipe(string card, int minutesAgo)
     {
-        using (var db = new SqliteConnection(Settings.Default.Database2ConnectionString))
-        {
-            db.Open();
-            using var clear = db.CreateCommand();
-            // Rows other tests left unposted would be posted first.
-            clear.CommandText = "UPDATE session_data SET swipe_posted = 1";
-            clear.ExecuteNonQuery();
-        }
+        // Rows other tests left unposted would be posted first.
+        EarlierSwipesPosted();
         string when = DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("yyyy/MM/dd HH:mm:ss");
         DatabaseQueries.WriteSwipeToDatabase("Band Activated OK", 0, 3, "AA-BB-CC-00-00-07", 5, card, true, when, 7);
         return DatabaseQueries.GetSessionDataID("AA-BB-CC-00-00-07:3:5:7");
@@ -250,6 +261,7 @@ public sealed class WebApiJobsTests : IDisposable
     public void SwimUploadMovesTheFileToPosted()
     {
         api = StartApi(Seed());
+        Drive.UploadsFinished();                    // the uploader's first file is this swim
         byte[] swim = Enumerable.Range(0, 2400).Select(i => (byte)i).ToArray();
         string file = Path.Combine(AppPaths.Upload, "AA-BB-CC-00-00-07_6.bin");
         File.WriteAllBytes(file, swim);
