@@ -105,10 +105,7 @@ static class Drive
         finally
         {
             windowsClubProject.Application.Exiting -= onExit;
-            foreach (var type in typeof(MainForm).Assembly.GetTypes())
-                foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-                    if (field.FieldType == typeof(ManualResetEvent) && !type.ContainsGenericParameters)
-                        ((ManualResetEvent?)field.GetValue(null))?.Reset();
+            ProgramLoops.ReopenAfterExit();
         }
         return exited;
     }

@@ -24,4 +24,14 @@ sealed class ProgramLoops : IDisposable
         foreach (var (_, stop) in running) stop.Reset();
         running.Clear();
     }
+
+    /// <summary>After the program has exited (CloseAllThreads set every loop's event), opens every
+    /// loop's event again so that later tests can start the loops afresh.</summary>
+    public static void ReopenAfterExit()
+    {
+        foreach (var type in typeof(windowsClubProject.MainForm).Assembly.GetTypes())
+            foreach (var field in type.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
+                if (field.FieldType == typeof(ManualResetEvent) && !type.ContainsGenericParameters)
+                    ((ManualResetEvent?)field.GetValue(null))?.Reset();
+    }
 }

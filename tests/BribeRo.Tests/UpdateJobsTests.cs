@@ -127,8 +127,7 @@ public class UpdateJobsTests
             MainForm.InfoLabelRequested -= onLabel;
             windowsClubProject.Application.Exiting -= onExiting;
             // The restart told the core's worker loops to stop; later tests start them afresh.
-            foreach (FieldInfo field in typeof(MainForm).Assembly.GetTypes().SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)))
-                if (field.FieldType == typeof(ManualResetEvent) && field.GetValue(null) is ManualResetEvent stop) stop.Reset();
+            ProgramLoops.ReopenAfterExit();
         }
     }
 }
