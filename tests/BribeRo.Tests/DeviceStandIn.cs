@@ -55,7 +55,7 @@ public sealed class DeviceStandIn : IDisposable
     {
         if (coreReady) return;
         coreReady = true;
-        windowsClubProject.Startup.Initialize();
+        TestDataRoot.StartCore();
         windowsClubProject.DatabaseQueries.CreateSessionDataTable();
         windowsClubProject.DatabaseQueries.CreateBlockedBandsDataTable();
     }

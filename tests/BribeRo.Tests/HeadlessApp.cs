@@ -24,7 +24,7 @@ public static class HeadlessApp
         if (!started)
         {
             started = true;
-            windowsClubProject.Startup.Initialize();
+            TestDataRoot.StartCore();
             Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => { lock (Opened) Opened.Add(w); });
         }
         return AppBuilder.Configure<BribeRo.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
