@@ -148,11 +148,7 @@ namespace windowsClubProject.Platform
         /// that is not a version.
         /// </summary>
         /// @example ParseVersion("15.50.5") = 15.50.5.0; ParseVersion("latest") = null
-        public static Version ParseVersion(string text)
-        {
-            if (!Version.TryParse((text ?? "").Trim(), out Version v)) return null;
-            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
-        }
+        public static Version ParseVersion(string text) => BribeRo.Updates.WindowsUpdates.ParseVersion(text);
 
         /// <summary>The managedpcon/managedpcoff commands: whether this PC gets the daily patch check</summary>
         public static void SetManaged(bool on, string adminName)

@@ -52,8 +52,7 @@ namespace windowsClubProject.Platform
             // as texts when one doesn't parse, so any other installed version, older or newer,
             // leads past these lines.
             if (string.IsNullOrEmpty(installed) || installed == running) return Action.None;
-            if (Version.TryParse(installed, out _) && Version.TryParse(running, out _)
-                && UpdateNotice.Newer(installed, running) == null && UpdateNotice.Newer(running, installed) == null) return Action.None;
+            if (BribeRo.Updates.WindowsUpdates.ParseVersion(installed) is Version parsed && parsed == BribeRo.Updates.WindowsUpdates.ParseVersion(running)) return Action.None;
             if (!downloading) return Action.Restart;
             // Example: with waiting begun at t, a check at t+14 min gives Wait and one at t+15 min
             // gives Restart. A MinValue start means the wait has not begun, so the first busy
