@@ -167,9 +167,12 @@ namespace windowsClubProject.Platform
                     if (target == null || target != selfExe) continue;
                     if (selfDotnet)
                     {
-                        // cmdline is NUL-separated. Turning NULs into spaces lets a plain
-                        // substring search find the dll path anywhere in the command.
-                        string cmd = File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' ');
+                        // cmdline is NUL-separated and holds the paths as typed, so each argument is
+                        // resolved against the process's cwd ("dotnet ./app.dll" gives /cwd/app.dll)
+                        // and joined with spaces for a plain substring search for the dll path.
+                        string cwd = new DirectoryInfo(Path.Combine(dir, "cwd")).LinkTarget;
+                        string cmd = string.Join(" ", File.ReadAllText(Path.Combine(dir, "cmdline"))
+                            .Split('\0', StringSplitOptions.RemoveEmptyEntries).Select(a => Path.GetFullPath(a, cwd)));
                         if (selfDll == null || !cmd.Contains(selfDll)) continue;
                     }
                     pids.Add(pid);
