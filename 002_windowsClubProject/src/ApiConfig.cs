@@ -2,8 +2,8 @@
  * Downloads the pool's configuration from the config endpoint and copies its fields into the
  * application settings, and separately loads proxy details from a local file into static fields on
  * MainForm. ApiConfigAsync runs only when InternetTest reports a connection. It sends an
- * authorised GET with a five-second timeout and, on 200, passes the body to ParseJson and then
- * calls CommonFunctions.updatePoolSettingsJson. ParseJson overwrites only the settings whose keys
+ * authorised GET with a five-second timeout and, on 200, passes the body to ParseJson, saves the
+ * settings and then calls CommonFunctions.updatePoolSettingsJson. ParseJson overwrites only the settings whose keys
  * are present, except the three pool lengths and their enabled flags, which are always rewritten.
  * Afterwards it asks the main form to refresh. ParseJsonSecure accepts the proxy file as protected
  * text, plain JSON or an encrypted file, and reads only the four proxy keys.
@@ -81,6 +81,7 @@ namespace windowsClubProject
                         {
                             log.Info("Config API Result: " + LogSafe.Json(response2, "accessToken", "healthPostApiKey"));
                             ParseJson(response2);
+                            Properties.Settings.Default.Save();
                             CommonFunctions.updatePoolSettingsJson();
                             code = 200;
                         }

@@ -230,6 +230,7 @@ public sealed class WebApiJobsTests : IDisposable
         Assert.Equal((33.3, "desk@pool.example", true, "3", 7, HealthKey),
             (s.poolLength2, s.supportEmail, s.messageAreaEnabled, s.dockNumber, s.dutySetting, s.xAPIKey));
         Assert.Equal((DateTime.Parse(expiry), payment), (s.serviceExpiryDate, s.paymentType));
+        Assert.Contains("desk@pool.example", File.ReadAllText(AppPaths.SettingsFile));
     }
 
     [Theory]
