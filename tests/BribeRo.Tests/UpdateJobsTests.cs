@@ -64,14 +64,18 @@ public class UpdateJobsTests
     {
         string offered = Later(2);
         var shown = new ConcurrentQueue<string>();
-        Action<string, int> onLabel = (text, ms) => shown.Enqueue(text);
+        var first = new System.Diagnostics.Stopwatch();
+        Action<string, int> onLabel = (text, ms) => { first.Stop(); shown.Enqueue(text); };
         MainForm.InfoLabelRequested += onLabel;
         try
         {
             Offer(offered);
+            first.Start();
             CommonFunctions.checkForUpdates();
-            Assert.True(SpinWait.SpinUntil(() => shown.Contains($"Club MELVIZA {offered} installed"), 20000),
+            Assert.True(SpinWait.SpinUntil(() => shown.Contains($"Club MELVIZA {offered} installed"), 45000),
                 "shown: " + string.Join(" | ", shown));
+            // The label keeps what the click showed (the internet status text: 20 s) first.
+            Assert.True(first.Elapsed > TimeSpan.FromSeconds(26), "shown after " + first.Elapsed);
             Assert.Contains(shown, s => s.StartsWith($"installing Club MELVIZA {offered} ("));
         }
         finally

@@ -4,7 +4,9 @@
  * data folder, on Linux the melviza-update script's log under the app's data folder (the script
  * runs with the app's environment, so MELVIZA_DATA_DIR points it there too). LogLength takes the
  * log's length before the check starts; Start then follows the log from that position on a
- * background thread for a while, and each new line goes to the app log and onto the screen.
+ * background thread for a while, and each new line goes to the app log and onto the screen. One
+ * follower runs at a time: a check started while it runs extends it. Lines go onto the screen only
+ * once what the click that asked for the check put there has had its time.
  */
 using System;
 using System.Collections.Generic;
@@ -26,6 +28,12 @@ namespace windowsClubProject.Platform
         private static readonly TimeSpan PollEvery = TimeSpan.FromSeconds(2);
         // How long each line stays in the info label
         private const int ShowMs = 30000;
+        // The internet status text starts a check and shows its probes' result (up to 6 s) for 20 s
+        private static readonly TimeSpan QuietFor = TimeSpan.FromSeconds(30);
+
+        private static readonly object followLock = new object();
+        private static bool following;
+        private static DateTime quietUntil, followUntil;
 
         // The service writes each line after a "yyyy-MM-dd HH:mm:ss " time stamp.
         private static readonly Regex Stamp = new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d ");
@@ -47,28 +55,46 @@ namespace windowsClubProject.Platform
         /// <summary>Reports the lines written to the update log after baseline, as they come</summary>
         public static void Start(long baseline)
         {
-            DateTime until = DateTime.UtcNow + FollowFor;
-            Thread thread = new Thread(() => Follow(LogFile, baseline, until)) { IsBackground = true, Name = "Update report" };
+            lock (followLock)
+            {
+                quietUntil = DateTime.UtcNow + QuietFor;
+                followUntil = DateTime.UtcNow + FollowFor;
+                // the running follower reads on from where it is, past this baseline
+                if (following) return;
+                following = true;
+            }
+            Thread thread = new Thread(() => Follow(LogFile, baseline)) { IsBackground = true, Name = "Update report" };
             thread.Start();
         }
 
-        private static void Follow(string path, long position, DateTime until)
+        private static void Follow(string path, long position)
         {
             log.Info("Update report: following " + path + " from " + position);
+            List<string> held = new List<string>();
             try
             {
-                do
+                while (true)
                 {
                     foreach (string line in NewLines(path, ref position))
                     {
                         log.Info("Update: " + line);
-                        MainForm.RequestUpdateInfoLabel(Stamp.Replace(line, ""), ShowMs);
+                        held.Add(Stamp.Replace(line, ""));
                     }
+                    if (DateTime.UtcNow >= quietUntil)
+                    {
+                        foreach (string line in held) MainForm.RequestUpdateInfoLabel(line, ShowMs);
+                        held.Clear();
+                    }
+                    lock (followLock)
+                        if (DateTime.UtcNow >= followUntil && held.Count == 0) { following = false; return; }
                     Thread.Sleep(PollEvery);
                 }
-                while (DateTime.UtcNow < until);
             }
-            catch (Exception ex) { log.Info("Update report stopped: " + ex.Message); }
+            catch (Exception ex)
+            {
+                log.Info("Update report stopped: " + ex.Message);
+                lock (followLock) following = false;
+            }
         }
 
         /// <summary>
