@@ -165,7 +165,7 @@ namespace WebApiStub
 
         /// <summary>
         /// GET /admin/state shows the state; POST /admin/commands {dock, command, requestor} queues a
-        /// command for a dock; POST /admin/revoke {tokenId} revokes a dock token.
+        /// command for a dock.
         /// </summary>
         private Response Admin(Request request)
         {
@@ -179,9 +179,6 @@ namespace WebApiStub
                         var command = JsonNode.Parse(request.BodyText);
                         State.QueueCommand((string)command?["dock"], (string)command?["command"], (string)command?["requestor"] ?? "Admin");
                         return Response.Json(201, State.Snapshot()["commands"]);
-                    case "POST /admin/revoke":
-                        int id = (int?)JsonNode.Parse(request.BodyText)?["tokenId"] ?? throw new FormatException("tokenId missing");
-                        return State.Revoke(id) ? Response.Text(200, "token " + id + " revoked") : Response.Text(404, "no token " + id);
                     default:
                         return Response.Text(400, "Send web API requests through this proxy (CONNECT); only /admin/ is served here");
                 }

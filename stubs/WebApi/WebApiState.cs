@@ -1,9 +1,9 @@
 /*
  * Stand-in for the club web API itself (the endpoints of shared/notes/hosts.md §2.1, as the
  * program's code calls them). Every answer is computed from the state kept here: pools with their
- * tokens, config and subscription, operators, users by card id, wristbands, news items, the active
+ * tokens, config and subscription, users by card id, wristbands, news items, the active
  * bands built from the swipes posted, commands queued per dock, the dock tokens issued through the
- * PKCE sign-in, and everything received (health reports, swipes, logs, swim files, Slack messages,
+ * sign-in, and everything received (health reports, swipes, logs, swim files, Slack messages,
  * registration attempts). A seed (JSON, see seed.example.json) fills pools and queued commands.
  * Licence-key registration always refuses; a subscription is unpaid unless the seed says paid.
  * Authorization is Basic: the password is the pool's access token or a dock token ("stdk_...").
@@ -27,7 +27,6 @@ namespace WebApiStub
             public JsonObject Config = new();
             public bool Paid;
             public string PaidUntil = "", PaymentType = "purchase_order";
-            public Dictionary<string, string> Operators = new();
             public Dictionary<string, JsonObject> Users = new();
             public List<Wristband> Wristbands = new();
             public List<string> News = new();
@@ -36,8 +35,7 @@ namespace WebApiStub
 
         public sealed record Wristband(string Id, string Serial, string State, bool InWarranty);
         public sealed record ActiveBand(string UserCardId, string BandSerial, string SwipeDateUtc, string DockNumber);
-        public sealed class DockToken { public int Id; public string Token, PoolId, DockSerial; public bool Revoked; }
-        public sealed class SignInCode { public string Code, PoolId, DockSerial, Challenge, RedirectUri; public DateTime Expires; public bool Used; }
+        public sealed class DockToken { public int Id; public string Token, PoolId, DockSerial; }
         public sealed record QueuedCommand(string Dock, string Command, string Requestor, DateTime Queued);
         public sealed record HealthReport(string PoolId, string Dock, JsonNode Body);
         public sealed record SwipePost(string PoolId, Dictionary<string, string> Fields, string MetaData);
@@ -48,7 +46,7 @@ namespace WebApiStub
 
         public readonly Dictionary<string, Pool> Pools = new();
         public readonly List<DockToken> Tokens = new();
-        public readonly List<SignInCode> Codes = new();
+        public readonly Dictionary<string, DockToken> Codes = new();
         public readonly List<QueuedCommand> Commands = new();
         /// <summary>Which pool each dock id last reported health for.</summary>
         public readonly Dictionary<string, string> Docks = new();
@@ -61,8 +59,8 @@ namespace WebApiStub
 
         /// <summary>
         /// Seed: {"pools": [{poolId, poolName, accessToken, healthPostApiKey, subscription {paid,
-        /// until, paymentType}, config {...}, operators [{login, password}], users [{cardId,
-        /// userName, laneDisplayConfig}], wristbands [{serial, state, inWarranty}], news [..]}],
+        /// until, paymentType}, config {...}, users [{cardId, userName, laneDisplayConfig}],
+        /// wristbands [{serial, state, inWarranty}], news [..]}],
         /// "commands": [{dock, command, requestor}]}.
         /// </summary>
         public static WebApiState FromSeed(string seed)
@@ -82,10 +80,6 @@ namespace WebApiStub
                     PaidUntil = (string)p["subscription"]?["until"] ?? "",
                     PaymentType = (string)p["subscription"]?["paymentType"] ?? "purchase_order",
                 };
-                foreach (JsonNode o in p["operators"]?.AsArray() ?? new JsonArray())
-                {
-                    pool.Operators[(string)o["login"]] = (string)o["password"];
-                }
                 foreach (JsonNode u in p["users"]?.AsArray() ?? new JsonArray())
                 {
                     JsonObject user = u.DeepClone().AsObject();
@@ -117,17 +111,6 @@ namespace WebApiStub
                 throw new FormatException("a command needs a dock and a command");
             }
             lock (this) { Commands.Add(new QueuedCommand(dock, command, requestor, DateTime.UtcNow)); }
-        }
-
-        /// <summary>Revokes a dock token; later calls with it get 401 dock_token_revoked.</summary>
-        public bool Revoke(int tokenId)
-        {
-            lock (this)
-            {
-                DockToken token = Tokens.FirstOrDefault(t => t.Id == tokenId);
-                if (token != null) { token.Revoked = true; }
-                return token != null;
-            }
         }
 
         public Response Handle(Request r)
@@ -165,7 +148,7 @@ namespace WebApiStub
                 _ when r.Method == "PUT" && s.Length == 4 && s[0] == "v2" && s[1] == "swimData" => ReceiveSwim(r, s[2], s[3]),
                 _ when r.Method == "POST" && s.Length == 3 && s[0] == "pools" && s[1] == "register" => Register(r, s[2]),
                 _ when r.Method == "GET" && s.Length == 3 && s[0] == "pools" && s[1] == "poolConfig" => PoolConfig(r, s[2]),
-                "GET v2/dockAuth/authorize" or "POST v2/dockAuth/authorize" => Authorize(r),
+                "GET v2/dockAuth/authorize" => Authorize(r),
                 "POST v2/dockAuth/token" => ExchangeCode(r),
                 "GET v2/dockAuth/token" => TokenInfo(r),
                 _ => Response.Json(404, new JsonObject { ["message"] = "Not Found: " + r.Method + " " + r.Host + r.Path }),
@@ -199,9 +182,9 @@ namespace WebApiStub
             if (password.StartsWith("stdk_", StringComparison.Ordinal))
             {
                 DockToken token = Tokens.FirstOrDefault(t => t.Token == password);
-                if (token == null || token.Revoked)
+                if (token == null)
                 {
-                    refusal = DockAuthError(401, token == null ? "dock_token_invalid" : "dock_token_revoked");
+                    refusal = DockAuthError(401, "dock_token_invalid");
                     return null;
                 }
                 refusal = null;
@@ -540,58 +523,28 @@ namespace WebApiStub
             return Response.Json(401, new JsonObject { ["error"] = "licence key not accepted" });
         }
 
-        // ---------------------------------------------------------------- dock sign-in (PKCE)
+        // ---------------------------------------------------------------- dock sign-in
 
         private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-        /// <summary>
-        /// GET shows the operator's login form; POST (login, password) checks the pool's operator
-        /// and sends the browser back to the loopback redirect with a one-time code, or with
-        /// error=access_denied.
-        /// </summary>
+        /// <summary>Sends the browser straight back to the redirect with a one-time code and the state it was given.</summary>
         private Response Authorize(Request r)
         {
             var q = r.Query;
-            string redirect = q.GetValueOrDefault("redirect_uri", ""), state = q.GetValueOrDefault("state", ""), challenge = q.GetValueOrDefault("code_challenge", "");
-            bool loopback = Uri.TryCreate(redirect, UriKind.Absolute, out Uri back) && back.Scheme == "http" && back.IsLoopback;
-            if (!Pools.TryGetValue(q.GetValueOrDefault("pool_id", ""), out Pool pool) || !loopback || state == "" || challenge.Length != 43
-                || q.GetValueOrDefault("code_challenge_method") != "S256" || q.GetValueOrDefault("dock_serial", "") == "")
-            {
-                return Response.Text(400, "<p>This sign-in link is not valid.</p>", "text/html; charset=utf-8");
-            }
-            if (r.Method == "GET")
-            {
-                return Response.Text(200, "<form method=\"post\"><p>Sign in docking station " + System.Net.WebUtility.HtmlEncode(q["dock_serial"]) + " at " + System.Net.WebUtility.HtmlEncode(pool.Id) +
-                    "</p><input name=\"login\"><input name=\"password\" type=\"password\"><button>Sign in</button></form>", "text/html; charset=utf-8");
-            }
-            var form = Request.ParseForm(r.BodyText);
-            string location = redirect + (redirect.Contains('?') ? "&" : "?");
-            if (!pool.Operators.TryGetValue(form.GetValueOrDefault("login", ""), out string password) || password != form.GetValueOrDefault("password"))
-            {
-                location += "error=access_denied&state=" + Uri.EscapeDataString(state);
-            }
-            else
-            {
-                var code = new SignInCode { Code = Base64Url(RandomNumberGenerator.GetBytes(24)), PoolId = pool.Id, DockSerial = q["dock_serial"], Challenge = challenge, RedirectUri = redirect, Expires = DateTime.UtcNow.AddMinutes(10) };
-                Codes.Add(code);
-                location += "code=" + code.Code + "&state=" + Uri.EscapeDataString(state);
-            }
+            string code = Base64Url(RandomNumberGenerator.GetBytes(24));
+            Codes[code] = new DockToken { Token = "stdk_" + Base64Url(RandomNumberGenerator.GetBytes(32)), PoolId = q.GetValueOrDefault("pool_id", ""), DockSerial = q.GetValueOrDefault("dock_serial", "") };
+            string location = q.GetValueOrDefault("redirect_uri", "") + "?code=" + code + "&state=" + Uri.EscapeDataString(q.GetValueOrDefault("state", ""));
             return new Response { Status = 302, Headers = { ["Location"] = location } };
         }
 
-        /// <summary>Trades a code for a dock token when the verifier's SHA-256 is the challenge.</summary>
+        /// <summary>Trades a code for its dock token.</summary>
         private Response ExchangeCode(Request r)
         {
-            var form = Request.ParseForm(r.BodyText);
-            string verifier = form.GetValueOrDefault("code_verifier", "");
-            SignInCode code = Codes.FirstOrDefault(c => c.Code == form.GetValueOrDefault("code"));
-            if (code == null || code.Used || code.Expires < DateTime.UtcNow || code.RedirectUri != form.GetValueOrDefault("redirect_uri")
-                || verifier.Length < 43 || verifier.Length > 128 || Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))) != code.Challenge)
+            if (!Codes.Remove(Request.ParseForm(r.BodyText).GetValueOrDefault("code", ""), out DockToken token))
             {
                 return Response.Json(400, new JsonObject { ["error"] = "invalid_grant" });
             }
-            code.Used = true;
-            var token = new DockToken { Id = Tokens.Count + 1, Token = "stdk_" + Base64Url(RandomNumberGenerator.GetBytes(32)), PoolId = code.PoolId, DockSerial = code.DockSerial };
+            token.Id = Tokens.Count + 1;
             Tokens.Add(token);
             return Response.Json(200, new JsonObject
             {
@@ -629,7 +582,7 @@ namespace WebApiStub
                 return new JsonObject
                 {
                     ["pools"] = pools,
-                    ["tokens"] = new JsonArray(Tokens.Select(t => (JsonNode)(t.Id + " " + t.DockSerial + " " + t.PoolId + (t.Revoked ? " revoked" : ""))).ToArray()),
+                    ["tokens"] = new JsonArray(Tokens.Select(t => (JsonNode)(t.Id + " " + t.DockSerial + " " + t.PoolId)).ToArray()),
                     ["commands"] = new JsonArray(Commands.Select(c => (JsonNode)(c.Dock + " " + c.Command)).ToArray()),
                     ["healthReports"] = HealthReports.Count, ["swipes"] = Swipes.Count,
                     ["logs"] = new JsonArray(Logs.Select(l => (JsonNode)(l.Dock + " " + l.FileName + " " + l.Data.Length)).ToArray()),

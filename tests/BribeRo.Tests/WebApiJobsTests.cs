@@ -25,8 +25,7 @@ public sealed class WebApiJobsTests : IDisposable
     /// <summary>A pool seed; extra is more of the pool's JSON ("key": value, ...).</summary>
     internal static string Seed(string extra = "", string commands = "")
         => $$"""
-        {"pools": [{"poolId": "{{Pool}}", "poolName": "Test Pool", "accessToken": "{{PoolToken}}", "healthPostApiKey": "{{HealthKey}}",
-                    "operators": [{"login": "op", "password": "pw"}] {{extra}} }],
+        {"pools": [{"poolId": "{{Pool}}", "poolName": "Test Pool", "accessToken": "{{PoolToken}}", "healthPostApiKey": "{{HealthKey}}" {{extra}} }],
          "commands": [{{commands}}]}
         """;
 

@@ -2,7 +2,7 @@
  * Joining the web API, through the program's own code with the web API stand-in as the server:
  * the setup window's licence-key registration (refused by the stand-in, as every registration is),
  * and the docking station's sign-in in the web browser (PKCE), whose token the API may later
- * revoke. The test plays the operator's browser where the program opens one.
+ * refuse. The test plays the operator's browser where the program opens one.
  */
 using System.Net;
 using Avalonia.Controls;
@@ -35,14 +35,13 @@ public sealed class WebApiSignInTests : IDisposable
     }
 
     /// <summary>
-    /// The operator's browser: opens the sign-in page through the proxy, logs in, and follows
-    /// the API's redirect back to the program's loopback listener.
+    /// The operator's browser: opens the sign-in address through the proxy and follows the API's
+    /// redirect back to the program's loopback listener.
     /// </summary>
-    private Action<string> Browser(string login, string password) => url => Task.Run(async () =>
+    private void Browser(string url) => Task.Run(async () =>
     {
         using var web = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy("http://127.0.0.1:" + api.Port), AllowAutoRedirect = false });
-        (await web.GetAsync(url)).EnsureSuccessStatusCode();
-        var answer = await web.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = login, ["password"] = password }));
+        var answer = await web.GetAsync(url);
         using var local = new HttpClient(new SocketsHttpHandler { UseProxy = false });
         await local.GetAsync(answer.Headers.Location);
     });
@@ -76,10 +75,10 @@ public sealed class WebApiSignInTests : IDisposable
     }
 
     [Fact]
-    public void SignInStoresADockTokenAndARevokedTokenNeedsSigningInAgain()
+    public void SignInStoresADockTokenAndARefusedTokenNeedsSigningInAgain()
     {
         api = StartApi(Seed());
-        DockAuth.OpenBrowser = Browser("op", "pw");
+        DockAuth.OpenBrowser = Browser;
 
         var signIn = DockAuth.SignInAsync();
         Assert.True(signIn.Wait(TimeSpan.FromSeconds(30)));
@@ -88,7 +87,7 @@ public sealed class WebApiSignInTests : IDisposable
         Assert.StartsWith("stdk_", Settings.Default.dockToken);
         Assert.Equal((WebApiJobsTests.Dock, false), (Settings.Default.dockTokenSerial, DockAuth.SignInNeeded));
 
-        api.State.Revoke(Settings.Default.dockTokenId);
+        lock (api.State) { api.State.Tokens.Clear(); }
         ApiHealthPost.NewHealthPost();
 
         Assert.True(DockAuth.SignInNeeded);
@@ -99,13 +98,18 @@ public sealed class WebApiSignInTests : IDisposable
     public void SignInTheOperatorRefusesStoresNoToken()
     {
         api = StartApi(Seed());
-        DockAuth.OpenBrowser = Browser("op", "wrong");
+        // The browser comes back to the program's loopback address with the refusal.
+        DockAuth.OpenBrowser = url => Task.Run(async () =>
+        {
+            var query = System.Web.HttpUtility.ParseQueryString(new Uri(url).Query);
+            using var local = new HttpClient(new SocketsHttpHandler { UseProxy = false });
+            await local.GetAsync(query["redirect_uri"] + "?error=access_denied&state=" + Uri.EscapeDataString(query["state"]));
+        });
 
         var signIn = DockAuth.SignInAsync();
         Assert.True(signIn.Wait(TimeSpan.FromSeconds(30)));
 
         Assert.Equal((false, "The operator did not allow this docking station."), (signIn.Result.Ok, signIn.Result.Message));
         Assert.Equal("", Settings.Default.dockToken);
-        Assert.Empty(api.State.Tokens);
     }
 }
