@@ -17,7 +17,6 @@ namespace DeviceStubs
         {
             string name = Option(args, "--name", "reader");
             string node = Option(args, "--node", null);
-            int lifetime = int.Parse(Option(args, "--lifetime", "3600"));
             using var pty = Pty.Open();
             SysfsDevice sysfs = null;
             string path = pty.SlavePath;
@@ -63,7 +62,7 @@ namespace DeviceStubs
                     }
                 });
                 Console.WriteLine("ready " + path);
-                control.WaitForQuit(lifetime);
+                control.WaitForQuit(3600);
             }
             finally
             {

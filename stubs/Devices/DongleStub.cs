@@ -10,10 +10,9 @@
  * to the band's bootloader (DfuBand.cs), which checks each object's offset and CRC-32. A band that
  * drops the link (restart into the bootloader, activation of a new image) gives a DISCONNECTED
  * event; a frame with a bad CRC gives FRAME_ERROR.
- *   DeviceStubs dongle [--name dongle] [--node ttyACM0] [--band D8:72:CF:59:EE:FA=12]... [--lifetime 3600]
+ *   DeviceStubs dongle [--name dongle] [--node ttyACM0] [--band D8:72:CF:59:EE:FA=12]...
  * Control commands (socket {name}.sock):
  *   band <address> <version>   a band in range, running that firmware version
- *   boot <address>             the band restarts and waits in its bootloader
  *   state <address>            its mode, version, image length and sha256
  *   corrupt <address> <n>      its next n data objects arrive with a byte changed
  *   path                       the device node
@@ -41,7 +40,6 @@ namespace DeviceStubs
         {
             string name = CardReader.Option(args, "--name", "dongle");
             string node = CardReader.Option(args, "--node", "ttyACM0");
-            int lifetime = int.Parse(CardReader.Option(args, "--lifetime", "3600"));
             for (int i = 0; i < args.Length - 1; i++)
                 if (args[i] == "--band")
                 {
@@ -59,7 +57,7 @@ namespace DeviceStubs
                 new Thread(() => { try { Radio(); } catch (IOException) { } }) { IsBackground = true, Name = "dongle radio" }.Start();
                 using var control = new Control(name, words => { lock (gate) return Order(words, sysfs.NodePath); });
                 Console.WriteLine("ready " + sysfs.NodePath);
-                control.WaitForQuit(lifetime);
+                control.WaitForQuit(3600);
             }
             return 0;
         }
@@ -241,9 +239,6 @@ namespace DeviceStubs
             {
                 case "band" when w.Length == 3:
                     AddBand(w[1], int.Parse(w[2]));
-                    return "ok";
-                case "boot" when w.Length == 2:
-                    Band(w[1]).Restart(true);
                     return "ok";
                 case "state" when w.Length == 2:
                     var b = Band(w[1]);

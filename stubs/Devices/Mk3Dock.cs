@@ -8,7 +8,7 @@
  * "dr" / "sr" / "dd" reset, scan-reset and bootload the dock, "set" gives it a serial number;
  * '1' and '2' set the page pointer P1/P2 and 'D' sends the page of 8192 bytes from the band's
  * record (FF past its end); 0x15 carries a swimmer's lane-display block.
- *   DeviceStubs mk3 [--name mk3] [--node ttyUSB0] [--serial 300] [--lifetime 3600]
+ *   DeviceStubs mk3 [--name mk3] [--node ttyUSB0] [--serial 300]
  * Control commands (socket {name}.sock):
  *   dock <serial> <id> [battery]   a band put on the dock, available (mode 1)
  *   lift <serial>                  the band taken off the dock
@@ -39,7 +39,6 @@ namespace DeviceStubs
             string name = CardReader.Option(args, "--name", "mk3");
             string node = CardReader.Option(args, "--node", "ttyUSB0");
             serial = int.Parse(CardReader.Option(args, "--serial", "300"));
-            int lifetime = int.Parse(CardReader.Option(args, "--lifetime", "3600"));
             using var pty = Pty.Open();
             using var sysfs = new SysfsDevice("tty", node);
             sysfs.MakeDir("device/tty");
@@ -49,7 +48,7 @@ namespace DeviceStubs
             serve.Start();
             using var control = new Control(name, words => { lock (gate) return Order(words, sysfs.NodePath); });
             Console.WriteLine("ready " + sysfs.NodePath);
-            control.WaitForQuit(lifetime);
+            control.WaitForQuit(3600);
             return 0;
         }
 

@@ -16,8 +16,7 @@
  * lane display block), highlight, pressure test, boot, set band id, start and end download.
  * The slave answers each write with its 20-byte tower status (type 1) and keeps its bays state.
  *
- *   DeviceStubs mk4 [--name mk4] [--hidraw hidraw0] [--slave hidraw1] [--bays 10]
- *                   [--bands bay:id,bay:id...] [--lifetime seconds]
+ *   DeviceStubs mk4 [--name mk4] [--hidraw hidraw0] [--slave hidraw1] [--bands bay:id,bay:id...]
  * Control commands (socket {name}.sock):
  *   dock <bay> <bandId> [timesUsed] [battery V]   a band is put in a bay (a known band comes back)
  *   lift <bay>                                    the band is taken out (an active one goes swimming)
@@ -37,7 +36,7 @@ namespace DeviceStubs
 
         private readonly object gate = new object();
         private readonly List<Mk4Band> bands = new List<Mk4Band>();
-        private readonly int bayCount;
+        private const int Bays = 10;
         private readonly byte[] dockPeer = { 0xD0, 0xC4, 0x00, 0x00, 0x00, 0x01 };
         private readonly byte[] slavePeer = { 0xD0, 0xC4, 0x00, 0x00, 0x00, 0x02 };
 
@@ -60,15 +59,12 @@ namespace DeviceStubs
         private int cycleIndex, cyclePageNumber;
         private Mk4Band cycleBand;
 
-        private Mk4Dock(int bays) { bayCount = bays; }
-
         public static int Run(string[] args)
         {
             string name = CardReader.Option(args, "--name", "mk4");
             string node = CardReader.Option(args, "--hidraw", "hidraw0");
             string slaveNode = CardReader.Option(args, "--slave", null);
-            int lifetime = int.Parse(CardReader.Option(args, "--lifetime", "3600"));
-            var dock = new Mk4Dock(int.Parse(CardReader.Option(args, "--bays", "10")));
+            var dock = new Mk4Dock();
             foreach (var pair in (CardReader.Option(args, "--bands", "") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
                 var parts = pair.Split(':');
@@ -90,7 +86,7 @@ namespace DeviceStubs
                 }
                 using var control = new Control(name, dock.Command);
                 Console.WriteLine("ready " + master.NodePath + (slave != null ? " " + slave.NodePath : ""));
-                control.WaitForQuit(lifetime);
+                control.WaitForQuit(3600);
             }
             finally
             {
@@ -376,7 +372,7 @@ namespace DeviceStubs
                 int bay = w.Length > 1 ? int.Parse(w[1]) : 0;
                 switch (w[0])
                 {
-                    case "dock" when w.Length >= 3 && bay >= 1 && bay <= bayCount:
+                    case "dock" when w.Length >= 3 && bay >= 1 && bay <= Bays:
                     {
                         if (bands.Any(b => b.Bay == bay)) return "error bay " + bay + " is taken";
                         byte id = byte.Parse(w[2]);

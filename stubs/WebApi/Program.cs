@@ -3,8 +3,8 @@
  * Files: WebApiState.cs replaces the web API's endpoints and data; StandInServer.cs the way to its
  * hosts (the program's manual proxy, CONNECT and TLS); CertificateAuthority.cs the hosts'
  * certificates; HttpMessages.cs the HTTP/1.1 front end.
- *   WebApiStub --seed <file.json> [--port <n>] [--minutes <n>]
- * listens on 127.0.0.1:<port> (default 8443) for the number of minutes given (default 480), with
+ *   WebApiStub --seed <file.json> [--port <n>]
+ * listens on 127.0.0.1:<port> (default 8443) for 480 minutes, with
  * the certificate authority in the folder WEBAPI_CA_DIR names (setup.sh sets it).
  */
 namespace WebApiStub
@@ -21,13 +21,12 @@ namespace WebApiStub
                 {
                     case "--seed": seed = args[i + 1]; break;
                     case "--port": port = int.Parse(args[i + 1]); break;
-                    case "--minutes": minutes = int.Parse(args[i + 1]); break;
                     default: seed = null; i = args.Length; break;
                 }
             }
             if (seed == null)
             {
-                Console.Error.WriteLine("usage: WebApiStub --seed <file.json> [--port <n>] [--minutes <n>]");
+                Console.Error.WriteLine("usage: WebApiStub --seed <file.json> [--port <n>]");
                 return 2;
             }
             string folder = Environment.GetEnvironmentVariable("WEBAPI_CA_DIR");
