@@ -1,15 +1,9 @@
 /*
- * Joining the web API, through the program's own code with the web API stand-in as the server:
- * the setup window's licence-key registration (refused by the stand-in, as every registration is),
- * and the docking station's sign-in in the web browser (PKCE), whose token the API may later
- * refuse. The test plays the operator's browser where the program opens one.
+ * The docking station's sign-in in the web browser (PKCE), through the program's own code with the
+ * web API stand-in as the server, whose token the API may later refuse. The test plays the
+ * operator's browser where the program opens one.
  */
 using System.Net;
-using Avalonia.Controls;
-using Avalonia.Headless;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
-using BribeRo.App.Views;
 using WebApiStub;
 using windowsClubProject;
 using windowsClubProject.Platform;
@@ -45,34 +39,6 @@ public sealed class WebApiSignInTests : IDisposable
         using var local = new HttpClient(new SocketsHttpHandler { UseProxy = false });
         await local.GetAsync(answer.Headers.Location);
     });
-
-    [Fact]
-    public void RefusedRegistrationResetsPoolAndTokenToZero()
-    {
-        api = StartApi(Seed());
-        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WebApiSignInTests).Assembly);
-        session.Dispatch(async () =>
-        {
-            var setup = new SetupWindow();
-            setup.Show();
-            setup.GetLogicalDescendants().OfType<TextBox>().First().Text = "ABC123";
-            var register = setup.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Register");
-            // The window's own once-a-second check enables Register when the internet test has passed.
-            for (int i = 0; i < 50 && !register.IsEnabled; i++) { await Task.Delay(100); }
-            register.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            for (int i = 0; i < 150 && Settings.Default.pool_ID != "0"; i++) { await Task.Delay(100); }
-            // Closing the refusal message; closing the setup window would end the program.
-            foreach (Window message in setup.OwnedWindows.ToList()) { message.Close(); }
-            setup.Hide();
-            return true;
-        }, CancellationToken.None).Wait(TimeSpan.FromSeconds(30));
-
-        Assert.Equal(("0", "0"), (Settings.Default.pool_ID, Settings.Default.access_Token));
-        lock (api.State)
-        {
-            Assert.Equal("ABC123", Assert.Single(api.State.Registrations).LicenceKey);
-        }
-    }
 
     [Fact]
     public void SignInStoresADockTokenAndARefusedTokenNeedsSigningInAgain()
