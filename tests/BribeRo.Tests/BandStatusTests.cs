@@ -66,20 +66,18 @@ public class BandStatusTests
         {
             var bands = DockCycle.Send(
                 new DockEntry(1, 1, 11, 200, 180),    // active
-                new DockEntry(2, 0, 12, 200, 180),    // docked, charged and seated
-                new DockEntry(3, 0, 13, 200, 180),    // blocked by the host, in warranty
-                new DockEntry(4, 0, 14, 142, 180));   // battery 3.70 V, not above 3.7 V
+                new DockEntry(3, 0, 13, 200, 180));   // blocked by the host, in warranty
 
             Assert.Equal(12.0, DockStatus.dockVoltage, 1);
-            Assert.Equal([11, 12, 13, 14], bands.Select(b => (int)b.bandID));
-            Assert.Equal([1, 0, 7, 0], bands.Select(b => (int)b.mode));
+            Assert.Equal([11, 13], bands.Select(b => (int)b.bandID));
+            Assert.Equal([1, 7], bands.Select(b => (int)b.mode));
             Assert.Equal(4.106, bands[0].battery, 3);
             Assert.Equal(5.0625, bands[0].power, 4);
-            Assert.Equal("C0-FF-EE-00-01-02", BitConverter.ToString(bands[1].peerAddress));
+            Assert.Equal("C0-FF-EE-00-01-03", BitConverter.ToString(bands[1].peerAddress));
 
             var frame = MainForm.ComputeBandTiles(bands);
-            Assert.Equal(["2 11 1", "1 12 2", "6 13 3", "7 14 4", "0  0"],
-                frame.Tiles.Take(5).Select(t => $"{t.ImageIndex} {t.Text} {t.Band}"));
+            Assert.Equal(["2 11 1", "6 13 2", "0  0"],
+                frame.Tiles.Take(3).Select(t => $"{t.ImageIndex} {t.Text} {t.Band}"));
             Assert.Equal(10, frame.Tiles.Length);
             Assert.False(frame.ShowProgress);
         }

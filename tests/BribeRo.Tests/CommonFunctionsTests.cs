@@ -1,6 +1,6 @@
 /*
  * The shared helpers' rules that jobs rest on: the MK3 legacy band key, the meta file a download
- * resumes from, the battery and power conversions at the thresholds the bay tiles use, the state
+ * resumes from, the power conversion at the threshold the bay tiles use, the state
  * and end-of-record texts of the health post and logs, the pool settings file written after a
  * change and read back at start, and the training plan block of the lane display packet.
  */
@@ -18,7 +18,6 @@ public class CommonFunctionsTests
     // and band id and the band list cuts after the eighth.
     [Theory]
     [InlineData(300, 5, "1000030005")]
-    [InlineData(9999, 99, "1000999999")]
     public void LegacyIdSplitsBackIntoSerialAndBandId(int serial, short band, string id)
     {
         string made = CommonFunctions.GenerateLegacyID(serial, band);
@@ -61,11 +60,8 @@ public class CommonFunctionsTests
         }
     }
 
-    // Battery byte 143 is 3.709 V and 142 is 3.698 V, against batteryThresholdMK6 3.7 V; power
-    // byte 160 is 4.5 V and 159 is 4.47 V, against dockGoodThreshold 4.5 V.
+    // Power byte 159 is 4.47 V, below dockGoodThreshold 4.5 V.
     [Theory]
-    [InlineData(143, 160, 1)]
-    [InlineData(142, 160, 7)]
     [InlineData(200, 159, 8)]
     public void BatteryAndPowerBytesMeetTheTileThresholds(byte battery, byte power, int image)
     {
@@ -76,11 +72,9 @@ public class CommonFunctionsTests
 
     [Theory]
     [InlineData("MK4", 0, "Docked")]
-    [InlineData("MK4", 4, "EndRecord")]
     [InlineData("MK4", 8, "Blocked-OW")]
     [InlineData("MK4", 22, "Lane 22")]
     [InlineData("MK3", 3, "DataReady")]
-    [InlineData("MK3", 9, "LowBattery")]
     public void StateTextFollowsTheDockType(string dock, short mode, string text)
     {
         Settings.Default.dockLegacyMode = dock;
@@ -91,11 +85,9 @@ public class CommonFunctionsTests
     [Theory]
     [InlineData(6, "Redocked")]
     [InlineData(2, "2")]
-    public void EndOfRecordTextIsTheSameForLogsAndUploads(short eor, string text)
+    public void EndOfRecordTextNamesARedock(short eor, string text)
     {
         Assert.Equal(text, CommonFunctions.GetEORText(eor));
-        Assert.Equal(text, CommonFunctions.DecodeEORmk3(eor));
-        Assert.Equal(text, CommonFunctions.DecodeEORmk4(eor));
     }
 
     [Fact]

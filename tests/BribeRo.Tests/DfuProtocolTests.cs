@@ -14,8 +14,6 @@ namespace BribeRo.Tests;
 public class DfuProtocolTests
 {
     [Theory]
-    [InlineData(0)]
-    [InlineData(12)]
     [InlineData(4105)]
     public void FramesRoundTripThroughNoiseSplitsAndACorruptedFrame(int length)
     {

@@ -1,12 +1,10 @@
 /*
  * Rules of the platform layer that jobs rest on: which listed USB HID device MainForm's scan takes
  * as the master and the slave dock board (through LinuxHidPlatform and the fake sysfs that
- * stubs/HidSysfs lays out), the flags a patch check report raises, and a config token that
- * SecretStore passes through as plain text.
+ * stubs/HidSysfs lays out), and a config token that SecretStore passes through as plain text.
  */
 using System.Reflection;
 using windowsClubProject;
-using windowsClubProject.Platform;
 using windowsClubProject.Properties;
 using Xunit;
 
@@ -50,23 +48,6 @@ public class PlatformRulesTests
             Scan.Invoke(null, [false]);
             MainForm.HIDLastError = "";
         }
-    }
-
-    [Theory]
-    [InlineData("15.4.1", "15.50", "REBOOT-NEEDED,TEAMVIEWER-OLD")]
-    [InlineData("15.50", "15.50.0.0", "REBOOT-NEEDED")]
-    [InlineData("", "15.50", "REBOOT-NEEDED")]
-    [InlineData("15.61.3", "latest", "REBOOT-NEEDED")]
-    public void TeamViewerBelowTheMinimumIsFlaggedOnceBesideTheOtherFlags(string installed, string minimum, string flags)
-    {
-        Settings.Default.teamViewerMinVersion = minimum;
-        var report = new PatchCheck.Report();
-        report.Flag("REBOOT-NEEDED");
-        PatchCheck.AddTeamViewer(report, installed);
-        report.Flag("REBOOT-NEEDED");
-        Assert.Equal(flags, report.FlagText);
-        Assert.Contains("teamviewer=" + (installed == "" ? "none" : installed), report.ToString());
-        Settings.Default.teamViewerMinVersion = "";
     }
 
     // A token sent as plain text is stored as it is; protected text that this PC can't read

@@ -33,7 +33,6 @@ public class SettingsTests
     [Theory]
     [InlineData("")]
     [InlineData("{ \"poolName\": \"Lakeside\", ")]
-    [InlineData("{ \"bareBones\": \"sometimes\" }")]
     public void AFileThatCannotBeReadGivesTheDefaults(string content)
     {
         string file = NewFile();

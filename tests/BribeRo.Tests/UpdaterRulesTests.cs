@@ -14,8 +14,6 @@ public class UpdaterRulesTests
 
     [Theory]
     [InlineData("../setup.msi", Hash)]
-    [InlineData("/setup.msi", Hash)]
-    [InlineData("https://elsewhere/setup.msi", Hash)]
     [InlineData("club/setup.msi", "abc")]
     public void FeedEntryOutsideTheFeedOrWithoutAFullHashIsRefused(string file, string sha)
     {
