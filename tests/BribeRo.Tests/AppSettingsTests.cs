@@ -232,7 +232,6 @@ public class SettingsWindowTests
     [AvaloniaFact]
     public void BlockedBandsAreAddedOnceListedAndDeleted()
     {
-        Drive.Database();
         DatabaseQueries.ClearBlockedBandsTable();
         Settings.Default.useWristbandAPI = false;
         var window = Open();
@@ -351,7 +350,6 @@ public class SettingsWindowTests
     [AvaloniaFact]
     public void TestToolsCreateShowFindAndDeleteSessionRows()
     {
-        Drive.Database();
         var window = Open();
         var tools = TabOf(window, "Test Tools");
         int CountRows() => DatabaseQueries.GetSessionDataTable().Rows.Cast<System.Data.DataRow>().Count(r => (string)r["band_id"] == "1000012305");
@@ -392,7 +390,6 @@ public class SettingsWindowTests
     [AvaloniaFact]
     public void TestToolsLogTheTablesEmptyBlockedBandsAndTheDataFoldersAndImportNeedsAPool()
     {
-        Drive.Database();
         DatabaseQueries.BlockBand("1000099999", false);
         string[] files = { Path.Combine(AppPaths.Posted, "old.bin"), Path.Combine(AppPaths.Download, "part.bin"), Path.Combine(AppPaths.Upload, "queued.bin") };
         foreach (string f in files) File.WriteAllText(f, "x");

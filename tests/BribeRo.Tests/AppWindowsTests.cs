@@ -59,16 +59,17 @@ static class Drive
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Runs the UI thread's work until the condition holds (at most the given seconds).</summary>
-    public static void Until(Func<bool> condition, double seconds = 15)
+    /// <summary>Waits until the condition holds (at most the given seconds), running the UI
+    /// thread's work meanwhile when called on it.</summary>
+    public static void Until(Func<bool> condition, double seconds = 15, string what = "the condition")
     {
         var clock = Stopwatch.StartNew();
         while (true)
         {
-            Dispatcher.UIThread.RunJobs();
+            if (Avalonia.Application.Current != null && Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
             if (condition()) return;
-            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out waiting");
-            Thread.Sleep(20);
+            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out waiting until " + what);
+            Thread.Sleep(50);
         }
     }
 
@@ -135,13 +136,6 @@ static class Drive
         foreach (string swim in Directory.GetFiles(AppPaths.Upload))
             File.Move(swim, Path.Combine(AppPaths.Posted, Path.GetFileName(swim)), true);
         Uploader.filesToUploadCount = 0;
-    }
-
-    /// <summary>The tables the program creates at start, for tests that use the database.</summary>
-    public static void Database()
-    {
-        DatabaseQueries.CreateSessionDataTable();
-        DatabaseQueries.CreateBlockedBandsDataTable();
     }
 
     /// <summary>Puts bands on the dock as the status parser leaves them: its own list and the copy the screen reads.</summary>
@@ -311,7 +305,6 @@ public class MainWindowJobsTests
     [AvaloniaFact]
     public void HistoryListsRecentActivationsAndTheActiveWristbandsFileAndRefreshes()
     {
-        Drive.Database();
         Settings.Default.dockLegacyMode = "MK4";
         // The list is of the rows not posted yet; other tests' rows (an MK3 band id, which the
         // MK4 list cannot read, among them) are posted first.

@@ -8,7 +8,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using DeviceStubs;
 using windowsClubProject.Platform.BandFirmware;
 using Xunit;
 
@@ -18,7 +17,7 @@ namespace BribeRo.Tests;
 public sealed class BandFirmwareTests : IDisposable
 {
     const string Band = "D8:72:CF:59:EE:FA";
-    readonly DeviceStandIn dongle = DeviceStandIn.Start(DongleStub.Run, "--name", "dongle", "--node", "ttyACM3", "--band", Band + "=12");
+    readonly DeviceStandIn dongle = DeviceStandIn.Start("dongle", "--node", "ttyACM3", "--band", Band + "=12");
     readonly List<string> log = new();
 
     public void Dispose() => dongle.Dispose();

@@ -1,40 +1,39 @@
 /*
- * Runs one of the device stand-ins (stubs/Devices) for a test, on a thread of the test process:
- * its device node and sysfs entry appear in the private mount namespace the tests run in
+ * Runs one of the device stand-ins (stubs/Devices) for a test, as a process of the stand-in
+ * program: its device node and sysfs entry appear in the private mount namespace the tests run in
  * (stubs/run-with-stand-ins.sh), and the test drives it through its control socket. Also readies
- * the core as the program does at start-up (in the tests' data folder, TestDataRoot), and waits
- * for a condition with a time limit.
+ * the core as the program does at start-up (in the tests' data folder, TestDataRoot).
  */
+using System.Diagnostics;
 using DeviceStubs;
+using windowsClubProject;
 using Xunit;
 
 namespace BribeRo.Tests;
 
 public sealed class DeviceStandIn : IDisposable
 {
-    static bool coreReady;
+    readonly Process process;
     readonly string name;
-    readonly Task<int> run;
 
-    DeviceStandIn(Func<string[], int> device, string[] args)
+    DeviceStandIn(Process process, string name) { this.process = process; this.name = name; }
+
+    public static DeviceStandIn Start(string device, params string[] args)
     {
-        name = args[Array.IndexOf(args, "--name") + 1];
-        run = Task.Factory.StartNew(() => device(args), TaskCreationOptions.LongRunning);
-        // The control socket answers once the device node is in place.
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
+        TestDataRoot.StartCore();
+        string name = Array.IndexOf(args, "--name") is int i and >= 0 ? args[i + 1] : device;
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "DeviceStubs.dll"));
+        info.ArgumentList.Add(device);
+        foreach (var a in args) info.ArgumentList.Add(a);
+        var process = Process.Start(info)!;
+        var ready = process.StandardOutput.ReadLineAsync();
+        if (!ready.Wait(15000) || ready.Result?.StartsWith("ready") != true)
         {
-            if (run.IsCompleted) throw new InvalidOperationException("stand-in " + name + " stopped", run.Exception);
-            try { if (Control.Send(name, "path", 200)?.StartsWith("ok") == true) return; }
-            catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < deadline) { }
-            Thread.Sleep(50);
+            process.Kill();
+            throw new InvalidOperationException(device + " stand-in did not start: " + ready.Result);
         }
-    }
-
-    public static DeviceStandIn Start(Func<string[], int> device, params string[] args)
-    {
-        ReadyCore();
-        return new DeviceStandIn(device, args);
+        return new DeviceStandIn(process, name);
     }
 
     /// <summary>Sends one control command; the stand-in must accept it. Returns the reply's words after "ok".</summary>
@@ -45,29 +44,19 @@ public sealed class DeviceStandIn : IDisposable
         return reply.Length > 2 ? reply[3..] : "";
     }
 
+    /// <summary>The value of key=... in the stand-in's state line.</summary>
+    public string State(string key)
+    {
+        foreach (var word in Send("state").Split(' '))
+            if (word.StartsWith(key + "=")) return word[(key.Length + 1)..];
+        return null;
+    }
+
     public void Dispose()
     {
         Control.Send(name, "quit");
-        run.Wait(5000);
-    }
-
-    public static void ReadyCore()
-    {
-        if (coreReady) return;
-        coreReady = true;
-        TestDataRoot.StartCore();
-        windowsClubProject.DatabaseQueries.CreateSessionDataTable();
-        windowsClubProject.DatabaseQueries.CreateBlockedBandsDataTable();
-    }
-
-    /// <summary>Waits until condition holds; fails the test with what after seconds.</summary>
-    public static void Until(Func<bool> condition, double seconds, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting until " + what);
-            Thread.Sleep(100);
-        }
+        if (!process.WaitForExit(5000)) process.Kill();
+        if (name == "mk4")
+            Drive.Until(() => !MainForm.HIDAttachedState && !MainForm.HIDAttachedStateSlave, 5, "the dock gone");
     }
 }

@@ -6,7 +6,6 @@
  * page into the upload folder under its session row.
  */
 using System.Security.Cryptography;
-using DeviceStubs;
 using windowsClubProject;
 using windowsClubProject.Properties;
 using Xunit;
@@ -22,13 +21,13 @@ public sealed class Mk3DockTests : IDisposable
 
     public Mk3DockTests()
     {
-        DeviceStandIn.ReadyCore();
+        TestDataRoot.StartCore();
         savedMode = Settings.Default.dockLegacyMode;
         Settings.Default.dockLegacyMode = "MK3";
         ParseBandStatus.ClearBands();
         ComPort.BSD = new List<BandData>();
         ComPort.activeBandPauseDownloadCount = 0;
-        dock = DeviceStandIn.Start(Mk3Dock.Run, "--name", "mk3", "--node", "ttyUSB7", "--serial", "321");
+        dock = DeviceStandIn.Start("mk3", "--node", "ttyUSB7", "--serial", "321");
     }
 
     public void Dispose()
@@ -47,7 +46,7 @@ public sealed class Mk3DockTests : IDisposable
         dock.Send("dock 4102 9 120");
         loops.Start(ComPort.ComPortThread, ComPort.ComPortReset);
 
-        DeviceStandIn.Until(() => ParseBandStatus.publicBSD.Count == 2, 10, "both bands are listed");
+        Drive.Until(() => ParseBandStatus.publicBSD.Count == 2, 10, "both bands are listed");
         Assert.Equal((3, "/dev/ttyUSB7", 2), (ComPort.dockType, ComPort.dockPort, MainForm.LastDockImage));
         Assert.Equal(321, DockStatus.serial);
         var tiles = MainForm.ComputeBandTiles(ParseBandStatus.publicBSD).Tiles;
@@ -57,8 +56,8 @@ public sealed class Mk3DockTests : IDisposable
 
         // Clicking the first tile lights that band up; the dock takes the settings' channels.
         MainForm.BandClicked(1, out _);
-        DeviceStandIn.Until(() => dock.Send("band 4101").Contains("highlights=1"), 5, "the band is highlighted");
-        DeviceStandIn.Until(() => dock.Send("state").Contains($"dl={Settings.Default.dockLegacyDownloadChannel} rf={Settings.Default.dockLegacyCommsChannel}"), 5, "the channels are set");
+        Drive.Until(() => dock.Send("band 4101").Contains("highlights=1"), 5, "the band is highlighted");
+        Drive.Until(() => dock.Send("state").Contains($"dl={Settings.Default.dockLegacyDownloadChannel} rf={Settings.Default.dockLegacyCommsChannel}"), 5, "the channels are set");
     }
 
     [Fact]
@@ -70,13 +69,13 @@ public sealed class Mk3DockTests : IDisposable
         dock.Send("dock 4201 11");
         loops.Start(ComPort.ComPortThread, ComPort.ComPortReset);
         loops.Start(SwipeReceived.CheckSwipeThread, SwipeReceived.CheckSwipeReset);
-        DeviceStandIn.Until(() => ParseBandStatus.bestBand.peerAddress != null && ParseBandStatus.bestBand.bandID == 11, 10, "the band is offered");
+        Drive.Until(() => ParseBandStatus.bestBand.peerAddress != null && ParseBandStatus.bestBand.bandID == 11, 10, "the band is offered");
 
         foreach (char c in "5551234") MainForm.KeyboardChar(c);
         MainForm.KeyboardEnter();
 
-        DeviceStandIn.Until(() => dock.Send("band 4201").Contains("mode=2"), 20, "the band is active");
-        DeviceStandIn.Until(() => SwipeReceived.bandIDToActivate == 0, 5, "the activation is confirmed");
+        Drive.Until(() => dock.Send("band 4201").Contains("mode=2"), 20, "the band is active");
+        Drive.Until(() => SwipeReceived.bandIDToActivate == 0, 5, "the activation is confirmed");
         var row = DatabaseQueries.GetSessionDataTable().Select("band_id = '1000420111'").Single();
         Assert.Equal(("5551234", "Band Activated OK"), ((string)row["user_id"], (string)row["swipe_text"]));
     }
@@ -89,13 +88,13 @@ public sealed class Mk3DockTests : IDisposable
             DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss"), 0);
         int session = DatabaseQueries.GetSessionDataID("1000430112");
         loops.Start(ComPort.ComPortThread, ComPort.ComPortReset);
-        DeviceStandIn.Until(() => ParseBandStatus.publicBSD.Any(b => b.serial == 4301), 10, "the band is listed");
+        Drive.Until(() => ParseBandStatus.publicBSD.Any(b => b.serial == 4301), 10, "the band is listed");
 
         // 40 s of swim is 9600 bytes, two pages; the first page to come breaks off and is asked for again.
         dock.Send("cut 1");
         var swim = dock.Send("finish 4301 40");
         string bin = Path.Combine(AppPaths.Upload, session + ".bin");
-        DeviceStandIn.Until(() => File.Exists(bin), 30, "the swim is in the upload folder");
+        Drive.Until(() => File.Exists(bin), 30, "the swim is in the upload folder");
 
         byte[] data = File.ReadAllBytes(bin);
         Assert.Equal(2 * 8192, data.Length);

@@ -30,7 +30,7 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
     {
         using var dock = Mk4DockRig.StartDock("--bands", "1:41");
         dock.Send("dock 2 42 0 3.6");                                       // battery below 3.7 V
-        Mk4DockRig.Until(() => ParseBandStatus.publicBSD.Count == 2, 5000, "two bands listed");
+        Drive.Until(() => ParseBandStatus.publicBSD.Count == 2, 5, "two bands listed");
 
         var frame = MainForm.ComputeBandTiles(ParseBandStatus.publicBSD);
 
@@ -38,7 +38,7 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
         Assert.Equal((7, "42"), (frame.Tiles[1].ImageIndex, frame.Tiles[1].Text));    // low battery
         Assert.Equal(0, frame.Tiles[2].ImageIndex);
         MainForm.BandClicked(2, out _);
-        Mk4DockRig.Until(() => dock.Send("state").Contains("band42:bay=2,mode=0,used=0,pages=0,title=,last=highlight"), 3000, "the highlight at the band");
+        Drive.Until(() => dock.Send("state").Contains("band42:bay=2,mode=0,used=0,pages=0,title=,last=highlight"), 3, "the highlight at the band");
     }
 
     [Theory]
@@ -52,12 +52,12 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
         dock.Send($"dock 1 {id} 5");
         dock.Send($"dock 2 {id + 1} 2");
         dock.Send($"dock 3 {id + 2} 0 3.8");
-        Mk4DockRig.Until(() => ParseBandStatus.publicBSD.Count == 3, 5000, "three bands listed");
+        Drive.Until(() => ParseBandStatus.publicBSD.Count == 3, 5, "three bands listed");
         string card = "77" + id + "0042";
 
         Swipe(input, card);
 
-        Mk4DockRig.Until(() => Row(card) != null, 25000, "the session row");
+        Drive.Until(() => Row(card) != null, 25, "the session row");
         string peer = "C4-4D-4B-00-00-" + (id + 1).ToString("X2");
         Assert.Equal(("Band Activated OK", $"{peer}:{id + 1}:40:2"), Row(card));
         Assert.Contains(Mk4DockRig.InfoLabels, t => t.StartsWith(GlobalStrings.TakeActiveBandText.TrimEnd('.', ' ') + ": " + (id + 1)) && t.Contains(card));
@@ -69,17 +69,17 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
     {
         Drive.UploadsFinished();                                            // the uploader's first file is this swim
         using var dock = Mk4DockRig.StartDock("--bands", "4:71");
-        Mk4DockRig.Until(() => ParseBandStatus.publicBSD.Count == 1, 5000, "the band listed");
+        Drive.Until(() => ParseBandStatus.publicBSD.Count == 1, 5, "the band listed");
         string card = "880071";
         Swipe("reader", card);
-        Mk4DockRig.Until(() => Row(card) != null, 25000, "the activation");
+        Drive.Until(() => Row(card) != null, 25, "the activation");
         dock.Send("lift 4");
         dock.Send("finish 4 6");                                            // six lengths swum
 
         string peer = "C4-4D-4B-00-00-47";
         string uploaded = Path.Combine(AppPaths.Upload, peer + "_0.bin");   // first use
         // Downloads wait 20 s after an activation (HIDPauseDownload).
-        Mk4DockRig.Until(() => File.Exists(uploaded), 30000, "the swim in Upload/");
+        Drive.Until(() => File.Exists(uploaded), 30, "the swim in Upload/");
         Assert.False(File.Exists(Path.Combine(AppPaths.Download, peer + ".bin")));
         Assert.False(File.Exists(Path.Combine(AppPaths.Download, peer + "meta.bin")));
         var swim = File.ReadAllBytes(uploaded);
@@ -88,8 +88,9 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
         Assert.Contains("band71:bay=4,mode=0,used=1,pages=0", dock.Send("state"));
         Assert.Equal(("Band Redocked", peer + ":71:40:0"), Row(card));
 
+        using (Drive.Offline())
         using (Mk4DockRig.StartUploader())
-            Mk4DockRig.Until(() => Uploader.MK4binFileToUpload == AppPaths.Root + "/Upload/" + peer + "_0.bin", 12000, "the uploader taking the swim");
+            Drive.Until(() => Uploader.MK4binFileToUpload == AppPaths.Root + "/Upload/" + peer + "_0.bin", 12, "the uploader taking the swim");
         File.Delete(uploaded);                                              // its failed upload left it here
     }
 
@@ -97,19 +98,19 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
     public void SettingsWindowDockControlsReachTheDock()
     {
         using var dock = Mk4DockRig.StartDock("--slave", "hidraw1", "--bands", "5:81");
-        Mk4DockRig.Until(() => MainForm.HIDAttachedStateSlave && ParseBandStatus.publicBSD.Count == 1, 5000, "the slave and the band");
+        Drive.Until(() => MainForm.HIDAttachedStateSlave && ParseBandStatus.publicBSD.Count == 1, 5, "the slave and the band");
 
         MainForm.ResetDocks();                                              // "Dock Reset"
-        Mk4DockRig.Until(() => dock.State("resets") == "1" && dock.State("slave:resets") == "1", 3000, "both towers reset");
+        Drive.Until(() => dock.State("resets") == "1" && dock.State("slave:resets") == "1", 3, "both towers reset");
         if (MainForm.HIDAttachedState) MainForm.HIDDockScanReset = true;    // "Dock Scan Reset"
-        Mk4DockRig.Until(() => dock.State("scanresets") == "1", 3000, "the scan reset");
+        Drive.Until(() => dock.State("scanresets") == "1", 3, "the scan reset");
         if (MainForm.HIDAttachedState) MainForm.HIDBaysOff = true;          // "Bays Off"
         DockBays.baysOn = false;
-        Mk4DockRig.Until(() => (ComPort.bayState & 1) == 0 && ParseBandStatus.publicBSD.Count == 1 && ParseBandStatus.publicBSD[0].power == 0, 3000, "the bays off");
+        Drive.Until(() => (ComPort.bayState & 1) == 0 && ParseBandStatus.publicBSD.Count == 1 && ParseBandStatus.publicBSD[0].power == 0, 3, "the bays off");
         Assert.Equal("off", dock.State("bays"));
         if (MainForm.HIDAttachedState) MainForm.HIDBaysOn = true;           // "Bays On"
         DockBays.baysOn = true;
-        Mk4DockRig.Until(() => (ComPort.bayState & 1) == 1 && ParseBandStatus.publicBSD[0].power > 4.5, 3000, "the bays on");
+        Drive.Until(() => (ComPort.bayState & 1) == 1 && ParseBandStatus.publicBSD[0].power > 4.5, 3, "the bays on");
     }
 
     [Fact]
@@ -117,7 +118,7 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
     {
         using (var dock = Mk4DockRig.StartDock("--slave", "hidraw1"))
         {
-            Mk4DockRig.Until(() => MainForm.LastSlaveDockImage == 2 && MainForm.LastSlavePowerImage == 1, 5000, "the slave icons");
+            Drive.Until(() => MainForm.LastSlaveDockImage == 2 && MainForm.LastSlavePowerImage == 1, 5, "the slave icons");
             Assert.Equal("D0-C4-00-00-00-02", BitConverter.ToString(DockStatusSlave.dockPeerAddress));
         }
         Assert.Equal(0, MainForm.LastSlaveDockImage);

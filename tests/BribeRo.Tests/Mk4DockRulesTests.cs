@@ -25,12 +25,12 @@ public class Mk4DockRulesTests : IClassFixture<Mk4DockRig>
             dock.Send("dock 1 92");
             MainForm.HIDBaysOff = true;
         }
-        Mk4DockRig.Until(() => ParseBandStatus.publicBSD.Count == (tower == "empty" ? 0 : 1)
-            && (tower != "baysoff" || ParseBandStatus.publicBSD[0].power == 0), 5000, "the tower listed");
+        Drive.Until(() => ParseBandStatus.publicBSD.Count == (tower == "empty" ? 0 : 1)
+            && (tower != "baysoff" || ParseBandStatus.publicBSD[0].power == 0), 5, "the tower listed");
 
         Mk4DockJobsTests.Swipe("keyboard", card);
 
-        Mk4DockRig.Until(() => Mk4DockJobsTests.Row(card) != null, 25000, "the session row");
+        Drive.Until(() => Mk4DockJobsTests.Row(card) != null, 25, "the session row");
         Assert.Equal(("No Bands Available", ":0:0:0"), Mk4DockJobsTests.Row(card));
         Assert.Contains(GlobalStrings.NoBandText, Mk4DockRig.InfoLabels);
         Assert.DoesNotContain("mode=1", dock.Send("state"));

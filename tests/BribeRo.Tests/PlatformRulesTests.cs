@@ -1,7 +1,7 @@
 /*
  * Rules of the platform layer that jobs rest on: which listed USB HID device MainForm's scan takes
  * as the master and the slave dock board (through LinuxHidPlatform and the fake sysfs that
- * stubs/HidSysfs lays out), and a config token that SecretStore passes through as plain text.
+ * stubs/Devices/setup.sh lays out), and a config token that SecretStore passes through as plain text.
  */
 using System.Reflection;
 using windowsClubProject;

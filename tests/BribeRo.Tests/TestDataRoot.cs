@@ -1,8 +1,8 @@
 /*
  * The one data root of the test process: before any test runs (the core fixes its data root on
  * first use), MELVIZA_DATA_DIR names a fresh temporary folder, which is removed when the process
- * ends. StartCore readies the core there once, as Program.Main does (Startup.Initialize), for
- * whichever test needs it first.
+ * ends. StartCore readies the core there once, as Program.Main does (Startup.Initialize), with
+ * the tables MainForm.StartServices makes, for whichever test needs it first.
  */
 using System.Runtime.CompilerServices;
 
@@ -18,7 +18,13 @@ static class TestDataRoot
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
     }
 
-    static readonly Lazy<bool> core = new(() => { windowsClubProject.Startup.Initialize(); return true; });
+    static readonly Lazy<bool> core = new(() =>
+    {
+        windowsClubProject.Startup.Initialize();
+        windowsClubProject.DatabaseQueries.CreateSessionDataTable();
+        windowsClubProject.DatabaseQueries.CreateBlockedBandsDataTable();
+        return true;
+    });
 
     internal static void StartCore() => _ = core.Value;
 }

@@ -43,9 +43,7 @@ public sealed class WebApiJobsTests : IDisposable
         InternetTest.internetResult = true;
         MainForm.HIDAttachedState = true;
         Array.Copy(Peer, DockStatus.dockPeerAddress, 6);
-        AppPaths.EnsureFolders();
-        DatabaseQueries.CreateSessionDataTable();
-        DatabaseQueries.CreateBlockedBandsDataTable();
+        TestDataRoot.StartCore();
         return api;
     }
 
