@@ -261,8 +261,7 @@ namespace windowsClubProject
 
         /// <summary>
         /// End-of-record code 6: the band was put back in the dock while it was recording (with
-        /// mode 4 it gives "Band Redocked"). No other code is described in this program, so the
-        /// others are shown as their number.
+        /// mode 4 it gives "Band Redocked"). Other codes are shown as their number.
         /// </summary>
         private const short EOR_REDOCKED = 6;
 
@@ -549,8 +548,7 @@ namespace windowsClubProject
 
         /// <summary>
         /// ParseJsonSecure's third format: a file that is neither protected text nor plain JSON.
-        /// This program writes the file as plain JSON and has no encrypted form of it, so the
-        /// text is returned as it is and ParseJsonSecure reports it if it does not parse.
+        /// The text is returned as it is and ParseJsonSecure reports it if it does not parse.
         /// </summary>
         public static string DecryptFile(string path)
         {

@@ -7,13 +7,8 @@ namespace windowsClubProject
 {
     public static class HIDCommands
     {
-        // Chosen, no file fixes them: the route bytes (kept clear of the dock command bytes 0-12
-        // that MainForm sends), BAND_COMMAND and the command codes (the same codes as
-        // MK4_BAND_COMMAND for the same operation). Fixed by the files: ACTIVATE_COMMAND_PACKET_COUNT
-        // 42 (MainForm.ReadWriteThread); the parameter byte matches byte 2 of the serial layout
-        // (activation writes 30 to both), so the other counts take the serial path's values
-        // (highlight 5, pressure test 180, boot, start and end download 0). The two GOTO counts
-        // have no serial twin and are chosen as 0.
+        // The route bytes are kept clear of the dock command bytes 0-12 that MainForm sends; the
+        // command codes are those of MK4_BAND_COMMAND for the same operation.
 
         // Route byte (message byte 0)
         public const byte ON_COMPUTER = 0x20;

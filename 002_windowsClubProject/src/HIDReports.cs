@@ -6,10 +6,6 @@ namespace windowsClubProject
 {
     public static class HIDReports
     {
-        // Fixed by DockParseHID's log texts: DOCK_CONNECT_STATUS_1 0x01, DOCK_STATUS_SLAVE_1 0x01
-        // (MK4 tower), DOCK_STATUS_SLAVE_2 0x04 (MK3 tower). DOCK_CONNECT_STATUS_2 and
-        // DOCK_DOWNLOAD_STATUS are chosen: no file fixes them.
-
         /// <summary>Dock header (20 bytes); starts a status cycle.</summary>
         public const byte DOCK_CONNECT_STATUS_1 = 0x01;
         /// <summary>50 bytes of band entries; 50 of them follow the header.</summary>

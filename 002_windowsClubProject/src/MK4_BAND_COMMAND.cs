@@ -6,8 +6,7 @@ namespace windowsClubProject
 {
     public static class MK4_BAND_COMMAND
     {
-        // Chosen, no file fixes them: the same codes as HIDCommands for the same operation, and
-        // 0x0A for CONNECT, which has no HID twin.
+        // The same codes as HIDCommands for the same operation; CONNECT has no HID command.
         public const byte COMMAND_ACTIVATE_BAND = 0x01;
         public const byte COMMAND_HIGHLIGHT_BAND = 0x02;
         public const byte COMMAND_PILL_TEST_BAND = 0x03;

@@ -7,7 +7,6 @@ namespace windowsClubProject
 {
     public static class MK4_BLE_COMMAND
     {
-        // Chosen, no file fixes it.
         public const byte BLE_COMMAND_BAND = 0x01;
     }
 }

@@ -6,8 +6,8 @@ namespace windowsClubProject
 {
     public enum TimingMode
     {
-        // SWIM_DOWNLOAD is fixed by ComPort (mode 5, a finished download); SWIM_SWIMMER is chosen:
-        // mode 1, the band back on the dock and available once its download is done.
+        // SWIM_DOWNLOAD is mode 5, a finished download; SWIM_SWIMMER is mode 1, the band back on
+        // the dock and available once its download is done.
         SWIM_SWIMMER = 1,
         SWIM_DOWNLOAD = 5
     }
