@@ -33,8 +33,6 @@ namespace windowsClubProject.Platform
             this.stream = stream;
         }
 
-        public bool IsOpen => stream != null;
-
         /// <summary>
         /// Every HID device with its vendor and product id, sorted by path.
         /// </summary>
