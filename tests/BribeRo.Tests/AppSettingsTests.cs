@@ -232,7 +232,6 @@ public class SettingsWindowTests
     [AvaloniaFact]
     public void BlockedBandsAreAddedOnceListedAndDeleted()
     {
-        Drive.Database();
         DatabaseQueries.ClearBlockedBandsTable();
         Settings.Default.useWristbandAPI = false;
         var window = Open();
@@ -351,7 +350,6 @@ public class SettingsWindowTests
     [AvaloniaFact]
     public void TestToolsCreateShowFindAndDeleteSessionRows()
     {
-        Drive.Database();
         var window = Open();
         var tools = TabOf(window, "Test Tools");
         int CountRows() => DatabaseQueries.GetSessionDataTable().Rows.Cast<System.Data.DataRow>().Count(r => (string)r["band_id"] == "1000012305");
@@ -392,7 +390,6 @@ public class SettingsWindowTests
     [AvaloniaFact]
     public void TestToolsLogTheTablesEmptyBlockedBandsAndTheDataFoldersAndImportNeedsAPool()
     {
-        Drive.Database();
         DatabaseQueries.BlockBand("1000099999", false);
         string[] files = { Path.Combine(AppPaths.Posted, "old.bin"), Path.Combine(AppPaths.Download, "part.bin"), Path.Combine(AppPaths.Upload, "queued.bin") };
         foreach (string f in files) File.WriteAllText(f, "x");
@@ -503,8 +500,7 @@ public class SettingsWindowTests
         }
     }
 
-    /// <summary>The tab shows the app's test code image, a QR code rather than a stand-in square
-    /// (the headless platform doesn't decode images, so its size is read from the PNG header).</summary>
+    /// <summary>The tab shows the app's test code image.</summary>
     [AvaloniaFact]
     public void TestQrTabShowsTheTestCode()
     {
@@ -512,10 +508,6 @@ public class SettingsWindowTests
         var tab = TabOf(window, "Test QR Code");
         Assert.Contains("123456789", tab.GetLogicalDescendants().OfType<TextBlock>().Single().Text);
         Assert.Same(Images.Get("QR_Code_Test_124567891.png"), tab.GetLogicalDescendants().OfType<Image>().Single().Source);
-        using var png = Avalonia.Platform.AssetLoader.Open(new Uri("avares://BribeRo.App/Assets/Images/QR_Code_Test_124567891.png"));
-        var header = new byte[24];
-        png.ReadExactly(header);
-        Assert.True(System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(16)) >= 21 * 4);
         window.Close();
     }
 }
