@@ -1,10 +1,12 @@
 /*
  * Rules of the platform layer that jobs rest on: which listed USB HID device MainForm's scan takes
  * as the master and the slave dock board (through LinuxHidPlatform and the fake sysfs that
- * stubs/Devices/setup.sh lays out), and a config token that SecretStore passes through as plain text.
+ * stubs/Devices/setup.sh lays out), the patch check that the patchcheck command runs, and a config
+ * token that SecretStore passes through as plain text.
  */
 using System.Reflection;
 using windowsClubProject;
+using windowsClubProject.Platform;
 using windowsClubProject.Properties;
 using Xunit;
 
@@ -48,6 +50,21 @@ public class PlatformRulesTests
             Scan.Invoke(null, [false]);
             MainForm.HIDLastError = "";
         }
+    }
+
+    // The patchcheck command runs the Linux patch check now; the settings window's line shows the run.
+    [Fact]
+    public void PatchCheckCommandStoresItsRunForTheSettingsLine()
+    {
+        Settings s = Settings.Default;
+        s.managedPc = true; s.patchCheckLast = DateTime.MinValue;
+        try
+        {
+            Commands.ProcessCommand("patchcheck", "test");
+            Assert.True(SpinWait.SpinUntil(() => s.patchCheckLast != DateTime.MinValue, 150000), "the patch check did not run");
+            Assert.StartsWith("Patch check is on: last run " + s.patchCheckLast.ToString("dd/MM/yyyy HH:mm") + ", ", PatchCheck.StatusText());
+        }
+        finally { s.managedPc = false; s.patchCheckLast = DateTime.MinValue; }
     }
 
     // A token sent as plain text is stored as it is; protected text that this PC can't read
