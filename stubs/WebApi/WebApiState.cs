@@ -326,7 +326,7 @@ namespace WebApiStub
                 return Response.Json(400, new JsonObject { ["error"] = "swipe without the fields it needs" });
             }
             double ms = double.Parse(f["activeBandDate"], CultureInfo.InvariantCulture);
-            string when = DateTimeOffset.FromUnixTimeMilliseconds((long)ms).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+            string when = DateTimeOffset.FromUnixTimeMilliseconds((long)ms).UtcDateTime.ToString("MMM d, yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
             // MK4 rows name the band by its peer address and dock id; MK3 rows by the legacy id,
             // whose last two digits are the band's number in the dock.
             string band = f.TryGetValue("activeBandSerial", out string peer) ? peer : f.GetValueOrDefault("activeBandID", "");
