@@ -3,8 +3,9 @@
  * MainForm.proxyHost/proxyPort) names this server on 127.0.0.1. It accepts CONNECT to the hosts
  * the program's code names, answers 200, terminates TLS there with a certificate for the host
  * that CertificateAuthority signs, and serves that host's requests from WebApiState. Requests sent
- * to it directly (not through a tunnel) under /admin/ drive and show the state. Idle connections
- * close after two minutes; Dispose stops everything.
+ * to it directly (not through a tunnel) under /admin/ drive and show the state; plain-HTTP proxy
+ * requests for hosts on this machine (127.0.0.1) are passed on to them. Idle connections close
+ * after two minutes; Dispose stops everything.
  */
 using System.Net;
 using System.Net.Security;
@@ -23,6 +24,7 @@ namespace WebApiStub
         };
 
         private static readonly TimeSpan IdleLimit = TimeSpan.FromMinutes(2);
+        private static readonly HttpClient Direct = new(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false });
         private readonly TcpListener listener;
         private readonly CertificateAuthority authority;
         private readonly CancellationTokenSource stop = new();
@@ -129,7 +131,8 @@ namespace WebApiStub
 
         /// <summary>
         /// Serves requests until the client closes. host is the tunnel's host; null for requests
-        /// sent straight to the stand-in, which only the admin paths answer.
+        /// sent straight to the stand-in: proxy requests for a host on this machine are passed on, the
+        /// rest are for the admin paths.
         /// </summary>
         private async Task ServeRequestsAsync(Stream stream, HttpReader reader, Request request, string host)
         {
@@ -143,6 +146,10 @@ namespace WebApiStub
                 {
                     request.Host = host;
                     response = State.Handle(request);
+                }
+                else if (Uri.TryCreate(request.Target, UriKind.Absolute, out Uri target) && target.Scheme == Uri.UriSchemeHttp && target.IsLoopback)
+                {
+                    response = await ForwardAsync(request, target);
                 }
                 else
                 {
@@ -160,6 +167,28 @@ namespace WebApiStub
                     return;
                 }
                 request = null;
+            }
+        }
+
+        /// <summary>
+        /// As a proxy passes on what it doesn't answer itself: a plain-HTTP request for a host on
+        /// this machine goes to it, and its answer (status, type and body) comes back.
+        /// </summary>
+        private async Task<Response> ForwardAsync(Request request, Uri target)
+        {
+            using var message = new HttpRequestMessage(new HttpMethod(request.Method), target);
+            if (request.Body.Length > 0)
+            {
+                message.Content = new ByteArrayContent(request.Body);
+            }
+            try
+            {
+                using HttpResponseMessage reply = await Direct.SendAsync(message, stop.Token);
+                return new Response { Status = (int)reply.StatusCode, ContentType = reply.Content.Headers.ContentType?.ToString() ?? "application/octet-stream", Body = await reply.Content.ReadAsByteArrayAsync(stop.Token) };
+            }
+            catch (HttpRequestException ex)
+            {
+                return Response.Text(502, ex.Message);
             }
         }
 
