@@ -20,7 +20,7 @@ namespace DeviceStubs
         /// <summary>Why the last record ended; 6 = the band was put back on the dock.</summary>
         public byte Eor;
         public byte Rfq = 90;
-        public byte Version = 21;
+        public byte Version = 40;
         public byte Power = 120;
         public int Highlights;
         public int Swims;
