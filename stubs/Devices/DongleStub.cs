@@ -13,6 +13,7 @@
  *   DeviceStubs dongle [--name dongle] [--node ttyACM0] [--band D8:72:CF:59:EE:FA=12]...
  * Control commands (socket {name}.sock):
  *   band <address> <version>   a band in range, running that firmware version
+ *   boot <address>             the band restarts and waits in its bootloader
  *   state <address>            its mode, version, image length and sha256
  *   corrupt <address> <n>      its next n data objects arrive with a byte changed
  *   path                       the device node
@@ -239,6 +240,9 @@ namespace DeviceStubs
             {
                 case "band" when w.Length == 3:
                     AddBand(w[1], int.Parse(w[2]));
+                    return "ok";
+                case "boot" when w.Length == 2:
+                    Band(w[1]).Restart(true);
                     return "ok";
                 case "state" when w.Length == 2:
                     var b = Band(w[1]);
