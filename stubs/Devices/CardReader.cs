@@ -62,7 +62,7 @@ namespace DeviceStubs
                     }
                 });
                 Console.WriteLine("ready " + path);
-                control.WaitForQuit(3600);
+                control.WaitForQuit();
             }
             finally
             {

@@ -76,11 +76,11 @@ namespace DeviceStubs
             catch (IOException) { }
         }
 
-        /// <summary>Blocks until "quit", the parent process's exit, or maxSeconds.</summary>
-        public void WaitForQuit(int maxSeconds)
+        /// <summary>Blocks until "quit", the parent process's exit, or an hour.</summary>
+        public void WaitForQuit()
         {
             int parent = getppid();
-            var deadline = Environment.TickCount64 + maxSeconds * 1000L;
+            var deadline = Environment.TickCount64 + 3600 * 1000L;
             while (!quit.Wait(200))
             {
                 if (getppid() != parent || Environment.TickCount64 > deadline) break;

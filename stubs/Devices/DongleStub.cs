@@ -58,7 +58,7 @@ namespace DeviceStubs
                 new Thread(() => { try { Radio(); } catch (IOException) { } }) { IsBackground = true, Name = "dongle radio" }.Start();
                 using var control = new Control(name, words => { lock (gate) return Order(words, sysfs.NodePath); });
                 Console.WriteLine("ready " + sysfs.NodePath);
-                control.WaitForQuit(3600);
+                control.WaitForQuit();
             }
             return 0;
         }

@@ -48,7 +48,7 @@ namespace DeviceStubs
             serve.Start();
             using var control = new Control(name, words => { lock (gate) return Order(words, sysfs.NodePath); });
             Console.WriteLine("ready " + sysfs.NodePath);
-            control.WaitForQuit(3600);
+            control.WaitForQuit();
             return 0;
         }
 

@@ -86,7 +86,7 @@ namespace DeviceStubs
                 }
                 using var control = new Control(name, dock.Command);
                 Console.WriteLine("ready " + master.NodePath + (slave != null ? " " + slave.NodePath : ""));
-                control.WaitForQuit(3600);
+                control.WaitForQuit();
             }
             finally
             {
