@@ -378,15 +378,19 @@ sealed class UpdateRunner
         // exists.
         TryDelete(part);
 
+        // The linked token ends the body copy on service stop or once the client's timeout has
+        // passed, as headers-read responses leave the body outside that timeout.
+        using (var hangUp = CancellationTokenSource.CreateLinkedTokenSource(stop))
         using (var response = http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, stop)
                                   .GetAwaiter().GetResult())
         {
+            hangUp.CancelAfter(http.Timeout);
             // A non-success HTTP status throws, and Install's handler turns that into a failed
             // status.
             response.EnsureSuccessStatusCode();
             using (var network = response.Content.ReadAsStream(stop))
             using (var target = new FileStream(part, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                network.CopyTo(target);
+                network.CopyToAsync(target, hangUp.Token).GetAwaiter().GetResult();
         }
 
         // File.Move without overwrite needs the target to be absent.
