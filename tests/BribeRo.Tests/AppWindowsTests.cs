@@ -433,6 +433,9 @@ public class PinAndSetupWindowTests
             Drive.Until(() => register.IsEnabled, 3);
 
             Drive.Click(register);
+            // The timer's next tick must not enable Register while the first registration runs.
+            Drive.Dialog(mark); Thread.Sleep(1500); Dispatcher.UIThread.RunJobs();
+            Assert.False(register.IsEnabled);
 
             Assert.StartsWith("Unable to validate licence key", Drive.Answer(mark, "OK"));
             Assert.True(MainForm.NeedsRegistration);

@@ -111,13 +111,13 @@ public sealed class SetupWindow : Window
         // Returns without any message when the port for the chosen version is not ready. MK4 also
         // accepts an attached HID device.
         bool legacyReady = mk3.IsChecked==true && ComPort.portOpen; bool modernReady = mk4.IsChecked==true && (ComPort.portOpen || MainForm.HIDAttachedState); if (!legacyReady&&!modernReady) return;
-        UpdateProxySettings(); MainForm.RequestUpdateGui(); int result = await ApiRegister.ApiRegisterAsync(licenceKeyBox.Text??"", Settings.Default.productVersion + "@vendor.example");
+        UpdateProxySettings(); MainForm.RequestUpdateGui(); timer.Stop(); saveButton.IsEnabled=false; int result = await ApiRegister.ApiRegisterAsync(licenceKeyBox.Text??"", Settings.Default.productVersion + "@vendor.example");
         // registered is set before Close so that Closing does not exit the app. The owner is
         // captured first because the confirmation is shown over it after this window has closed.
         if (result==201){ registered=true; Settings.Default.dockAuthOnly=true; Settings.Default.Save(); Window parent=(Owner as Window)!; Close(); await Dialogs.ShowMessage(parent, "Licence key registered and pool settings updated." + System.Environment.NewLine+System.Environment.NewLine+"Next, an operator signs this docking station in: click the padlock icon at the top of the screen and log in with an operator account in the web browser.", "MELVIZA Docking Station"); MainForm.RequestUpdateGui(); }
         else { Settings.Default.pool_ID="0"; Settings.Default.access_Token="0"; await Dialogs.ShowMessage(this, "Unable to validate licence key. Please check and try again. Error Code "+result, "MELVIZA Docking Station"); licenceKeyBox.Text=""; }
         // Runs on both paths, so it persists either dockAuthOnly or the pool ID and token reset to
-        // "0".
-        Settings.Default.Save(); CommonFunctions.updatePoolSettingsJson();
+        // "0". Register stays disabled until here, so one registration runs at a time.
+        Settings.Default.Save(); CommonFunctions.updatePoolSettingsJson(); timer.Start();
     }
 }
