@@ -59,7 +59,7 @@ public static class Images
     public static Avalonia.Controls.WindowIcon Icon()
     {
         var uri = new System.Uri("avares://BribeRo.App/Assets/Images/favicon.ico");
-        var stream = Avalonia.Platform.AssetLoader.Open(uri);
+        using var stream = Avalonia.Platform.AssetLoader.Open(uri);
         return new Avalonia.Controls.WindowIcon(stream);
     }
 }
