@@ -56,7 +56,7 @@ namespace windowsClubProject
         /// even when the decoder caught an error; an unrecognised type string is dropped the same
         /// way.
         /// </summary>
-        public static bool decompressInProgress = false;
+        public static volatile bool decompressInProgress = false;
         /// <summary>
         /// Setting this event makes WaitOne return true, which ends the polling loop after the
         /// current pass.
@@ -118,10 +118,11 @@ namespace windowsClubProject
         /// </summary>
         public static void MK4decompress(string fileLocationIn, string outputFolderIn, string type)
         {
-            decompressInProgress = true;
             fileLocation = fileLocationIn;
             outputFolder = outputFolderIn;
             decompressType = type;
+            // Raised last, so the worker never sees the flag before the job it announces.
+            decompressInProgress = true;
         }
 
         /// <summary>
@@ -518,7 +519,7 @@ namespace windowsClubProject
             }
             catch (Exception ex)
             {
-                log.Info("Error reading bin file " + ex);
+                log.Error("Error reading bin file " + ex);
             }
             finally
             {
@@ -679,14 +680,13 @@ namespace windowsClubProject
 
                 }
 
-                // The output name is always test.csv, so each PB02 job overwrites the previous one
-                // in that folder.
-                File.WriteAllText(outputFolder + "/test.csv", sb.ToString());
+                // As in CB08, the output is named after the input file.
+                File.WriteAllText(outputFolder + "/" + Path.GetFileName(fileLocation) + ".csv", sb.ToString());
 
             }
             catch (Exception ex)
             {
-                log.Info("Error reading bin file " + ex);
+                log.Error("Error reading bin file " + ex);
             }
             finally
             {
