@@ -9,6 +9,7 @@
  */
 using log4net;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -135,7 +136,7 @@ namespace windowsClubProject
             newData = new SwimData();
             lastData = new SwimData();
             StringBuilder sb = new StringBuilder();
-            FileStream fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
+            FileStream fs = null;
             string fileName = Path.GetFileName(fileLocation);
 
             log.Info(fileName);
@@ -146,6 +147,7 @@ namespace windowsClubProject
 
             try
             {
+                fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
                 // z is the next free index in dataRaw, i is the position inside the current block
                 // and c is the block length.
                 int z = 0;
@@ -478,11 +480,11 @@ namespace windowsClubProject
                         // 512 + 196608 = 197121.
                         long time = newData.XM + 256 * newData.YM + 65536 * newData.ZM;
 
-                        write = (time).ToString() + "," + (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00") + "," + temperatureConvertedC.ToString("0.00");
+                        write = (time).ToString() + "," + (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00", CultureInfo.InvariantCulture) + "," + temperatureConvertedC.ToString("0.00", CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        write = (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.XM).ToString() + "," + (newData.YM).ToString() + "," + (newData.ZM).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00") + "," + temperatureConvertedC.ToString("0.00") + "," + (pushoff).ToString() + "," + (inbound).ToString() + "," + (detect).ToString() + "," + push.ToString();
+                        write = (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.XM).ToString() + "," + (newData.YM).ToString() + "," + (newData.ZM).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00", CultureInfo.InvariantCulture) + "," + temperatureConvertedC.ToString("0.00", CultureInfo.InvariantCulture) + "," + (pushoff).ToString() + "," + push.ToString() + "," + (inbound).ToString() + "," + (detect).ToString();
                     }
                     // After this assignment both names point to the same object, so the values
                     // "from the previous record" are whatever newData's fields hold, and the
@@ -524,7 +526,7 @@ namespace windowsClubProject
             finally
             {
                 // The stream is closed whether or not decoding succeeded.
-                fs.Close();
+                fs?.Close();
             }
         }
 
@@ -538,10 +540,11 @@ namespace windowsClubProject
             newData = new SwimData();
             lastData = new SwimData();
             StringBuilder sb = new StringBuilder();
-            FileStream fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
+            FileStream fs = null;
 
             try
             {
+                fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
                 int z = 0;
                 int c = 182;
                 int i = 0;
@@ -583,7 +586,10 @@ namespace windowsClubProject
                 bool setBatt = false;
                 i = 0;
                 i = start;
-                while (i < lastByte)
+                // The longest record is six bytes: the control byte, three raw bytes and two
+                // battery bytes. A file that ends without 0xFF bytes has its last valid byte near
+                // the end, so the walk also stops where a full record no longer fits.
+                while (i < lastByte && i < data.Length - 5)
                 {
                     setX = false;
                     setY = false;
@@ -663,7 +669,7 @@ namespace windowsClubProject
 
                     double batteryVoltage = CommonFunctions.ConvertToVoltageNRF52(newData.Batt, 0.5);
 
-                    write =  (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + batteryVoltage.ToString("0.00");
+                    write =  (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + batteryVoltage.ToString("0.00", CultureInfo.InvariantCulture);
 
                     lastData = newData;
                     // As in CB08, the first record produces only the header line.
@@ -690,7 +696,7 @@ namespace windowsClubProject
             }
             finally
             {
-                fs.Close();
+                fs?.Close();
             }
         }
 

@@ -318,27 +318,50 @@ public class SettingsWindowTests
         finally { window.Close(); }
     }
 
-    /// <summary>A CB08 recording (the core's own test swim) decompressed by the program's
-    /// decompressor thread into a CSV in the chosen folder.</summary>
+    /// <summary>Recordings decompressed by the program's decompressor thread into a CSV in the
+    /// chosen folder, on a machine whose decimals take a comma: the core's own CB08 test swim, a
+    /// CB08 swim whose tag byte sets the push bit, and a PB02 swim with no unwritten memory at its
+    /// end. A missing file leaves the thread running for the next job.</summary>
     [AvaloniaFact]
     public void DecompressTurnsABandRecordingIntoACsv()
     {
         string folder = Directory.CreateTempSubdirectory("bribero-decompress-").FullName;
         string bin = Path.Combine(folder, "AA-BB-CC-DD-EE-FF_2.bin");
         File.WriteAllBytes(bin, windowsClubProject.Properties.Resources.AA_BB_CC_DD_EE_FF_2);
-        var thread = new Thread(Decompressor.DecompressThread) { IsBackground = true };
+        // After the first block: CB08 records that repeat every channel and carry tag byte 2 (push),
+        // and PB02 records of raw x, y, z and battery (0x40 each) up to the last byte.
+        byte[] push = new byte[480], pb02 = new byte[364];
+        for (int k = 245; k < push.Length; k++) push[k] = new byte[] { 0xFC, 0xFD, 0x02 }[(k - 245) % 3];
+        Array.Fill(pb02, (byte)0x40, 187, 177);
+        File.WriteAllBytes(bin + ".push", push);
+        File.WriteAllBytes(bin + ".pb02", pb02);
+        // Started as the program starts it, whose wrapper only logs an exception from the thread.
+        var thread = new Thread(() =>
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Decompressor.DecompressThread(); } catch { }
+        }) { IsBackground = true };
         thread.Start();
         var window = Open();
+        string[] Decompress(string file, string type)
+        {
+            Drive.Field<TextBlock>(window, "selectedBinFile").Text = file;
+            Drive.Field<TextBlock>(window, "selectedOutputFolder").Text = folder;
+            Drive.Field<ComboBox>(window, "compressionType").SelectedItem = type;
+            var button = Drive.Field<Button>(window, "decompress");
+            Drive.Until(() => button.IsEnabled);
+            Drive.Click(button);
+            Drive.Until(() => !Decompressor.decompressInProgress);
+            return File.Exists(file + ".csv") ? File.ReadAllLines(file + ".csv") : [];
+        }
         try
         {
-            Drive.Field<TextBlock>(window, "selectedBinFile").Text = bin;
-            Drive.Field<TextBlock>(window, "selectedOutputFolder").Text = folder;
-
-            Drive.Click(Drive.Field<Button>(window, "decompress"));
-
-            string csv = bin + ".csv";
-            Drive.Until(() => !Decompressor.decompressInProgress && File.Exists(csv));
-            Assert.True(File.ReadAllLines(csv).Length > 1);
+            Assert.Empty(Decompress(Path.Combine(folder, "missing.bin"), "CB08"));
+            string[] lines = Decompress(bin, "CB08");
+            Assert.True(lines.Length > 1);
+            Assert.All(lines, l => Assert.Equal(16, l.Split(',').Length));
+            Assert.EndsWith(",0,1,0,0", Decompress(bin + ".push", "CB08")[1]);
+            Assert.Equal(new[] { "x,y,z,batt", "64,64,64,7.23" }, Decompress(bin + ".pb02", "PB02").Take(2));
         }
         finally
         {
