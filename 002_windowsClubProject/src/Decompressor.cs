@@ -9,6 +9,7 @@
  */
 using log4net;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -56,7 +57,7 @@ namespace windowsClubProject
         /// even when the decoder caught an error; an unrecognised type string is dropped the same
         /// way.
         /// </summary>
-        public static bool decompressInProgress = false;
+        public static volatile bool decompressInProgress = false;
         /// <summary>
         /// Setting this event makes WaitOne return true, which ends the polling loop after the
         /// current pass.
@@ -118,10 +119,11 @@ namespace windowsClubProject
         /// </summary>
         public static void MK4decompress(string fileLocationIn, string outputFolderIn, string type)
         {
-            decompressInProgress = true;
             fileLocation = fileLocationIn;
             outputFolder = outputFolderIn;
             decompressType = type;
+            // Raised last, so the worker never sees the flag before the job it announces.
+            decompressInProgress = true;
         }
 
         /// <summary>
@@ -134,7 +136,7 @@ namespace windowsClubProject
             newData = new SwimData();
             lastData = new SwimData();
             StringBuilder sb = new StringBuilder();
-            FileStream fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
+            FileStream fs = null;
             string fileName = Path.GetFileName(fileLocation);
 
             log.Info(fileName);
@@ -145,6 +147,7 @@ namespace windowsClubProject
 
             try
             {
+                fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
                 // z is the next free index in dataRaw, i is the position inside the current block
                 // and c is the block length.
                 int z = 0;
@@ -477,11 +480,11 @@ namespace windowsClubProject
                         // 512 + 196608 = 197121.
                         long time = newData.XM + 256 * newData.YM + 65536 * newData.ZM;
 
-                        write = (time).ToString() + "," + (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00") + "," + temperatureConvertedC.ToString("0.00");
+                        write = (time).ToString() + "," + (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00", CultureInfo.InvariantCulture) + "," + temperatureConvertedC.ToString("0.00", CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        write = (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.XM).ToString() + "," + (newData.YM).ToString() + "," + (newData.ZM).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00") + "," + temperatureConvertedC.ToString("0.00") + "," + (pushoff).ToString() + "," + (inbound).ToString() + "," + (detect).ToString() + "," + push.ToString();
+                        write = (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + (newData.XG).ToString() + "," + (newData.YG).ToString() + "," + (newData.ZG).ToString() + "," + (newData.XM).ToString() + "," + (newData.YM).ToString() + "," + (newData.ZM).ToString() + "," + (newData.Cap).ToString() + "," + batteryVoltage.ToString("0.00", CultureInfo.InvariantCulture) + "," + temperatureConvertedC.ToString("0.00", CultureInfo.InvariantCulture) + "," + (pushoff).ToString() + "," + push.ToString() + "," + (inbound).ToString() + "," + (detect).ToString();
                     }
                     // After this assignment both names point to the same object, so the values
                     // "from the previous record" are whatever newData's fields hold, and the
@@ -518,12 +521,12 @@ namespace windowsClubProject
             }
             catch (Exception ex)
             {
-                log.Info("Error reading bin file " + ex);
+                log.Error("Error reading bin file " + ex);
             }
             finally
             {
                 // The stream is closed whether or not decoding succeeded.
-                fs.Close();
+                fs?.Close();
             }
         }
 
@@ -537,10 +540,11 @@ namespace windowsClubProject
             newData = new SwimData();
             lastData = new SwimData();
             StringBuilder sb = new StringBuilder();
-            FileStream fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
+            FileStream fs = null;
 
             try
             {
+                fs = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
                 int z = 0;
                 int c = 182;
                 int i = 0;
@@ -582,7 +586,10 @@ namespace windowsClubProject
                 bool setBatt = false;
                 i = 0;
                 i = start;
-                while (i < lastByte)
+                // The longest record is six bytes: the control byte, three raw bytes and two
+                // battery bytes. A file that ends without 0xFF bytes has its last valid byte near
+                // the end, so the walk also stops where a full record no longer fits.
+                while (i < lastByte && i < data.Length - 5)
                 {
                     setX = false;
                     setY = false;
@@ -662,7 +669,7 @@ namespace windowsClubProject
 
                     double batteryVoltage = CommonFunctions.ConvertToVoltageNRF52(newData.Batt, 0.5);
 
-                    write =  (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + batteryVoltage.ToString("0.00");
+                    write =  (newData.X).ToString() + "," + (newData.Y).ToString() + "," + (newData.Z).ToString() + "," + batteryVoltage.ToString("0.00", CultureInfo.InvariantCulture);
 
                     lastData = newData;
                     // As in CB08, the first record produces only the header line.
@@ -679,18 +686,17 @@ namespace windowsClubProject
 
                 }
 
-                // The output name is always test.csv, so each PB02 job overwrites the previous one
-                // in that folder.
-                File.WriteAllText(outputFolder + "/test.csv", sb.ToString());
+                // As in CB08, the output is named after the input file.
+                File.WriteAllText(outputFolder + "/" + Path.GetFileName(fileLocation) + ".csv", sb.ToString());
 
             }
             catch (Exception ex)
             {
-                log.Info("Error reading bin file " + ex);
+                log.Error("Error reading bin file " + ex);
             }
             finally
             {
-                fs.Close();
+                fs?.Close();
             }
         }
 
