@@ -421,7 +421,7 @@ namespace windowsClubProject
                     {
                         if (Properties.Settings.Default.strip_Prefix)
                         {
-                            swipeData = swipeData.Replace(Properties.Settings.Default.card_Prefix, "");
+                            swipeData = swipeData.Substring(Properties.Settings.Default.card_Prefix.Length);
                         }
                     }
                     else
@@ -438,7 +438,7 @@ namespace windowsClubProject
 
                         if (Properties.Settings.Default.strip_Prefix)
                         {
-                            swipeData = swipeData.Replace(Properties.Settings.Default.card_Prefix_2, "");
+                            swipeData = swipeData.Substring(Properties.Settings.Default.card_Prefix_2.Length);
                         }
                     }
                     else
@@ -455,7 +455,7 @@ namespace windowsClubProject
 
                         if (Properties.Settings.Default.strip_Prefix)
                         {
-                            swipeData = swipeData.Replace(Properties.Settings.Default.card_Prefix_3, "");
+                            swipeData = swipeData.Substring(Properties.Settings.Default.card_Prefix_3.Length);
                         }
                     }
                     else
@@ -471,7 +471,7 @@ namespace windowsClubProject
                     {
                         if (Properties.Settings.Default.strip_Postfix)
                         {
-                            swipeData = swipeData.Replace(Properties.Settings.Default.card_Postfix, "");
+                            swipeData = swipeData.Substring(0, swipeData.Length - Properties.Settings.Default.card_Postfix.Length);
                         }
                     }
                     else

@@ -44,7 +44,9 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
     [Theory]
     [InlineData("reader", 51)]
     [InlineData("keyboard", 61)]
-    public void SwipeActivatesTheBestBandWritesItsRowAndSaysWhichBandToTake(string input, int id)
+    [InlineData("reader", 114, "42", "")]                                  // the card holds its prefix or postfix text too
+    [InlineData("keyboard", 124, "", "77")]
+    public void SwipeActivatesTheBestBandWritesItsRowAndSaysWhichBandToTake(string input, int id, string prefix = "", string postfix = "")
     {
         // Bands used 5 and 2 times, and an unused one below the battery wanted for it: the band
         // used least with a good battery is the one to take.
@@ -55,9 +57,14 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
         Drive.Until(() => ParseBandStatus.publicBSD.Count == 3, 5, "three bands listed");
         string card = "77" + id + "0042";
 
-        Swipe(input, card);
-
-        Drive.Until(() => Row(card) != null, 25, "the session row");
+        var s = Settings.Default;
+        (s.card_Prefix, s.card_Postfix, s.strip_Prefix, s.strip_Postfix) = (prefix, postfix, true, true);
+        try
+        {
+            Swipe(input, prefix + card + postfix);
+            Drive.Until(() => Row(card) != null, 25, "the session row");
+        }
+        finally { (s.card_Prefix, s.card_Postfix, s.strip_Prefix, s.strip_Postfix) = ("", "", false, false); }
         string peer = "C4-4D-4B-00-00-" + (id + 1).ToString("X2");
         Assert.Equal(("Band Activated OK", $"{peer}:{id + 1}:40:2"), Row(card));
         Assert.Contains(Mk4DockRig.InfoLabels, t => t.StartsWith(GlobalStrings.TakeActiveBandText.TrimEnd('.', ' ') + ": " + (id + 1)) && t.Contains(card));
