@@ -86,9 +86,10 @@ namespace windowsClubProject
             string rawSwipeData = swipeData;
             string myResult = "";
             // Reset first so that a skipped or failed lookup cannot leave the previous swimmer's
-            // name, mode or pace on the display.
+            // name, mode, pace or challenge on the display.
             LaneDisplaySetupDefault("Unknown");
             trainingPlanDataAvailable = false;
+            challengeDataAvailable = false;
 
             if (!CommonFunctions.CheckDockAndInternetStatusIsOK())
             {
@@ -277,6 +278,7 @@ namespace windowsClubProject
             // UserLookupAsync.
             LaneDisplaySetupDefault("Unknown");
             trainingPlanDataAvailable = false;
+            challengeDataAvailable = false;
             try
             {
                 // A body of exactly "New User" is not JSON; the user gets the display name "New

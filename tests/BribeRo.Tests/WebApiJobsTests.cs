@@ -152,17 +152,22 @@ public sealed class WebApiJobsTests : IDisposable
     [Theory]
     [InlineData("10001", "Alex", 5, 95)]
     [InlineData("55555", "New User", 0, 0)]
-    public void SwipeUserLookupGivesTheLaneDisplay(string card, string name, short mode, short pace)
+    [InlineData("55555", "New User", 0, 0, "20002")]
+    public void SwipeUserLookupGivesTheLaneDisplay(string card, string name, short mode, short pace, string before = "")
     {
         api = StartApi(Seed("""
             , "users": [{"cardId": "10001", "userName": "Alexandra",
-                         "laneDisplayConfig": {"displayName": "Alex", "displayMode": 7, "firstInput": 95}}]
+                         "laneDisplayConfig": {"displayName": "Alex", "displayMode": 7, "firstInput": 95}},
+                        {"cardId": "20002", "laneDisplayConfig": {"displayName": "Sam", "challenge": {"chalName": "Mile", "chalCompleted": 3, "chalTotal": 64}}}]
             """));
+        if (before != "") { UserLookup.UserLookupAsync(before, 3).Wait(TimeSpan.FromSeconds(15)); }
 
         UserLookup.UserLookupAsync(card, 3).Wait(TimeSpan.FromSeconds(15));
 
-        // The lane display packet pads the name with spaces.
+        // The lane display packet pads the name with spaces; after its 25-byte header come no
+        // challenge or plan (0xFF), whoever swiped before.
         Assert.Equal((name, mode, pace), (UserLookup.userName.TrimEnd(), UserLookup.displaySetup, UserLookup.targetPace));
+        Assert.Equal(0xFF, DockCommandsMK4.laneDisplayPacket[25]);
     }
 
     [Fact]
