@@ -1,8 +1,9 @@
 /*
  * Runs the download of pages from a wristband tag through the HID dock as a polled state machine.
  * BandToAttemptDownload records a peer and its end page and sets downloadTrigger when no download
- * is running. DownloaderThread polls every 10 ms. It loads saved progress from the peer's meta
- * file, asks the dock to start, waits up to 10 s for the connection, and resets if the peer drops.
+ * is pending or running. DownloaderThread polls every 10 ms. It loads saved progress from the
+ * peer's meta file, asks the dock to start, waits up to 10 s for the connection, and resets if the
+ * peer drops.
  * ParseDownloadData appends each received batch to the peer's data file, rewrites the meta file,
  * and raises downloadEndTrigger once P2 reaches the end page. The thread then ends the download,
  * but it waits while a swipe activation is in progress, and it does not force-end the same peer
@@ -279,7 +280,7 @@ namespace windowsClubProject
 
             log.Info("Current dock connection state = " + CommonFunctions.GetConnectionStateText(DockStatus.connectionStatus));
 
-            if (!currentlyDownloading & !waitForDownloadConnection & !HIDDownloadPaused & DockStatus.connectionStatus != 5 /*ConnectionOpen*/)
+            if (!downloadTrigger & !currentlyDownloading & !waitForDownloadConnection & !HIDDownloadPaused & DockStatus.connectionStatus != 5 /*ConnectionOpen*/)
             {
                 currentPeer = peerAddress;
                 currentBandID = bandID;
