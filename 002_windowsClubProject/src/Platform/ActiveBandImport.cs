@@ -11,6 +11,7 @@ using System.Data.SQLite;
 using System.Linq;
 using System.Net.Http;
 using log4net;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using windowsClubProject.Properties;
 
@@ -55,10 +56,11 @@ namespace windowsClubProject.Platform
             var bands = new List<Band>();
             var skipped = new List<string>();
 
-            // JArray.Parse throws if the body is not a JSON array, and Run lets that reach its
-            // caller. Entries in the array that are not objects are passed over with no reason
-            // recorded.
-            foreach (var rowToken in JArray.Parse(json))
+            // JArray.Load throws if the body is not a JSON array, and Run lets that reach its
+            // caller. Dates stay text, so an ISO swipe date meets the formats as it was sent.
+            // Entries in the array that are not objects are passed over with no reason recorded.
+            using var reader = new JsonTextReader(new System.IO.StringReader(json)) { DateParseHandling = DateParseHandling.None };
+            foreach (var rowToken in JArray.Load(reader))
             {
                 var row = rowToken as JObject;
                 if (row == null)
