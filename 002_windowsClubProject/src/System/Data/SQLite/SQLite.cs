@@ -120,11 +120,11 @@ namespace System.Data.SQLite
             foreach (DbParameter p in Inner.Parameters)
             {
                 string name = p.ParameterName;
-                // A name found verbatim in the SQL (ordinal, case-sensitive) is left as it is, and
-                // so is an unnamed parameter.
-                if (string.IsNullOrEmpty(name) || sql.Contains(name, StringComparison.Ordinal)) continue;
+                // A name found verbatim in the SQL as a whole token (case-sensitive, not only as
+                // the start of a longer one) is left as it is, and so is an unnamed parameter.
+                if (string.IsNullOrEmpty(name) || Regex.IsMatch(sql, Regex.Escape(name) + @"(?![A-Za-z0-9_])")) continue;
                 // The search ignores case, and the lookahead forbids a following letter, digit or
-                // underscore, so '@band' never matches inside '@bandid'. The exact text was
+                // underscore, so '@band' never matches inside '@bandid'. The exact token was
                 // already absent, so a match means the SQL spells the name in a different case:
                 // '@BandId' against SQL '@bandid' is renamed '@bandid'. When nothing matches, the
                 // name stays unchanged.
