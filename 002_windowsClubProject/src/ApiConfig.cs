@@ -203,10 +203,11 @@ namespace windowsClubProject
                     }
                 }
                 // A null array element reaches Double.Parse as null and throws, and any text that
-                // isn't a number also throws; both go to the catch.
-                Properties.Settings.Default.poolLength1 = Double.Parse(poolLength1);
-                Properties.Settings.Default.poolLength2 = Double.Parse(poolLength2);
-                Properties.Settings.Default.poolLength3 = Double.Parse(poolLength3);
+                // isn't a number also throws; both go to the catch. The text is JSON's dot-decimal
+                // form, so it is read in the invariant culture, whatever the PC's culture.
+                Properties.Settings.Default.poolLength1 = Double.Parse(poolLength1, System.Globalization.CultureInfo.InvariantCulture);
+                Properties.Settings.Default.poolLength2 = Double.Parse(poolLength2, System.Globalization.CultureInfo.InvariantCulture);
+                Properties.Settings.Default.poolLength3 = Double.Parse(poolLength3, System.Globalization.CultureInfo.InvariantCulture);
                 if (json.ContainsKey("enableMessageBox"))
                 {
                     Properties.Settings.Default.messageAreaEnabled = (bool)json["enableMessageBox"];

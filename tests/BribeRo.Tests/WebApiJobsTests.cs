@@ -212,7 +212,8 @@ public sealed class WebApiJobsTests : IDisposable
     [Theory]
     [InlineData(true, "2031-03-31", "direct_debit")]
     [InlineData(false, "2009-09-15", "purchase_order")]
-    public void PoolConfigSetsTheSettings(bool paid, string expiry, string payment)
+    [InlineData(true, "2031-03-31", "direct_debit", "de-DE")]   // a PC with a comma decimal
+    public void PoolConfigSetsTheSettings(bool paid, string expiry, string payment, string culture = null)
     {
         api = StartApi(Seed($$"""
             , "subscription": {"paid": {{(paid ? "true" : "false")}}, "until": "2031-03-31", "paymentType": "direct_debit"},
@@ -222,7 +223,10 @@ public sealed class WebApiJobsTests : IDisposable
         Settings s = Settings.Default;
         s.access_Token = PoolToken; s.xAPIKey = ""; s.poolLength2 = 0; s.messageAreaEnabled = false; s.dockNumber = "2";
 
-        Assert.Equal(200, ApiConfig.ApiConfigAsync().Result);
+        System.Globalization.CultureInfo shown = System.Globalization.CultureInfo.CurrentCulture;
+        if (culture != null) { System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(culture); }
+        try { Assert.Equal(200, ApiConfig.ApiConfigAsync().Result); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = shown; }
 
         Assert.Equal((33.3, "desk@pool.example", true, "3", 7, HealthKey),
             (s.poolLength2, s.supportEmail, s.messageAreaEnabled, s.dockNumber, s.dutySetting, s.xAPIKey));
