@@ -5,8 +5,8 @@
  * connected and postLogData is set, LogfileUploaderThread takes the first .log file there, posts
  * it through PostLogDataToS3 and deletes it after an HTTP 200. postLogData is shared with callers:
  * an empty folder, an exception or a 400 or 401 reply clears it, which stops uploads until it is
- * set again. logLocation holds the Logs folder, or the chosen file's path after getLogFileToUpload
- * runs.
+ * set again. logLocation holds, for the thread that set it, the Logs folder, or the chosen file's
+ * path after getLogFileToUpload runs.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -31,8 +31,10 @@ namespace windowsClubProject
         public static bool readLogFileSuccess = false;
         public static string postAddress = "";
         public static int responseCode = 0;
-        public static string logLocation = "";
-        public static string logFile = "";
+        // Each thread has its own logLocation and logFile, so a copy method run by a caller and
+        // the uploader thread's lookup and post never overwrite each other's path.
+        [System.ThreadStatic] public static string logLocation;
+        [System.ThreadStatic] public static string logFile;
         public static string adminRequestor = "";
 
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
