@@ -167,22 +167,24 @@ namespace windowsClubProject
         {
             string wristbandSerial = "";
             string wristbandState = "";
-            // These locals are declared outside the loop, so a band that lacks a key keeps the
-            // previous band's value; the warranty flag starts as true.
+            // These locals are declared outside the loop, so a band that lacks a serial or state
+            // keeps the previous band's value; the warranty flag starts as true for every band.
             bool wristbandInWarranty = true;
 
             try
             {
-                // The table is cleared before parsing. If the JSON is invalid, the table stays
-                // empty and UpdateBBTable is not called.
+                // The reply is parsed before the table is cleared. If it is not a JSON array, the
+                // table is left as it was and UpdateBBTable is not called.
+                JArray wristbands = JArray.Parse(jsonMessage);
                 DatabaseQueries.ClearBlockedBandsTable();
 
                 // The JSONPath filter selects top-level array elements whose wristbandState is
                 // exactly "BLOCKED", so bands in any other state are never written.
-                IEnumerable<JToken> blockedWristband = JArray.Parse(jsonMessage).SelectTokens("$.[?(@.wristbandState=='BLOCKED')]");
+                IEnumerable<JToken> blockedWristband = wristbands.SelectTokens("$.[?(@.wristbandState=='BLOCKED')]");
                 foreach (JToken wb in blockedWristband)
                 {
                     JObject wristband = JObject.Parse(wb.ToString());
+                    wristbandInWarranty = true;
                     if (wristband.ContainsKey("wristbandId")) { _ = (string)wristband["wristbandId"]; };
                     if (wristband.ContainsKey("wristbandInWarranty")) { wristbandInWarranty = (bool)wristband["wristbandInWarranty"]; };
                     if (wristband.ContainsKey("wristbandSerial")) { wristbandSerial = (string)wristband["wristbandSerial"]; };
