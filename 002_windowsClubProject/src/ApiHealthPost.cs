@@ -237,9 +237,14 @@ namespace windowsClubProject
                 cl.Headers.TryAddWithoutValidation("x-api-key", Settings.Default.xAPIKey);
                 cl.Headers.Authorization = MelvizaHttp.PoolAuth();
                 str = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss");
-                // BuildJson returns an empty string when building fails, and that empty body is
-                // still posted.
+                // BuildJson returns an empty string when building fails. Nothing is posted then,
+                // and like a failed post the attempt waits for the next interval.
                 data = BuildJson();
+                if (data == "")
+                {
+                    lastMessageUpdate = DateTime.Now;
+                    return;
+                }
                 // The body is sent as UTF-8 bytes, which matches the Accept-Charset header set
                 // above.
                 cl.Content = new ByteArrayContent(new UTF8Encoding().GetBytes(data));
@@ -556,7 +561,7 @@ namespace windowsClubProject
             catch (Exception EX)
             {
                 // status is still empty at this point, so the log line holds only the exception
-                // and the caller posts an empty body.
+                // and the caller posts nothing.
                 log.Info("Error creating JSON: " + EX + status);
             }
             
@@ -567,7 +572,7 @@ namespace windowsClubProject
 
         /// <summary>
         /// Stores the caller's list reference as it is. If the caller changes that list while
-        /// BuildJson is enumerating it, the enumeration throws and that report is sent empty.
+        /// BuildJson is enumerating it, the enumeration throws and that report is not sent.
         /// </summary>
         public static void UpdateBandsRequest(List<BandData> bands, long timeNowMilli)
         {
