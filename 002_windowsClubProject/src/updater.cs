@@ -34,7 +34,15 @@ namespace windowsClubProject
                         continue;
                     }
 
-                    PlatformServices.Updater.Run("silent");
+                    // A failed run is logged and the loop goes on, so the next pass checks again.
+                    try
+                    {
+                        PlatformServices.Updater.Run("silent");
+                    }
+                    catch (Exception e)
+                    {
+                        log.Info("Error running updater.exe" + e);
+                    }
 
 
                 } while (!updaterReset.WaitOne(sleepTime));
