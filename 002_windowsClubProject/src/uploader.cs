@@ -292,9 +292,9 @@ namespace windowsClubProject
             {
                 try
                 {
-                    SQLiteCommand sqlCmd = new SQLiteCommand(sql, sqlCon);
+                    using SQLiteCommand sqlCmd = new SQLiteCommand(sql, sqlCon);
                     sqlCon.Open();
-                    SQLiteDataReader sqlReader = sqlCmd.ExecuteReader(CommandBehavior.SingleRow);
+                    using SQLiteDataReader sqlReader = sqlCmd.ExecuteReader(CommandBehavior.SingleRow);
                     while (sqlReader.Read())
                     {
                         session_data_id = Convert.ToInt32(sqlReader["session_data_id"]);
