@@ -179,12 +179,13 @@ namespace windowsClubProject
             bool pingable = false;
             try
             {
-                TcpClient tcpClient = new TcpClient();
+                using TcpClient tcpClient = new TcpClient();
                 // Returns true only if the connect finishes within 5 seconds. A refused connection
-                // surfaces as a SocketException from EndConnect and returns false.
+                // surfaces as a SocketException from EndConnect and returns false. After a timeout
+                // EndConnect is skipped, and disposing the client abandons the attempt.
                 var asyncResult = tcpClient.BeginConnect("www.melviza.com", 443, null, null);
                 pingable = asyncResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)); // 5-second timeout
-                tcpClient.EndConnect(asyncResult);
+                if (pingable) { tcpClient.EndConnect(asyncResult); }
                 return pingable;
             }
             catch (SocketException e)
