@@ -98,8 +98,9 @@ namespace windowsClubProject
             {
                 log.Info("HID MK4 Command - Activate band (command in progress = " + MainForm.HIDCommandSet.ToString() + ")");
 
-                // Checked before the buffer is touched, so a pending command is never overwritten.
-                if (MainForm.HIDCommandSet) return false;
+                // Checked before the buffer is touched, so a pending command or activation is
+                // never overwritten.
+                if (MainForm.HIDCommandSet || MainForm.HIDActivateCommandSet) return false;
 
                 // The payload fields are variable-length, so clearing keeps bytes from a previous
                 // command out of the unused tail of each field.

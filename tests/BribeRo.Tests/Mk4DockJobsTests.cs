@@ -111,6 +111,10 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
         if (MainForm.HIDAttachedState) MainForm.HIDBaysOn = true;           // "Bays On"
         DockBays.baysOn = true;
         Drive.Until(() => (ComPort.bayState & 1) == 1 && ParseBandStatus.publicBSD[0].power > 4.5, 3, "the bays on");
+        byte[] peer = { 0xC4, 0x4D, 0x4B, 0x00, 0x00, 81 };
+        Assert.True(DockCommandsMK4.ActivateBandMK4(peer, "Test Swipe", "2024/05/01 10:00:00"));     // "Test Swipe"
+        Assert.False(DockCommandsMK4.ActivateBandMK4(peer, "Test Swipe", "2024/05/01 10:00:01"));    // clicked again at once
+        Drive.Until(() => dock.Send("state").Contains("band81:bay=5,mode=1,used=0,pages=0,title=Test Swipe,"), 3, "the band activated");
     }
 
     [Fact]
