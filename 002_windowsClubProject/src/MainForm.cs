@@ -1799,13 +1799,12 @@ namespace windowsClubProject
                             Array.Copy(HIDDockSettingsMessageSlave, 0, writeBuffer, 1, 64);
                             HIDDockSettingsSlave = false;
                         }
-                        else if (HIDDockDFU)
+                        else if (HIDDockDFUSlave)
                         {
-                            // HIDDockDFU is the master's flag too; whichever thread reaches it
-                            // first sends it and clears it.
+                            // Only the slave's own flag; HIDDockDFU is for the master.
                             log.Debug("HID MK4 SLAVE - Send HIDDockDFU");
                             FillCommand(writeBuffer, 1);
-                            HIDDockDFU = false;
+                            HIDDockDFUSlave = false;
                         }
                         else
                         {

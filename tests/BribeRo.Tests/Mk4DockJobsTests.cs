@@ -3,6 +3,7 @@
  * read/write threads, the swipe, download and card reader threads) with the dock and card reader
  * stand-ins of stubs/Devices as the outside world.
  */
+using System.Reflection;
 using Microsoft.Data.Sqlite;
 using windowsClubProject;
 using windowsClubProject.Properties;
@@ -102,6 +103,14 @@ public class Mk4DockJobsTests : IClassFixture<Mk4DockRig>
 
         MainForm.ResetDocks();                                              // "Dock Reset"
         Drive.Until(() => dock.State("resets") == "1" && dock.State("slave:resets") == "1", 3, "both towers reset");
+        lock (typeof(MainForm).GetField("masterLock", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!)
+        {
+            Thread.Sleep(100);                                              // the master's next packet made up, the device busy
+            MainForm.HIDDockDFU = true;                                     // "Dock DFU"
+            Thread.Sleep(300);                                              // the second tower's loop passes every 100 ms
+        }
+        Drive.Until(() => dock.State("dfu") == "1", 3, "the DFU at the master");
+        Assert.Equal("0", dock.State("slave:dfu"));
         if (MainForm.HIDAttachedState) MainForm.HIDDockScanReset = true;    // "Dock Scan Reset"
         Drive.Until(() => dock.State("scanresets") == "1", 3, "the scan reset");
         if (MainForm.HIDAttachedState) MainForm.HIDBaysOff = true;          // "Bays Off"
