@@ -243,9 +243,9 @@ namespace windowsClubProject{
                 string response = "";
                 while (ReaderPort.BytesToRead > 0)
                 {
-                    // Each read overwrites response, so the match below sees only the last chunk
+                    // Each read is appended to response, so the match below sees every chunk
                     // read.
-                    response = ReaderPort.ReadExisting().ToString();
+                    response += ReaderPort.ReadExisting().ToString();
                     log.Info($@"Swipe Reader Info: " + "\n" + response);
                 }
                 // The "." stops at a line feed and Trim removes a trailing carriage return. For

@@ -236,8 +236,8 @@ namespace windowsClubProject{
                 string response = "";
                 while (ReaderPort.BytesToRead > 0)
                 {
-                    // Each loop turn replaces response, so only the last chunk is matched.
-                    response = ReaderPort.ReadExisting().ToString();
+                    // Each loop turn adds to response, so all the chunks are matched.
+                    response += ReaderPort.ReadExisting().ToString();
                     log.Info($@"Swipe Reader Info: " + "\n" + response);
                 }
                 // Captures the rest of the line after the label. For "Product Name: ABC\r\n", Trim
