@@ -193,8 +193,8 @@ namespace windowsClubProject{
             catch (Exception ex)
             {
                 LogLevels.InfoOnChange(log, "reader 1 error", ex.Message, "Error accessing COM Port." + Environment.NewLine + ex.Message);
-                ReaderPort.Close();
-                ReaderPort.Dispose();
+                ReaderPort?.Close();
+                ReaderPort?.Dispose();
                 ReaderPort = null;
                 portOpen = false;
                 cardReaderFault = true;

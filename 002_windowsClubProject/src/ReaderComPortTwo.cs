@@ -187,8 +187,8 @@ namespace windowsClubProject{
             catch (Exception ex)
             {
                 LogLevels.InfoOnChange(log, "reader 2 error", ex.Message, "Error accessing COM Port." + Environment.NewLine + ex.Message);
-                ReaderPort.Close();
-                ReaderPort.Dispose();
+                ReaderPort?.Close();
+                ReaderPort?.Dispose();
                 ReaderPort = null;
                 portOpen = false;
                 cardReaderFault = true;
