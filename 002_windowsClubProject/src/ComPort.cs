@@ -707,11 +707,11 @@ namespace windowsClubProject
                                         log.Info(System.Text.Encoding.Default.GetString(txBuffer));
                                         byte[] rx = new byte[2];
                                         // Reply byte 0 equal to 0x01 sets
-                                        // SwipeReceived.activationCheck; any other first byte sets
-                                        // activationCheckAbort.
+                                        // SwipeReceived.activationCheck; any other first byte, or
+                                        // no reply, sets activationCheckAbort.
                                         rx = SendMessageToDockWaitForResponce(txBuffer, 0);
                                         log.Info("Message response : " + BitConverter.ToString(rx));
-                                        if (rx[0] == 0x01)
+                                        if (rx.Length != 0 && rx[0] == 0x01)
                                         {
                                             log.Info("Message transmission success");
                                             SwipeReceived.activationCheck = true;
