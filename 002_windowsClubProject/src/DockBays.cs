@@ -37,7 +37,7 @@ namespace windowsClubProject
         {
             do
             {
-                long tickNow = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                long tickNow = Environment.TickCount64;
 
                 if (ComPort.dockType != ComPort.DOCKTYPE_NONE)
                 {
