@@ -2076,8 +2076,8 @@ namespace windowsClubProject
                     keyboardInput += c;
                 }
             }
-            // Each key pushes the clear 3 s further on. Before StartServices keyTimer is null, so
-            // the text is then not cleared on a timer.
+            // Each key pushes the clear 3 s further on. Before StartServices and after
+            // CloseAllThreads keyTimer is null, so the text is then not cleared on a timer.
             keyTimer?.Change(3000, Timeout.Infinite); // clear any stale text after 3 seconds
         }
 
@@ -2161,6 +2161,8 @@ namespace windowsClubProject
                 secondTimer?.Dispose();
                 hourTimer?.Dispose();
                 deleteOldFileTimer?.Dispose();
+                keyTimer?.Dispose();
+                keyTimer = null;
                 log.Info("Threads set to close");
             }
             catch (Exception exc)
