@@ -1799,13 +1799,12 @@ namespace windowsClubProject
                             Array.Copy(HIDDockSettingsMessageSlave, 0, writeBuffer, 1, 64);
                             HIDDockSettingsSlave = false;
                         }
-                        else if (HIDDockDFU)
+                        else if (HIDDockDFUSlave)
                         {
-                            // HIDDockDFU is the master's flag too; whichever thread reaches it
-                            // first sends it and clears it.
+                            // Only the slave's own flag; HIDDockDFU is for the master.
                             log.Debug("HID MK4 SLAVE - Send HIDDockDFU");
                             FillCommand(writeBuffer, 1);
-                            HIDDockDFU = false;
+                            HIDDockDFUSlave = false;
                         }
                         else
                         {
@@ -2077,8 +2076,8 @@ namespace windowsClubProject
                     keyboardInput += c;
                 }
             }
-            // Each key pushes the clear 3 s further on. Before StartServices keyTimer is null, so
-            // the text is then not cleared on a timer.
+            // Each key pushes the clear 3 s further on. Before StartServices and after
+            // CloseAllThreads keyTimer is null, so the text is then not cleared on a timer.
             keyTimer?.Change(3000, Timeout.Infinite); // clear any stale text after 3 seconds
         }
 
@@ -2162,6 +2161,8 @@ namespace windowsClubProject
                 secondTimer?.Dispose();
                 hourTimer?.Dispose();
                 deleteOldFileTimer?.Dispose();
+                keyTimer?.Dispose();
+                keyTimer = null;
                 log.Info("Threads set to close");
             }
             catch (Exception exc)

@@ -193,8 +193,8 @@ namespace windowsClubProject{
             catch (Exception ex)
             {
                 LogLevels.InfoOnChange(log, "reader 1 error", ex.Message, "Error accessing COM Port." + Environment.NewLine + ex.Message);
-                ReaderPort.Close();
-                ReaderPort.Dispose();
+                ReaderPort?.Close();
+                ReaderPort?.Dispose();
                 ReaderPort = null;
                 portOpen = false;
                 cardReaderFault = true;
@@ -243,9 +243,9 @@ namespace windowsClubProject{
                 string response = "";
                 while (ReaderPort.BytesToRead > 0)
                 {
-                    // Each read overwrites response, so the match below sees only the last chunk
+                    // Each read is appended to response, so the match below sees every chunk
                     // read.
-                    response = ReaderPort.ReadExisting().ToString();
+                    response += ReaderPort.ReadExisting().ToString();
                     log.Info($@"Swipe Reader Info: " + "\n" + response);
                 }
                 // The "." stops at a line feed and Trim removes a trailing carriage return. For
