@@ -15,7 +15,7 @@ using System.Text.Json.Serialization;
 namespace BribeRo.Updates;
 
 /// <summary>
-/// 24.22.34 : the update choices the Software tab on the settings form edits, and the pure
+/// the update choices the Software tab on the settings form edits, and the pure
 /// rules behind them, next to WindowsUpdateState and UpdaterStatus they belong with
 ///
 /// The updater keeps what it needs on disk:
@@ -25,16 +25,16 @@ namespace BribeRo.Updates;
 /// </summary>
 public static class WindowsUpdates
 {
-    /// <summary>24.22.34 : the production feed</summary>
+    /// <summary>the production feed</summary>
     public const string FeedUrl = "https://updates.example/club-windows/";
 
-    /// <summary>24.22.34 : the Authenticode subject every download is held to</summary>
+    /// <summary>the Authenticode subject every download is held to</summary>
     public const string Publisher = "MELRITO LIMITED";
 
     public const string ServiceName = "MelvizaUpdater";
     public const string UpdaterExe = "BribeRo.Updater.exe";
 
-    /// <summary>24.22.34 : the policy, written where a group policy object would write it</summary>
+    /// <summary>the policy, written where a group policy object would write it</summary>
     public const string PolicyKey = @"SOFTWARE\Policies\melriTo\Club MELVIZA";
     public const string PolicyValue = "AutoUpdate";
 
@@ -51,11 +51,11 @@ public static class WindowsUpdates
     public const string ChannelFileName = "update-channel.txt";
     public const string RequestFileName = "update-requested";
 
-    /// <summary>24.22.56 : band-downloading in the data folder</summary>
+    /// <summary>band-downloading in the data folder</summary>
     public const string BusyFileName = "band-downloading";
     public const string StatusFileName = "status.json";
 
-    /// <summary>24.22.56 : how long the band-downloading file is believed</summary>
+    /// <summary>how long the band-downloading file is believed</summary>
     public static readonly TimeSpan BusyFresh = TimeSpan.FromMinutes(3);
 
     /// <summary>
@@ -66,15 +66,15 @@ public static class WindowsUpdates
     public static string UpdaterFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ServiceName);
     public static string StatusFile => Path.Combine(UpdaterFolder, StatusFileName);
 
-    /// <summary>24.22.34 : anything that is not pilot is stable</summary>
+    /// <summary>anything that is not pilot is stable</summary>
     public static string ParseChannel(string text) =>
         (text ?? "").Trim().ToLowerInvariant() == Pilot ? Pilot : Stable;
 
-    /// <summary>24.22.34 : accepts "9.4.24.18" as well as a plain "9.4.24" - missing parts become 0</summary>
+    /// <summary>accepts "9.4.24.18" as well as a plain "9.4.24" - missing parts become 0</summary>
     public static Version ParseVersion(string text) =>
         Version.TryParse((text ?? "").Trim(), out Version v) ? new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0)) : null;
 
-    /// <summary>24.22.34 : whether a feed's version is newer than what the dock runs</summary>
+    /// <summary>whether a feed's version is newer than what the dock runs</summary>
     public static bool IsNewer(string offered, string installed)
     {
         Version o = ParseVersion(offered);
@@ -85,7 +85,7 @@ public static class WindowsUpdates
         return i == null || o > i;
     }
 
-    /// <summary>24.22.34 : reads a feed's channel file, rejecting one without a version, a path inside the feed or a SHA-256</summary>
+    /// <summary>reads a feed's channel file, rejecting one without a version, a path inside the feed or a SHA-256</summary>
     public static ChannelFile ParseChannelFile(string json)
     {
         // Property names match case-insensitively. Malformed JSON throws JsonException from the
@@ -103,7 +103,7 @@ public static class WindowsUpdates
     }
 }
 
-/// <summary>24.22.34 : the channel file in each feed - the version offered, its file and its hash</summary>
+/// <summary>the channel file in each feed - the version offered, its file and its hash</summary>
 public sealed class ChannelFile
 {
     [JsonPropertyName("version")] public string Version { get; set; }
@@ -111,7 +111,7 @@ public sealed class ChannelFile
     [JsonPropertyName("sha256")] public string Sha256 { get; set; }
 }
 
-/// <summary>24.22.34 : what the updater last found, read from its status file - null when
+/// <summary>what the updater last found, read from its status file - null when
 /// the file is missing or unreadable</summary>
 public sealed class UpdaterStatus
 {
