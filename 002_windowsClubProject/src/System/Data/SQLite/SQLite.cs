@@ -1,4 +1,4 @@
-// 24.21.41 : a System.Data.SQLite facade over Microsoft.Data.Sqlite - the same
+// a System.Data.SQLite facade over Microsoft.Data.Sqlite - the same
 // constructors, ExecuteNonQuery/ExecuteScalar/ExecuteReader, the reader's [name] and
 // [ordinal] indexers (which return object values) and SQLiteDataAdapter(sql, conn).Fill(),
 // so callers written against System.Data.SQLite keep working unchanged.
@@ -57,7 +57,7 @@ namespace System.Data.SQLite
     {
         internal readonly SqliteCommand Inner;
 
-        /// <summary>24.21.43 : the command-text constructor, on the given connection</summary>
+        /// <summary>the command-text constructor, on the given connection</summary>
         public SQLiteCommand(string commandText, SQLiteConnection connection)
             : this(connection.Inner.CreateCommand())
         {
@@ -104,7 +104,7 @@ namespace System.Data.SQLite
             return new SQLiteDataReader(Inner.ExecuteReader());
         }
 
-        /// <summary>24.21.42 : passes the behavior on, so a CloseConnection reader closes
+        /// <summary>passes the behavior on, so a CloseConnection reader closes
         /// its connection when it is closed</summary>
         public SQLiteDataReader ExecuteReader(CommandBehavior behavior)
         {
@@ -191,7 +191,7 @@ namespace System.Data.SQLite
         private readonly string commandText;
         private readonly SQLiteConnection connection;
 
-        /// <summary>24.21.42 : System.Data.SQLite's SQLiteDataAdapter pattern: a reader
+        /// <summary>System.Data.SQLite's SQLiteDataAdapter pattern: a reader
         /// into the caller's table.</summary>
         public SQLiteDataAdapter(string commandText, SQLiteConnection connection)
         {
@@ -203,7 +203,7 @@ namespace System.Data.SQLite
         /// connection's state - returns the number of rows added</summary>
         public int Fill(DataTable table)
         {
-            // 24.21.43 : a connection opened here is closed here
+            // a connection opened here is closed here
             bool whoOpenedConnection = false;
             // Records whether this call opened the connection, so a connection the caller already
             // had open stays open afterwards.
