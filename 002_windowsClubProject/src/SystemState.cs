@@ -52,7 +52,7 @@ namespace windowsClubProject
         /// Seconds timestamp of the latest pass that saw low disk. The 10-minute cool-down is
         /// counted from this value.
         /// </summary>
-        private static long outOfMemoryTime;
+        private static long lowDiskTime;
 
         public static void CheckSystemPerformance()
         {
@@ -96,7 +96,7 @@ namespace windowsClubProject
                         MainForm.hardDriveLow = true;
                         DownloadManager.HIDPauseDownload = long.MaxValue;
                         ComPort.activeBandPauseDownloadCount = 32767; // Pause band downloads
-                        outOfMemoryTime = System.DateTime.Now.Ticks / 10000000;
+                        lowDiskTime = System.DateTime.Now.Ticks / 10000000;
                         log.Debug("Hard drive space too low, downloads paused and warning displayed");
 
                     }
@@ -108,7 +108,7 @@ namespace windowsClubProject
                         // at second 1601 it lifts.
                         if ((freeSpaceInMb > 200) && MainForm.hardDriveLow)
                         {
-                            if (seconds > (outOfMemoryTime + 600))
+                            if (seconds > (lowDiskTime + 600))
                             {
                                 MainForm.hardDriveLow = false;
                                 DownloadManager.HIDPauseDownload = 0;
