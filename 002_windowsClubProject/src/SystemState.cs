@@ -67,9 +67,9 @@ namespace windowsClubProject
                     cpuValue = Platform.PlatformServices.System.CpuPercent();
                     ramValue = Platform.PlatformServices.System.AvailableRamMb();
 
-                    DriveInfo c = new DriveInfo(AppPaths.Root);
+                    DriveInfo drive = new DriveInfo(AppPaths.Root);
                     // Converts bytes to whole MB, truncating: 52,428,799 bytes gives 49.
-                    freeSpaceInMb = c.AvailableFreeSpace / 1024 / 1024;
+                    freeSpaceInMb = drive.AvailableFreeSpace / 1024 / 1024;
 
                     // Time in seconds - the HD warning's 10-minute cool-down
                     long seconds = System.DateTime.Now.Ticks / 10000000;
@@ -267,10 +267,10 @@ namespace windowsClubProject
                 catch { }
             }
 
-            float myFloat = directorySize;
-            myFloat = myFloat / 1024 / 1024;
+            float size = directorySize;
+            size = size / 1024 / 1024;
 
-            return myFloat;
+            return size;
         }
     }
 }
