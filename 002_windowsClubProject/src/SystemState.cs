@@ -72,7 +72,7 @@ namespace windowsClubProject
                     freeSpaceInMb = drive.AvailableFreeSpace / 1024 / 1024;
 
                     // Time in seconds - the HD warning's 10-minute cool-down
-                    long seconds = System.DateTime.Now.Ticks / 10000000;
+                    long seconds = System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
 
                     // The same flag gates the later housekeeping block, so both parts run on the
                     // same pass.
@@ -95,8 +95,8 @@ namespace windowsClubProject
                         if (!MainForm.hardDriveLow) { slackPost.SendMessageToSlack("Hard disc < 50MB ", false, "dock_software_alerts"); }
                         MainForm.hardDriveLow = true;
                         DownloadManager.HIDPauseDownload = long.MaxValue;
-                        ComPort.activeBandPauseDownloadCount = 32767; // Pause band downloads
-                        lowDiskTime = System.DateTime.Now.Ticks / 10000000;
+                        ComPort.activeBandPauseDownloadCount = short.MaxValue; // Pause band downloads
+                        lowDiskTime = System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
                         log.Debug("Hard drive space too low, downloads paused and warning displayed");
 
                     }
