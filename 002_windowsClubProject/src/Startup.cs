@@ -51,8 +51,7 @@ namespace windowsClubProject
             BasicConfigurator.Configure(LogManager.GetRepository(System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Startup).Assembly), appender);
 
             // The first read of Default loads settings.json; Program reads uiLanguage next
-            var settings = Properties.Settings.Default;
-            LogLevels.Apply(settings.traceLogging);
+            LogLevels.Apply(Properties.Settings.Default.traceLogging);
             log.Info("Starting, data folder " + AppPaths.Root);
         }
 
