@@ -124,22 +124,22 @@ sealed class UpdateRunner
         // A null status or a missing Installing version means no install is outstanding.
         if (status?.Installing is null) return;
 
-        var now = InstalledVersion();
+        var installed = InstalledVersion();
         // The versions are compared after ParseVersion rather than as text.
-        if (WindowsUpdates.ParseVersion(now) == WindowsUpdates.ParseVersion(status.Installing))
+        if (WindowsUpdates.ParseVersion(installed) == WindowsUpdates.ParseVersion(status.Installing))
         {
-            Log($"updated from {status.InstallingFrom} to {now}");
+            Log($"updated from {status.InstallingFrom} to {installed}");
             status.State = "up-to-date";
             status.Message = null;
         }
         else
         {
-            Log($"update failed; still on {now} ({status.Installing} did not install: " +
+            Log($"update failed; still on {installed} ({status.Installing} did not install: " +
                 @"see C:\ProgramData\MelvizaUpdater\msiexec.log)");
             status.State = "failed";
             status.Message = $"{status.Installing} did not install";
         }
-        status.Installed = now;
+        status.Installed = installed;
         // Clearing Installing keeps the next start from settling the same install again.
         status.Installing = null;
         status.InstallingFrom = null;
