@@ -189,9 +189,7 @@ sealed class UpdateRunner
             status.State = "disabled";
             status.Message = "turned off by the PC's administrator";
             WriteStatus(status);
-            const string off = "automatic updates are turned off on this PC by its administrator; " +
-                               "still on " + "{0}";
-            var turnedOff = string.Format(off, installed);
+            var turnedOff = $"automatic updates are turned off on this PC by its administrator; still on {installed}";
             // A requested check always logs its outcome, even a repeated one; scheduled checks log
             // only changes.
             if (requested) Log(turnedOff);
@@ -216,8 +214,7 @@ sealed class UpdateRunner
             status.State = "offline";
             status.Message = ex.Message;
             WriteStatus(status);
-            const string offline = "could not read the update repository (no internet?); still on " + "{0}";
-            var offlineLine = string.Format(offline, installed);
+            var offlineLine = $"could not read the update repository (no internet?); still on {installed}";
             if (requested) Log($"{offlineLine} ({ex.Message})");
             else LogOnce(offlineLine);
             return;
@@ -228,8 +225,7 @@ sealed class UpdateRunner
         {
             status.State = "up-to-date";
             WriteStatus(status);
-            const string upToDate = "up to date (" + "{0}" + ", " + "{1}" + " channel)";
-            var upToDateLine = string.Format(upToDate, installed, channel);
+            var upToDateLine = $"up to date ({installed}, {channel} channel)";
             if (requested) Log(upToDateLine);
             else LogOnce(upToDateLine);
             return;
