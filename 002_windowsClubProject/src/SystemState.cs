@@ -52,7 +52,7 @@ namespace windowsClubProject
         /// Seconds timestamp of the latest pass that saw low disk. The 10-minute cool-down is
         /// counted from this value.
         /// </summary>
-        private static long outOfMemoryTime;
+        private static long lowDiskTime;
 
         public static void CheckSystemPerformance()
         {
@@ -67,12 +67,12 @@ namespace windowsClubProject
                     cpuValue = Platform.PlatformServices.System.CpuPercent();
                     ramValue = Platform.PlatformServices.System.AvailableRamMb();
 
-                    DriveInfo c = new DriveInfo(AppPaths.Root);
+                    DriveInfo drive = new DriveInfo(AppPaths.Root);
                     // Converts bytes to whole MB, truncating: 52,428,799 bytes gives 49.
-                    freeSpaceInMb = c.AvailableFreeSpace / 1024 / 1024;
+                    freeSpaceInMb = drive.AvailableFreeSpace / 1024 / 1024;
 
                     // Time in seconds - the HD warning's 10-minute cool-down
-                    long seconds = System.DateTime.Now.Ticks / 10000000;
+                    long seconds = System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
 
                     // The same flag gates the later housekeeping block, so both parts run on the
                     // same pass.
@@ -95,8 +95,8 @@ namespace windowsClubProject
                         if (!MainForm.hardDriveLow) { slackPost.SendMessageToSlack("Hard disc < 50MB ", false, "dock_software_alerts"); }
                         MainForm.hardDriveLow = true;
                         DownloadManager.HIDPauseDownload = long.MaxValue;
-                        ComPort.activeBandPauseDownloadCount = 32767; // Pause band downloads
-                        outOfMemoryTime = System.DateTime.Now.Ticks / 10000000;
+                        ComPort.activeBandPauseDownloadCount = short.MaxValue; // Pause band downloads
+                        lowDiskTime = System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
                         log.Debug("Hard drive space too low, downloads paused and warning displayed");
 
                     }
@@ -108,7 +108,7 @@ namespace windowsClubProject
                         // at second 1601 it lifts.
                         if ((freeSpaceInMb > 200) && MainForm.hardDriveLow)
                         {
-                            if (seconds > (outOfMemoryTime + 600))
+                            if (seconds > (lowDiskTime + 600))
                             {
                                 MainForm.hardDriveLow = false;
                                 DownloadManager.HIDPauseDownload = 0;
@@ -267,10 +267,10 @@ namespace windowsClubProject
                 catch { }
             }
 
-            float myFloat = directorySize;
-            myFloat = myFloat / 1024 / 1024;
+            float size = directorySize;
+            size = size / 1024 / 1024;
 
-            return myFloat;
+            return size;
         }
     }
 }

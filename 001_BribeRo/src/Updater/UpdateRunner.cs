@@ -124,22 +124,22 @@ sealed class UpdateRunner
         // A null status or a missing Installing version means no install is outstanding.
         if (status?.Installing is null) return;
 
-        var now = InstalledVersion();
+        var installed = InstalledVersion();
         // The versions are compared after ParseVersion rather than as text.
-        if (WindowsUpdates.ParseVersion(now) == WindowsUpdates.ParseVersion(status.Installing))
+        if (WindowsUpdates.ParseVersion(installed) == WindowsUpdates.ParseVersion(status.Installing))
         {
-            Log($"updated from {status.InstallingFrom} to {now}");
+            Log($"updated from {status.InstallingFrom} to {installed}");
             status.State = "up-to-date";
             status.Message = null;
         }
         else
         {
-            Log($"update failed; still on {now} ({status.Installing} did not install: " +
+            Log($"update failed; still on {installed} ({status.Installing} did not install: " +
                 @"see C:\ProgramData\MelvizaUpdater\msiexec.log)");
             status.State = "failed";
             status.Message = $"{status.Installing} did not install";
         }
-        status.Installed = now;
+        status.Installed = installed;
         // Clearing Installing keeps the next start from settling the same install again.
         status.Installing = null;
         status.InstallingFrom = null;
@@ -189,9 +189,7 @@ sealed class UpdateRunner
             status.State = "disabled";
             status.Message = "turned off by the PC's administrator";
             WriteStatus(status);
-            const string off = "automatic updates are turned off on this PC by its administrator; " +
-                               "still on " + "{0}";
-            var turnedOff = string.Format(off, installed);
+            var turnedOff = $"automatic updates are turned off on this PC by its administrator; still on {installed}";
             // A requested check always logs its outcome, even a repeated one; scheduled checks log
             // only changes.
             if (requested) Log(turnedOff);
@@ -216,8 +214,7 @@ sealed class UpdateRunner
             status.State = "offline";
             status.Message = ex.Message;
             WriteStatus(status);
-            const string offline = "could not read the update repository (no internet?); still on " + "{0}";
-            var offlineLine = string.Format(offline, installed);
+            var offlineLine = $"could not read the update repository (no internet?); still on {installed}";
             if (requested) Log($"{offlineLine} ({ex.Message})");
             else LogOnce(offlineLine);
             return;
@@ -228,8 +225,7 @@ sealed class UpdateRunner
         {
             status.State = "up-to-date";
             WriteStatus(status);
-            const string upToDate = "up to date (" + "{0}" + ", " + "{1}" + " channel)";
-            var upToDateLine = string.Format(upToDate, installed, channel);
+            var upToDateLine = $"up to date ({installed}, {channel} channel)";
             if (requested) Log(upToDateLine);
             else LogOnce(upToDateLine);
             return;
