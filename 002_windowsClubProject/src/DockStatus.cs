@@ -55,7 +55,7 @@ namespace windowsClubProject
                 bandCount = Convert.ToInt16(dockStatusData[6]);
 
                 dockStatus = dockStatusData[7];
-                ComPort.bayState = (byte)dockStatusData[7];
+                ComPort.bayState = dockStatusData[7];
                 // Two-byte values take the first byte as low: 10 02 gives 0x0210 = 528.
                 dockVoltage = BitConverter.ToInt16(new byte[] { dockStatusData[8], dockStatusData[9] }, 0);
                 dockCurrent = BitConverter.ToInt16(new byte[] { dockStatusData[10], dockStatusData[11] }, 0);
@@ -149,8 +149,8 @@ namespace windowsClubProject
                 // 839 / 83.865 ≈ 10.00.
                 dockVoltage = BitConverter.ToInt16(new byte[] { dockStatusData[3], dockStatusData[2] }, 0);
                 dockVoltage2 = BitConverter.ToInt16(new byte[] { dockStatusData[5], dockStatusData[4] }, 0);
-                dockStatus = (byte)dockStatusData[6];
-                ComPort.bayState = (byte)dockStatusData[6];
+                dockStatus = dockStatusData[6];
+                ComPort.bayState = dockStatusData[6];
                 ComPort.dockDownloadChannel = Convert.ToInt16(dockStatusData[7]);
                 ComPort.rfChannel = Convert.ToInt16(dockStatusData[8]);
                 {
