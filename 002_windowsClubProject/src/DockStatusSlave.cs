@@ -55,9 +55,9 @@ namespace windowsClubProject
                     MainForm.RequestUpdateSlavePowerImage(2);
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                log.Info("Error parsing SLAVE dock status data" + ex3.Message);
+                log.Info("Error parsing SLAVE dock status data" + ex.Message);
             }
         }
 
