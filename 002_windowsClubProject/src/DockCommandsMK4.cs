@@ -35,8 +35,8 @@ namespace windowsClubProject
         ------------------------------------------------------------------*/
         public static bool ActivateBandMK4(byte[] peerAddress, string user_Id, string swipeTime)
         {
-            byte[] pbTime = new byte[2];
-            byte[] poolType = new byte[50];
+            byte[] poolLengthBytes = new byte[2];
+            byte[] userIdBytes = new byte[50];
             byte[] activationTime = new byte[25];
             byte[] filler = new byte[150];
             byte[] tFilter = new byte[10];
@@ -47,11 +47,11 @@ namespace windowsClubProject
 
             {
                 // Low byte first on a little-endian host: 250 becomes FA 00 and 500 becomes F4 01.
-                pbTime[0] = BitConverter.GetBytes(poolLengthConv)[0];
-                pbTime[1] = BitConverter.GetBytes(poolLengthConv)[1];
+                poolLengthBytes[0] = BitConverter.GetBytes(poolLengthConv)[0];
+                poolLengthBytes[1] = BitConverter.GetBytes(poolLengthConv)[1];
             }
 
-            log.Info("Check pool length conversion = " + BitConverter.ToString(pbTime, 0, 2));
+            log.Info("Check pool length conversion = " + BitConverter.ToString(poolLengthBytes, 0, 2));
 
             // tFilter holds the gyro on/off flag in byte 0, fixed values 4 and 2 in bytes 1 and 2,
             // and the MI on/off flag in byte 3; bytes 4–9 stay zero.
@@ -83,7 +83,7 @@ namespace windowsClubProject
                 // they run into the next field. Shorter strings leave the remainder zero from the
                 // buffer clear, non-ASCII characters become '?', and a null string throws before
                 // anything is queued.
-                poolType = Encoding.ASCII.GetBytes(user_Id);
+                userIdBytes = Encoding.ASCII.GetBytes(user_Id);
                 activationTime = Encoding.ASCII.GetBytes(swipeTime);
                 // Filler is all 0xFF.
                 for (int i = 0; i < 150; i++)
@@ -114,8 +114,8 @@ namespace windowsClubProject
                 MainForm.HIDCommandMessage[8] = HIDCommands.ACTIVATE_BAND_COMMAND;
                 // Fixed parameter value 30, also written at byte 2 of the serial layout.
                 MainForm.HIDCommandMessage[9] = 30;
-                Array.Copy(pbTime, 0, MainForm.HIDCommandMessage, 10, pbTime.Length);
-                Array.Copy(poolType, 0, MainForm.HIDCommandMessage, 12, poolType.Length);
+                Array.Copy(poolLengthBytes, 0, MainForm.HIDCommandMessage, 10, poolLengthBytes.Length);
+                Array.Copy(userIdBytes, 0, MainForm.HIDCommandMessage, 12, userIdBytes.Length);
                 Array.Copy(activationTime, 0, MainForm.HIDCommandMessage, 12 + 50, activationTime.Length);
                 Array.Copy(tFilter, 0, MainForm.HIDCommandMessage, 12 + 50 + 25, tFilter.Length);
                 Array.Copy(filler, 0, MainForm.HIDCommandMessage, 12 + 50 + 25 + 10, filler.Length);
@@ -149,8 +149,8 @@ namespace windowsClubProject
                 ComPort.mk4CommandMessage[1] = MK4_BAND_COMMAND.COMMAND_ACTIVATE_BAND;
                 ComPort.mk4CommandMessage[2] = 30;
 
-                Array.Copy(pbTime, 0, ComPort.mk4CommandMessage, 3, pbTime.Length);
-                Array.Copy(poolType, 0, ComPort.mk4CommandMessage, 5, poolType.Length);
+                Array.Copy(poolLengthBytes, 0, ComPort.mk4CommandMessage, 3, poolLengthBytes.Length);
+                Array.Copy(userIdBytes, 0, ComPort.mk4CommandMessage, 5, userIdBytes.Length);
                 Array.Copy(activationTime, 0, ComPort.mk4CommandMessage, 5 + 50, activationTime.Length);
                 Array.Copy(tFilter, 0, ComPort.mk4CommandMessage, 5 + 50 + 25, tFilter.Length);
                 Array.Copy(filler, 0, ComPort.mk4CommandMessage, 5 + 50 + 25 + 10, filler.Length);
@@ -472,11 +472,11 @@ namespace windowsClubProject
 
                 if (MainForm.HIDCommandSet) return false;
 
-                byte[] poolType = new byte[25];
+                byte[] timeStampBytes = new byte[25];
                 // The format yields 25 characters: 19 for date and time, a space, the signed hour
                 // offset from zz and a literal 00. UtcNow always gives +0000, and '/' and ':' are
                 // the current culture's separators.
-                poolType = Encoding.ASCII.GetBytes(DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss zz00"));
+                timeStampBytes = Encoding.ASCII.GetBytes(DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss zz00"));
 
                 MainForm.HIDCommandMessage[0] = HIDCommands.OFF_COMPUTER_BAND;
 
@@ -492,7 +492,7 @@ namespace windowsClubProject
                 MainForm.HIDCommandMessage[13] = Convert.ToByte(blockCount);
 
 
-                Array.Copy(poolType, 0, MainForm.HIDCommandMessage, 14, poolType.Length);
+                Array.Copy(timeStampBytes, 0, MainForm.HIDCommandMessage, 14, timeStampBytes.Length);
 
                 MainForm.HIDCommandSet = true;
 
@@ -504,11 +504,11 @@ namespace windowsClubProject
 
                 if (ComPort.mk4Command) return false;
 
-                byte[] poolType = new byte[25];
+                byte[] timeStampBytes = new byte[25];
                 // Local time here, so the offset is the host's: UTC+10 gives +1000 and UTC-5 gives
                 // -0500. A half-hour zone such as UTC+5:30 is written +0500, because zz supplies
                 // only whole hours.
-                poolType = Encoding.ASCII.GetBytes(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss zz00"));
+                timeStampBytes = Encoding.ASCII.GetBytes(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss zz00"));
 
                 // Cleared first so no bytes from a previous, longer command remain after the
                 // terminator.
@@ -524,7 +524,7 @@ namespace windowsClubProject
                 ComPort.mk4CommandMessage[6] = Convert.ToByte(blockCount);
 
 
-                Array.Copy(poolType, 0, ComPort.mk4CommandMessage, 7, poolType.Length);
+                Array.Copy(timeStampBytes, 0, ComPort.mk4CommandMessage, 7, timeStampBytes.Length);
                 ComPort.mk4CommandMessage[32] = 0;
 
                 ComPort.mk4Command = true;
