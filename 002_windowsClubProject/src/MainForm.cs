@@ -1680,7 +1680,7 @@ namespace windowsClubProject
                             else writeBuffer[2] = 1;
                             writeBuffer[3] = System.Convert.ToByte(Settings.Default.dutySetting); // Added message fields for byte 3 to set squeeze pressure level from 2-9
                             for (uint i = 4; i < 65; i++)
-                                writeBuffer[i] = (byte)255;
+                                writeBuffer[i] = 255;
                         }
 
                         // write and read - read blocks for up to a second,
@@ -1853,7 +1853,7 @@ namespace windowsClubProject
             buffer[0] = 0;
             buffer[1] = command;
             for (uint i = 2; i < 65; i++)
-                buffer[i] = (byte)255;
+                buffer[i] = 255;
         }
         
         /// <summary>
