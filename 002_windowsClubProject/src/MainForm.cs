@@ -1113,13 +1113,13 @@ namespace windowsClubProject
                 {
                     if (a.SequenceEqual(last[j].peerAddress))
                     {
-                        if (ValuesSimilarDouble(newData[i].battery, last[j].battery, 0.1))
+                        if (ValuesDifferDouble(newData[i].battery, last[j].battery, 0.1))
                             answer = false;
 
-                        if (ValuesSimilarDouble(newData[i].power, last[j].power, 0.1))
+                        if (ValuesDifferDouble(newData[i].power, last[j].power, 0.1))
                             answer = false;
 
-                        if (ValuesSimilarDouble(newData[i].pressure, last[j].pressure, 10))
+                        if (ValuesDifferDouble(newData[i].pressure, last[j].pressure, 10))
                             answer = false;
                     }
                 }
@@ -1127,7 +1127,7 @@ namespace windowsClubProject
             return answer;
         }
 
-        private static bool ValuesSimilarDouble(double A, double B, double delta)
+        private static bool ValuesDifferDouble(double A, double B, double delta)
         {
             // True when A and B differ by more than delta. For example, 3.7 and 3.85 with delta
             // 0.1 give true, which counts as a failure above.
