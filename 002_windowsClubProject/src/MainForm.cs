@@ -1586,7 +1586,7 @@ namespace windowsClubProject
                                 // then 7 + 40 * 64 = 2567, then 7 + 41 * 64 = 2631. The last
                                 // packet therefore always comes from 2631, and 42 extras start at
                                 // 7.
-                                actualCommandPos = 7 + (42 - HIDCommandExtraPackets) * 64;
+                                actualCommandPos = 7 + (HIDCommands.ACTIVATE_COMMAND_PACKET_COUNT - HIDCommandExtraPackets) * 64;
                             }
                             // copy next 64 byte package to write buffer
                             writeBuffer[0] = 0;
