@@ -2087,11 +2087,11 @@ namespace windowsClubProject
             log.Info("ENTER KEY PRESSED");
             bool testMode = false;
 
-            string text;
+            string swipeText;
             lock (keyLock)
             {
                 // Taken and cleared in one step, so a key arriving meanwhile starts a new string.
-                text = keyboardInput;
+                swipeText = keyboardInput;
                 keyboardInput = "";
             }
 
@@ -2099,15 +2099,15 @@ namespace windowsClubProject
             int.TryParse(Settings.Default.pool_ID, out int pool);
             // A pool_ID that is not a number parses as 0, which is not one of the listed pools, so
             // the text goes through.
-            if ((pool == 2921 | pool == 2922 | pool == 3027) && text.StartsWith("%")) testMode = true;
+            if ((pool == 2921 | pool == 2922 | pool == 3027) && swipeText.StartsWith("%")) testMode = true;
 
             if (testMode == false)
             {
-                if (text.Length > 0)
+                if (swipeText.Length > 0)
                 {
-                    log.Info("Swipe string = " + LogSafe.Card(text));
+                    log.Info("Swipe string = " + LogSafe.Card(swipeText));
                     // Handed to the swipe thread in upper case, as a card swipe would be.
-                    SwipeReceived.keyboardInput = text.ToUpper();
+                    SwipeReceived.keyboardInput = swipeText.ToUpper();
                 }
                 else
                 {
