@@ -1113,13 +1113,13 @@ namespace windowsClubProject
                 {
                     if (a.SequenceEqual(last[j].peerAddress))
                     {
-                        if (ValuesSimilarDouble(newData[i].battery, last[j].battery, 0.1))
+                        if (ValuesDifferDouble(newData[i].battery, last[j].battery, 0.1))
                             answer = false;
 
-                        if (ValuesSimilarDouble(newData[i].power, last[j].power, 0.1))
+                        if (ValuesDifferDouble(newData[i].power, last[j].power, 0.1))
                             answer = false;
 
-                        if (ValuesSimilarDouble(newData[i].pressure, last[j].pressure, 10))
+                        if (ValuesDifferDouble(newData[i].pressure, last[j].pressure, 10))
                             answer = false;
                     }
                 }
@@ -1127,7 +1127,7 @@ namespace windowsClubProject
             return answer;
         }
 
-        private static bool ValuesSimilarDouble(double A, double B, double delta)
+        private static bool ValuesDifferDouble(double A, double B, double delta)
         {
             // True when A and B differ by more than delta. For example, 3.7 and 3.85 with delta
             // 0.1 give true, which counts as a failure above.
@@ -1586,7 +1586,7 @@ namespace windowsClubProject
                                 // then 7 + 40 * 64 = 2567, then 7 + 41 * 64 = 2631. The last
                                 // packet therefore always comes from 2631, and 42 extras start at
                                 // 7.
-                                actualCommandPos = 7 + (42 - HIDCommandExtraPackets) * 64;
+                                actualCommandPos = 7 + (HIDCommands.ACTIVATE_COMMAND_PACKET_COUNT - HIDCommandExtraPackets) * 64;
                             }
                             // copy next 64 byte package to write buffer
                             writeBuffer[0] = 0;
@@ -1680,7 +1680,7 @@ namespace windowsClubProject
                             else writeBuffer[2] = 1;
                             writeBuffer[3] = System.Convert.ToByte(Settings.Default.dutySetting); // Added message fields for byte 3 to set squeeze pressure level from 2-9
                             for (uint i = 4; i < 65; i++)
-                                writeBuffer[i] = (byte)255;
+                                writeBuffer[i] = 255;
                         }
 
                         // write and read - read blocks for up to a second,
@@ -1853,7 +1853,7 @@ namespace windowsClubProject
             buffer[0] = 0;
             buffer[1] = command;
             for (uint i = 2; i < 65; i++)
-                buffer[i] = (byte)255;
+                buffer[i] = 255;
         }
         
         /// <summary>
@@ -2087,11 +2087,11 @@ namespace windowsClubProject
             log.Info("ENTER KEY PRESSED");
             bool testMode = false;
 
-            string text;
+            string swipeText;
             lock (keyLock)
             {
                 // Taken and cleared in one step, so a key arriving meanwhile starts a new string.
-                text = keyboardInput;
+                swipeText = keyboardInput;
                 keyboardInput = "";
             }
 
@@ -2099,15 +2099,15 @@ namespace windowsClubProject
             int.TryParse(Settings.Default.pool_ID, out int pool);
             // A pool_ID that is not a number parses as 0, which is not one of the listed pools, so
             // the text goes through.
-            if ((pool == 2921 | pool == 2922 | pool == 3027) && text.StartsWith("%")) testMode = true;
+            if ((pool == 2921 | pool == 2922 | pool == 3027) && swipeText.StartsWith("%")) testMode = true;
 
             if (testMode == false)
             {
-                if (text.Length > 0)
+                if (swipeText.Length > 0)
                 {
-                    log.Info("Swipe string = " + LogSafe.Card(text));
+                    log.Info("Swipe string = " + LogSafe.Card(swipeText));
                     // Handed to the swipe thread in upper case, as a card swipe would be.
-                    SwipeReceived.keyboardInput = text.ToUpper();
+                    SwipeReceived.keyboardInput = swipeText.ToUpper();
                 }
                 else
                 {
