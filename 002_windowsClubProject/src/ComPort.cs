@@ -749,7 +749,7 @@ namespace windowsClubProject
                                 // up to 255, so mk4MessageLength must be 63 or less.
                                 MK4MessageExtension(mk4MessageLength);
                                 byte len = (byte)(mk4MessageLength * 4);
-                                byte[] msgSwim = { 0x50, 0x4D, (byte)len, 0x00 };
+                                byte[] msgSwim = { 0x50, 0x4D, len, 0x00 };
                                 byte[] txBuffer = new byte[len + 4];
                                 Buffer.BlockCopy(msgSwim, 0, txBuffer, 0, 4);
                                 Buffer.BlockCopy(mk4CommandMessage, 0, txBuffer, 4, len);
@@ -912,7 +912,7 @@ namespace windowsClubProject
 
             // Clears leftover input so only the reply to this probe is compared.
             Port.DiscardInBuffer();
-            byte[] cmd = { (byte)0x49, (byte)0x4D, (byte)0x33, (byte)0x00 };
+            byte[] cmd = { 0x49, 0x4D, 0x33, 0x00 };
             Port.Write(cmd, 0, 4);
             byte[] rxBytes = ReadByte(0);
 
