@@ -39,7 +39,7 @@ namespace windowsClubProject
 
 
         public static string dockPort = "";
-        public static int dockType = 0; // 0 = not found, 3 = MK3 dock, 4 = MK4 dock
+        public static int dockType = DOCKTYPE_NONE; // 0 = not found, 3 = MK3 dock, 4 = MK4 dock
         public const int DOCKTYPE_NONE = 0;
         /// <summary>
         /// A non-zero value is a pending activation request. The value 255 sends the clear form of
