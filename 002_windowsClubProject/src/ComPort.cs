@@ -1478,7 +1478,7 @@ namespace windowsClubProject
             string legacyId = "";
             string metaFilePath = "";
 
-            string seaId = "";
+            string macAddress = "";
             int useCount = 0;
 
             // List all meta files in the download directory, to look for any matching a docked band
@@ -1491,21 +1491,21 @@ namespace windowsClubProject
                     if (dockType == 4)
                     {
 
-                        seaId = BitConverter.ToString(BSD[i].peerAddress, 0, 6);
-                        metaFilePath = downloadPath + "/" + seaId + "meta.bin";
+                        macAddress = BitConverter.ToString(BSD[i].peerAddress, 0, 6);
+                        metaFilePath = downloadPath + "/" + macAddress + "meta.bin";
 
                         if (((BSD[i].mode == 0) & (Path.GetFileName(file) == Path.GetFileName(metaFilePath))))
                         {
 
 
-                            log.Info(string.Format("Finished download match for {0}, and meta file {1}", seaId, metaFilePath));
+                            log.Info(string.Format("Finished download match for {0}, and meta file {1}", macAddress, metaFilePath));
                             CommonFunctions.DeleteFile(metaFilePath);
                             // The upload name uses the band's use count minus one, for example
                             // AA-BB-CC-DD-EE-FF_4.bin when timesUsed is 5.
                             useCount = BSD[i].timesUsed - 1;
                             string timeStampString = DateTime.Now.ToString(" yyyy-MM-dd HH.mm.ss");
-                            newPath = uploadPath + "/" + seaId + "_" + useCount.ToString() + ".bin";
-                            oldPath = downloadPath + "/" + seaId + ".bin";
+                            newPath = uploadPath + "/" + macAddress + "_" + useCount.ToString() + ".bin";
+                            oldPath = downloadPath + "/" + macAddress + ".bin";
                             CommonFunctions.MoveFile(oldPath, newPath);
                             // Ends the search for this meta file only; the outer loop goes on to
                             // the next file.
