@@ -376,7 +376,6 @@ namespace windowsClubProject
 
                                 log.Info("User data command message");
                                 laneDisplayInfo[0] = 21;
-                                byte[] dummy = new byte[20];
                                 string rxByteString = BitConverter.ToString(SendMessageToDockWaitForResponce(laneDisplayInfo, 0), 0);
                                 log.Info("Lane data responce : " + rxByteString);
                                 // Cleared after one attempt whether or not the dock answered, so
@@ -1380,7 +1379,6 @@ namespace windowsClubProject
 
 
                 string downloadSessionLegacyID = CommonFunctions.GenerateLegacyID(BSD[update].serial, BSD[update].bandID);
-                string timeStampString = BSD[update].timesUsed.ToString();
 
                 downloadFilename = downloadPath + "/" + downloadSessionLegacyID + ".bin";
                 downloadMetaFilename = downloadPath + "/" + downloadSessionLegacyID + "meta.bin";
@@ -1503,7 +1501,6 @@ namespace windowsClubProject
                             // The upload name uses the band's use count minus one, for example
                             // AA-BB-CC-DD-EE-FF_4.bin when timesUsed is 5.
                             useCount = BSD[i].timesUsed - 1;
-                            string timeStampString = DateTime.Now.ToString(" yyyy-MM-dd HH.mm.ss");
                             newPath = uploadPath + "/" + macAddress + "_" + useCount.ToString() + ".bin";
                             oldPath = downloadPath + "/" + macAddress + ".bin";
                             CommonFunctions.MoveFile(oldPath, newPath);
