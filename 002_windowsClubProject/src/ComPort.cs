@@ -39,7 +39,7 @@ namespace windowsClubProject
 
 
         public static string dockPort = "";
-        public static int dockType = 0; // 0 = not found, 3 = MK3 dock, 4 = MK4 dock
+        public static int dockType = DOCKTYPE_NONE; // 0 = not found, 3 = MK3 dock, 4 = MK4 dock
         public const int DOCKTYPE_NONE = 0;
         /// <summary>
         /// A non-zero value is a pending activation request. The value 255 sends the clear form of
@@ -376,7 +376,6 @@ namespace windowsClubProject
 
                                 log.Info("User data command message");
                                 laneDisplayInfo[0] = 21;
-                                byte[] dummy = new byte[20];
                                 string rxByteString = BitConverter.ToString(SendMessageToDockWaitForResponce(laneDisplayInfo, 0), 0);
                                 log.Info("Lane data responce : " + rxByteString);
                                 // Cleared after one attempt whether or not the dock answered, so
@@ -749,7 +748,7 @@ namespace windowsClubProject
                                 // up to 255, so mk4MessageLength must be 63 or less.
                                 MK4MessageExtension(mk4MessageLength);
                                 byte len = (byte)(mk4MessageLength * 4);
-                                byte[] msgSwim = { 0x50, 0x4D, (byte)len, 0x00 };
+                                byte[] msgSwim = { 0x50, 0x4D, len, 0x00 };
                                 byte[] txBuffer = new byte[len + 4];
                                 Buffer.BlockCopy(msgSwim, 0, txBuffer, 0, 4);
                                 Buffer.BlockCopy(mk4CommandMessage, 0, txBuffer, 4, len);
@@ -912,7 +911,7 @@ namespace windowsClubProject
 
             // Clears leftover input so only the reply to this probe is compared.
             Port.DiscardInBuffer();
-            byte[] cmd = { (byte)0x49, (byte)0x4D, (byte)0x33, (byte)0x00 };
+            byte[] cmd = { 0x49, 0x4D, 0x33, 0x00 };
             Port.Write(cmd, 0, 4);
             byte[] rxBytes = ReadByte(0);
 
@@ -1380,7 +1379,6 @@ namespace windowsClubProject
 
 
                 string downloadSessionLegacyID = CommonFunctions.GenerateLegacyID(BSD[update].serial, BSD[update].bandID);
-                string timeStampString = BSD[update].timesUsed.ToString();
 
                 downloadFilename = downloadPath + "/" + downloadSessionLegacyID + ".bin";
                 downloadMetaFilename = downloadPath + "/" + downloadSessionLegacyID + "meta.bin";
@@ -1478,7 +1476,7 @@ namespace windowsClubProject
             string legacyId = "";
             string metaFilePath = "";
 
-            string seaId = "";
+            string macAddress = "";
             int useCount = 0;
 
             // List all meta files in the download directory, to look for any matching a docked band
@@ -1491,21 +1489,20 @@ namespace windowsClubProject
                     if (dockType == 4)
                     {
 
-                        seaId = BitConverter.ToString(BSD[i].peerAddress, 0, 6);
-                        metaFilePath = downloadPath + "/" + seaId + "meta.bin";
+                        macAddress = BitConverter.ToString(BSD[i].peerAddress, 0, 6);
+                        metaFilePath = downloadPath + "/" + macAddress + "meta.bin";
 
                         if (((BSD[i].mode == 0) & (Path.GetFileName(file) == Path.GetFileName(metaFilePath))))
                         {
 
 
-                            log.Info(string.Format("Finished download match for {0}, and meta file {1}", seaId, metaFilePath));
+                            log.Info(string.Format("Finished download match for {0}, and meta file {1}", macAddress, metaFilePath));
                             CommonFunctions.DeleteFile(metaFilePath);
                             // The upload name uses the band's use count minus one, for example
                             // AA-BB-CC-DD-EE-FF_4.bin when timesUsed is 5.
                             useCount = BSD[i].timesUsed - 1;
-                            string timeStampString = DateTime.Now.ToString(" yyyy-MM-dd HH.mm.ss");
-                            newPath = uploadPath + "/" + seaId + "_" + useCount.ToString() + ".bin";
-                            oldPath = downloadPath + "/" + seaId + ".bin";
+                            newPath = uploadPath + "/" + macAddress + "_" + useCount.ToString() + ".bin";
+                            oldPath = downloadPath + "/" + macAddress + ".bin";
                             CommonFunctions.MoveFile(oldPath, newPath);
                             // Ends the search for this meta file only; the outer loop goes on to
                             // the next file.
