@@ -142,11 +142,10 @@ namespace windowsClubProject
             int dataLength = 11; // bytes per tower per entry
 
             long currentTime;
-            DateTime dt = DateTime.Now;
             // Milliseconds counted from DateTime's epoch in local time. This is the same unit as
             // the age and activeTime stored on legacy entries, so differences between them are
             // plain milliseconds.
-            currentTime = dt.Ticks / TimeSpan.TicksPerMillisecond;
+            currentTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
             // start looping backwards to avoid an exception
             for (index = BSD.Count - 1; index >= 0; index--)
@@ -408,8 +407,7 @@ namespace windowsClubProject
 
             // record the local time at which arrays are cleared of stale data.
             long currentTime;
-            DateTime dt = DateTime.Now;
-            currentTime = dt.Ticks / TimeSpan.TicksPerMillisecond;
+            currentTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
             // clear the band status data array.
             BSD.Clear();

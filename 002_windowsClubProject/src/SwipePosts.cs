@@ -114,8 +114,6 @@ namespace windowsClubProject
                 else if (swipe_text == "Band Activation Failed")
                     swipeCode = "6";
 
-                var bandId = band_id;
-
                 var dockSerial = DockStatus.serial.ToString();
 
                 var postData = "";
@@ -131,7 +129,7 @@ namespace windowsClubProject
                 postData += "serialNumber=" + dockSerial + "&";
 
                 if (!MainForm.HIDAttachedState)
-                    postData += "activeBandID=" + bandId + "&";
+                    postData += "activeBandID=" + band_id + "&";
 
                 postData += "activeBandUser=" + user_id + "&";
 
