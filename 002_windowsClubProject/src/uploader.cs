@@ -102,7 +102,7 @@ namespace windowsClubProject
 
                         // userId is the pool_ID setting, a fixed literal and the row's user_id
                         // joined together.
-                        JObject x = new JObject(
+                        JObject headerJson = new JObject(
                             new JProperty("userId", Properties.Settings.Default.pool_ID + "222S" + user_id),
                             new JProperty("bandId", band_id),
                             new JProperty("dockSerial", DockStatus.serial.ToString()),
@@ -113,7 +113,7 @@ namespace windowsClubProject
                             new JProperty("bandVersion", band_type)
 
                             );
-                        string jsonCard = x.ToString();
+                        string jsonCard = headerJson.ToString();
                         log.Info(LogSafe.JsonCard(jsonCard, "userId"));
                         // The JSON is copied into a fixed 1000-byte header, and the bytes after it
                         // stay zero.
