@@ -432,8 +432,8 @@ namespace windowsClubProject
             // little-endian host BitConverter.ToInt16 reads the first packet byte as the high
             // byte.
             byte[] hold16 = new byte[2];
-            byte[] hold32 = new byte[2];
-            byte[] relayPeerHold = new byte[2];
+            byte[] timesUsedHold = new byte[2];
+            byte[] chargeCurrentHold = new byte[2];
 
             // The cast to long keeps a huge block count from overflowing the product. Example: a
             // 310-byte packet has 290 bytes after the header; one block of 240 fits, but two
@@ -464,8 +464,8 @@ namespace windowsClubProject
 
                 // timesUsed, big-endian in entry bytes 20 and 21. The personal layout rereads it
                 // from bytes 22 and 23.
-                hold32[0] = data[endOfBandDataPtr + 21];
-                hold32[1] = data[endOfBandDataPtr + 20];
+                timesUsedHold[0] = data[endOfBandDataPtr + 21];
+                timesUsedHold[1] = data[endOfBandDataPtr + 20];
 
                 // The raw mode byte picks the branch below before any block check. A listed band
                 // whose raw mode marks it as a lane display or recording band still lands in that
@@ -507,8 +507,8 @@ namespace windowsClubProject
                 // temperature.
                 if (ParseBandStatus.personalBandTest)
                 {
-                    hold32[0] = data[endOfBandDataPtr + 23];
-                    hold32[1] = data[endOfBandDataPtr + 22];
+                    timesUsedHold[0] = data[endOfBandDataPtr + 23];
+                    timesUsedHold[1] = data[endOfBandDataPtr + 22];
 
                     BandData entry;
                     entry = new BandData
@@ -525,7 +525,7 @@ namespace windowsClubProject
                         EOR = Convert.ToInt16(data[endOfBandDataPtr + 19]),
                         p2Count = Convert.ToInt16(data[endOfBandDataPtr + 20]),
                         
-                        timesUsed = BitConverter.ToInt16(hold32, 0),
+                        timesUsed = BitConverter.ToInt16(timesUsedHold, 0),
                         version = Convert.ToInt16(data[endOfBandDataPtr + 24]),
                         battery = CommonFunctions.ConvertToVoltageNRF52Shift(Convert.ToInt16(data[endOfBandDataPtr + 16]), 0.5, 6143, 16),
                         power = CommonFunctions.ConvertToVoltageNRF52Shift(Convert.ToInt16(data[endOfBandDataPtr + 15]), 0.5, 0, 64),
@@ -551,8 +551,8 @@ namespace windowsClubProject
                     hold16b[0] = data[endOfBandDataPtr + 13];
                     hold16b[1] = data[endOfBandDataPtr + 12];
 
-                    relayPeerHold[0] = data[endOfBandDataPtr + 15];
-                    relayPeerHold[1] = data[endOfBandDataPtr + 14];
+                    chargeCurrentHold[0] = data[endOfBandDataPtr + 15];
+                    chargeCurrentHold[1] = data[endOfBandDataPtr + 14];
 
                     // The relay address in entry bytes 19 to 24 is what identifies a lane display
                     // entry in LDSD.
@@ -571,7 +571,7 @@ namespace windowsClubProject
                         batteryVoltage = BitConverter.ToInt16(hold16, 0),
                         mode = Convert.ToInt16(data[endOfBandDataPtr + 11]),
                         systemVoltage = BitConverter.ToInt16(hold16b, 0),
-                        chargeCurrent = BitConverter.ToInt16(relayPeerHold, 0),
+                        chargeCurrent = BitConverter.ToInt16(chargeCurrentHold, 0),
                         coilVoltage = Convert.ToInt16(data[endOfBandDataPtr + 16]),
                         SSRsetting = Convert.ToInt16(data[endOfBandDataPtr + 17]),
                         version = Convert.ToInt16(data[endOfBandDataPtr + 18]),
@@ -652,7 +652,7 @@ namespace windowsClubProject
                         BIT = data[endOfBandDataPtr + 16],
                         EOR = Convert.ToInt16(data[endOfBandDataPtr + 18]),
                         p2Count = Convert.ToInt16(data[endOfBandDataPtr + 19]),
-                        timesUsed = BitConverter.ToInt16(hold32, 0),
+                        timesUsed = BitConverter.ToInt16(timesUsedHold, 0),
                         version = Convert.ToInt16(data[endOfBandDataPtr + 24]),
                         battery = CommonFunctions.ConvertToVoltageNRF52Shift(Convert.ToInt16(data[endOfBandDataPtr + 10]), 0.5, 6143, 16),
                         power = CommonFunctions.ConvertToVoltageNRF52Shift(Convert.ToInt16(data[endOfBandDataPtr + 9]), 0.5, 0, 64),
@@ -997,7 +997,7 @@ namespace windowsClubProject
         {
             LogLevels.Trace(log, "HID - Check for bin files to move...");
             int n = 0;
-            string success;
+            string uploadFilePath;
             string finishBandPeerAddress = "";
             string metaStatusFile = "";
             string actualMetaFilePath = "";
@@ -1022,8 +1022,8 @@ namespace windowsClubProject
                         // Example: peer 01-02-03-04-05-06 with timesUsed 8 moves
                         // 01-02-03-04-05-06.bin to 01-02-03-04-05-06_7.bin in the upload folder.
                         finishBandUsed = BSD[n].timesUsed - 1;
-                        success = MainForm.uploadPath + "/" + finishBandPeerAddress + "_" + finishBandUsed.ToString() + ".bin";
-                        CommonFunctions.MoveFile(MainForm.downloadPath + "/" + finishBandPeerAddress + ".bin", success);
+                        uploadFilePath = MainForm.uploadPath + "/" + finishBandPeerAddress + "_" + finishBandUsed.ToString() + ".bin";
+                        CommonFunctions.MoveFile(MainForm.downloadPath + "/" + finishBandPeerAddress + ".bin", uploadFilePath);
                         break;
                     }
                 }
