@@ -661,7 +661,7 @@ namespace windowsClubProject
         /// </summary>
         public static Tuple<bool, bool> IsBandBlocked(string bandToCheck)
         {
-            bool duplicate = false;
+            bool blocked = false;
             bool inWarranty = false;
             int count = 0;
             SQLiteConnection sess = null;
@@ -687,12 +687,12 @@ namespace windowsClubProject
             }
             if (count > 0)
             {
-                duplicate = true;
+                blocked = true;
             }
             // Called even when the band is not blocked; with no matching row IsBandInWarranty
             // yields false, so the pair is then (false, false).
             inWarranty = IsBandInWarranty(bandToCheck);
-            return Tuple.Create(duplicate, inWarranty);
+            return Tuple.Create(blocked, inWarranty);
         }
         /// <summary>
         /// Inserts a new blocked_bands row with the given warranty flag and current local time; it
@@ -773,7 +773,7 @@ namespace windowsClubProject
         /// </summary>
         public static Tuple<bool, int, string, string, DateTime, int, string> GetSwipeData()
         {
-            bool dataChanged = false;
+            bool found = false;
             int session_data_id = 0;
             string user_id = "";
             string band_id = "";
@@ -806,7 +806,7 @@ namespace windowsClubProject
                         date_created = Convert.ToDateTime(r["date_created"]);
                         swipe_posted = Convert.ToInt32(r["swipe_posted"]);
                         swipe_text = (string)r["swipe_text"];
-                        dataChanged = true;
+                        found = true;
                     }
                     r.Close();
                     r.Dispose();
@@ -823,7 +823,7 @@ namespace windowsClubProject
             }
             // When nothing was read, date_created is the current local time rather than a stored
             // value.
-            return Tuple.Create(dataChanged, session_data_id, user_id, band_id, date_created, swipe_posted, swipe_text);
+            return Tuple.Create(found, session_data_id, user_id, band_id, date_created, swipe_posted, swipe_text);
         }
 
 
@@ -1091,25 +1091,25 @@ namespace windowsClubProject
         {
             try
             {
-                string peerFilePosted = AppPaths.Root + @"/Posted/";
-                string peerFileDownload = AppPaths.Root + @"/Download/";
-                string peerFileUpload = AppPaths.Root + @"/Upload/";
+                string postedFolder = AppPaths.Root + @"/Posted/";
+                string downloadFolder = AppPaths.Root + @"/Download/";
+                string uploadFolder = AppPaths.Root + @"/Upload/";
                 // One exception stops the whole method: a missing Posted folder throws from
                 // GetFiles, and Download and Upload are then left untouched.
-                DirectoryInfo dir = new DirectoryInfo(peerFilePosted);
-                foreach (FileInfo file in dir.GetFiles())
+                DirectoryInfo postedDir = new DirectoryInfo(postedFolder);
+                foreach (FileInfo file in postedDir.GetFiles())
                 {
                     file.Delete();
                     log.Info("Deleted files in Posted");
                 }
-                DirectoryInfo dir1 = new DirectoryInfo(peerFileDownload);
-                foreach (FileInfo file in dir1.GetFiles())
+                DirectoryInfo downloadDir = new DirectoryInfo(downloadFolder);
+                foreach (FileInfo file in downloadDir.GetFiles())
                 {
                     file.Delete();
                     log.Info("Deleted files in Download");
                 }
-                DirectoryInfo dir2 = new DirectoryInfo(peerFileUpload);
-                foreach (FileInfo file in dir2.GetFiles())
+                DirectoryInfo uploadDir = new DirectoryInfo(uploadFolder);
+                foreach (FileInfo file in uploadDir.GetFiles())
                 {
                     file.Delete();
                     log.Info("Deleted files in Upload");
@@ -1129,8 +1129,8 @@ namespace windowsClubProject
         {
             try
             {
-                string peerFilePosted = AppPaths.Root + @"/Posted/";
-                DirectoryInfo dir = new DirectoryInfo(peerFilePosted);
+                string postedFolder = AppPaths.Root + @"/Posted/";
+                DirectoryInfo dir = new DirectoryInfo(postedFolder);
                 foreach (FileInfo file in dir.GetFiles())
                 {
                     file.Delete();
@@ -1424,11 +1424,11 @@ namespace windowsClubProject
                 log.Info(count.ToString() + " duplicate row(s) detected");
                 // The "delete" prefix is six characters, which DeleteSessionDataRowActivationOK
                 // strips off again.
-                string newString = "delete" + bandToCheck;
-                log.Info("Delete duplicate row = " + newString);
+                string deleteCommand = "delete" + bandToCheck;
+                log.Info("Delete duplicate row = " + deleteCommand);
                 // The prompt flag is passed through so a silent check also deletes silently; true
                 // is returned even though any redocked rows remain.
-                DeleteSessionDataRowActivationOK(newString, showSwipePrompt);
+                DeleteSessionDataRowActivationOK(deleteCommand, showSwipePrompt);
             }
             else
             {
