@@ -541,10 +541,9 @@ namespace windowsClubProject
                     using (StreamReader streamReader = new(fileStream))
                     {
                         var bands = JArray.Parse(streamReader.ReadToEnd());
-                        var jarayLengthCount = bands.Count;
                         // The JSON length is added to whatever Count holds, including 0 when the
                         // database query failed.
-                        Count = Count + jarayLengthCount;
+                        Count = Count + bands.Count;
                     }
                 }
             }
@@ -1355,10 +1354,9 @@ namespace windowsClubProject
         /// </summary>
         public static void RemoveSessionDataUserID()
         {
-            DateTime now = DateTime.Now;
             // The cut-off is 30 days before the current local time, in the same year-first layout
             // used for date_docked.
-            DateTime inputDate = now.AddDays(-30);
+            DateTime inputDate = DateTime.Now.AddDays(-30);
             string inputDateString = inputDate.ToString("yyyy/MM/dd HH:mm:ss zz00");
 
             SQLiteConnection sess = null;
