@@ -161,11 +161,11 @@ public class ApiActiveWristband
         try
         {
             log.Info("Creating active_wristbands JSON");
-            string dockDetailsJsonFile = AppPaths.Root + "/active_wristbands.json";
+            string activeWristbandsJsonFile = AppPaths.Root + "/active_wristbands.json";
             // Writing a temporary file and then moving it over the target replaces the file in one
             // step, so it is never read half-written.
-            File.WriteAllText(dockDetailsJsonFile + ".tmp", jsonMessage);
-            File.Move(dockDetailsJsonFile + ".tmp", dockDetailsJsonFile, overwrite: true);
+            File.WriteAllText(activeWristbandsJsonFile + ".tmp", jsonMessage);
+            File.Move(activeWristbandsJsonFile + ".tmp", activeWristbandsJsonFile, overwrite: true);
         }
         catch (Exception ex)
         {
@@ -265,7 +265,7 @@ public class ApiCommand
 
             if (adminAPIResponse.ContainsKey("adminRequestAgeMinutes"))
             {
-                string adminRequestAgeMinutes = (string)adminAPIResponse["adminRequestAgeMinutes"];
+                _ = (string)adminAPIResponse["adminRequestAgeMinutes"];
             }
 
             if (adminAPIResponse.ContainsKey("adminRequestorName"))
