@@ -66,21 +66,20 @@ namespace windowsClubProject
                     {
                         log.Info("url: " + url);
 
-                        HttpContent responseContent = response.Content;
                         log.Info("Config API Response Code: " + ((int)response.StatusCode));
 
                         // The body is read before the status is checked, so error responses are
                         // also read in full, although only an OK body is used.
-                        string response2 = await responseContent.ReadAsStringAsync();
+                        string responseText = await response.Content.ReadAsStringAsync();
 
                         // The body is logged through LogSafe.Json with the names of the two fields
                         // that ParseJson unprotects as secrets. ParseJson catches its own
                         // exceptions, so 200 here means the server answered OK, not that every
                         // setting was applied.
-                        if (response.StatusCode == HttpStatusCode.OK && response2 != null)
+                        if (response.StatusCode == HttpStatusCode.OK && responseText != null)
                         {
-                            log.Info("Config API Result: " + LogSafe.Json(response2, "accessToken", "healthPostApiKey"));
-                            ParseJson(response2);
+                            log.Info("Config API Result: " + LogSafe.Json(responseText, "accessToken", "healthPostApiKey"));
+                            ParseJson(responseText);
                             Properties.Settings.Default.Save();
                             CommonFunctions.updatePoolSettingsJson();
                             code = 200;

@@ -125,9 +125,8 @@ namespace windowsClubProject
                     request.Headers.Authorization = MelvizaHttp.PoolAuth();
                     using CancellationTokenSource timeout = new(TimeSpan.FromMilliseconds(5000));
                     using HttpResponseMessage response = await MelvizaHttp.Client.SendAsync(request, timeout.Token);
-                    HttpContent responseStream = response.Content;
                     log.Info("User Lookup Response Code: " + ((int)response.StatusCode).ToString());
-                    myResult = (await responseStream.ReadAsStringAsync());
+                    myResult = (await response.Content.ReadAsStringAsync());
                     // Only a 200 reply is parsed; other statuses are logged, and myResult keeps
                     // the body text, which the "New User" checks below still compare against.
                     if ((response.StatusCode == HttpStatusCode.OK) && myResult != null)
