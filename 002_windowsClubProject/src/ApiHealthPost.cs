@@ -82,9 +82,7 @@ namespace windowsClubProject
 
                     // When this check fails, no post is attempted and lastMessageUpdate is left
                     // unchanged, so the first passing check after a long outage posts at once.
-                    bool DockAndInternetStatusIsOK = CommonFunctions.CheckDockAndInternetStatusIsOK();
-
-                    if (DockAndInternetStatusIsOK)
+                    if (CommonFunctions.CheckDockAndInternetStatusIsOK())
                     {
 
                             // Measured from the end of the previous post attempt, whatever status
@@ -171,7 +169,7 @@ namespace windowsClubProject
 
                 // The explicit int conversion throws when dockStatusMessageId is missing or not
                 // numeric. The catch below handles it, so no command runs in that case.
-                var MessageId = (int)o["dockStatusMessageId"];
+                _ = (int)o["dockStatusMessageId"];
 
                 // A dockCommand that is not a JSON object throws on this cast, while an absent one
                 // gives null and takes the early return.
@@ -222,7 +220,6 @@ namespace windowsClubProject
             int result = 0;
             string rDescription = "";
             string rResponse = "";
-            string str = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss");
             // The request message is disposed when the block ends, which is after the status,
             // reason and body have been copied out of the result.
             using (var cl = new HttpRequestMessage(HttpMethod.Post, "https://dock.melviza.example/health"))
@@ -236,7 +233,6 @@ namespace windowsClubProject
                 // pool authorisation helper.
                 cl.Headers.TryAddWithoutValidation("x-api-key", Settings.Default.xAPIKey);
                 cl.Headers.Authorization = MelvizaHttp.PoolAuth();
-                str = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss");
                 // BuildJson returns an empty string when building fails. Nothing is posted then,
                 // and like a failed post the attempt waits for the next interval.
                 data = BuildJson();
@@ -263,8 +259,8 @@ namespace windowsClubProject
                 rResponse = completed.Body;
 
                 log.Info("New Health Post Status code = " + result);
-                log.Info("New Health Post Status description = " + rDescription.ToString());
-                log.Info("New Health Post Response = " + rResponse.ToString());
+                log.Info("New Health Post Status description = " + rDescription);
+                log.Info("New Health Post Response = " + rResponse);
 
 
                 // Only 201 counts as success, and only its body is parsed. The 400, 401 and 0
@@ -272,7 +268,7 @@ namespace windowsClubProject
                 if (result == 201)
                 {
                     log.Info("NEW HEALTH POST SUCCESS");
-                    ParseJson(rResponse.ToString());
+                    ParseJson(rResponse);
                 }
                 else if (result == 400)
                 {
