@@ -222,17 +222,17 @@ namespace windowsClubProject
             string rResponse = "";
             // The request message is disposed when the block ends, which is after the status,
             // reason and body have been copied out of the result.
-            using (var cl = new HttpRequestMessage(HttpMethod.Post, "https://dock.melviza.example/health"))
+            using (var request = new HttpRequestMessage(HttpMethod.Post, "https://dock.melviza.example/health"))
             {
 
                 string data;
 
-                cl.Headers.UserAgent.ParseAdd("Docking Station");
-                cl.Headers.TryAddWithoutValidation("Accept-Charset", "UTF-8");
+                request.Headers.UserAgent.ParseAdd("Docking Station");
+                request.Headers.TryAddWithoutValidation("Accept-Charset", "UTF-8");
                 // The API key comes from settings, and the Authorization header is supplied by the
                 // pool authorisation helper.
-                cl.Headers.TryAddWithoutValidation("x-api-key", Settings.Default.xAPIKey);
-                cl.Headers.Authorization = MelvizaHttp.PoolAuth();
+                request.Headers.TryAddWithoutValidation("x-api-key", Settings.Default.xAPIKey);
+                request.Headers.Authorization = MelvizaHttp.PoolAuth();
                 // BuildJson returns an empty string when building fails. Nothing is posted then,
                 // and like a failed post the attempt waits for the next interval.
                 data = BuildJson();
@@ -243,10 +243,10 @@ namespace windowsClubProject
                 }
                 // The body is sent as UTF-8 bytes, which matches the Accept-Charset header set
                 // above.
-                cl.Content = new ByteArrayContent(new UTF8Encoding().GetBytes(data));
-                cl.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                request.Content = new ByteArrayContent(new UTF8Encoding().GetBytes(data));
+                request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-                MelvizaHttp.Result completed = MelvizaHttp.Send(cl, TimeSpan.FromMilliseconds(3000));
+                MelvizaHttp.Result completed = MelvizaHttp.Send(request, TimeSpan.FromMilliseconds(3000));
 
 
                 // A transport error is only logged. The status, reason and body the result carries
@@ -316,9 +316,9 @@ namespace windowsClubProject
             var status = "";
 
 
-            // Despite its name, this holds milliseconds since the Unix epoch, so statusDate is
-            // sent in milliseconds.
-            long UnixTimeSeconds = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+            // This holds milliseconds since the Unix epoch, so statusDate is sent in
+            // milliseconds.
+            long unixTimeMilliseconds = DateTimeOffset.Now.ToUnixTimeMilliseconds();
 
             // StandardName gives the zone's standard-time name even while daylight saving is in
             // effect.
@@ -335,8 +335,8 @@ namespace windowsClubProject
                 // "0.0", so 12.34 is sent as "12.3". The secondary dock sends a single space for
                 // its unused fields. patchCheckDate is blank unless managedPc is set and a date is
                 // recorded, and traceLoggingUntil is sent in UTC.
-                JObject btsJobj = new JObject(
-                    new JProperty("statusDate", UnixTimeSeconds),
+                JObject report = new JObject(
+                    new JProperty("statusDate", unixTimeMilliseconds),
                     new JProperty("accessToken", windowsClubProject.Platform.DockAuth.HasToken ? null : Settings.Default.access_Token),
                     new JProperty("poolId", Settings.Default.pool_ID),
                     new JProperty("errorMessage", ComposeErrorText()),
@@ -545,11 +545,11 @@ namespace windowsClubProject
                 // receives no such key rather than a null value.
                 if (windowsClubProject.Platform.DockAuth.HasToken)
                 {
-                    btsJobj.Remove("accessToken");
+                    report.Remove("accessToken");
                 }
 
                 // JObject.ToString produces indented JSON.
-                status = btsJobj.ToString();
+                status = report.ToString();
 
 
             }
