@@ -114,10 +114,10 @@ namespace windowsClubProject
             else if (str.StartsWith("disabledebug")) setDebugMode(false);
             else if (str == "enablekiosk") setKioskMode(true);
             else if (str == "disablekiosk") setKioskMode(false);
-            // 24.21.62 : daily log upload on and off
+            // daily log upload on and off
             else if (str == "enabledailylogs") windowsClubProject.Platform.DailyLogUpload.Set(true);
             else if (str == "disabledailylogs") windowsClubProject.Platform.DailyLogUpload.Set(false);
-            // 24.21.48 : the manager's control of the TeamViewer patch check
+            // the manager's control of the TeamViewer patch check
             else if (str == "managedpcon") windowsClubProject.Platform.PatchCheck.SetManaged(true, adminName);
             else if (str == "managedpcoff") windowsClubProject.Platform.PatchCheck.SetManaged(false, adminName);
             else if (str == "patchcheck") windowsClubProject.Platform.PatchCheck.RunNow();
@@ -431,7 +431,7 @@ namespace windowsClubProject
             LogLevels.SetTrace(state);
         }
 
-        /// <summary>24.21.60 : the setting is saved, but kiosk mode is applied on Ubuntu only - Windows ignores it.</summary>
+        /// <summary>the setting is saved, but kiosk mode is applied on Ubuntu only - Windows ignores it.</summary>
         public static void setKioskMode(bool state)
         {
             Properties.Settings.Default.kioskMode = state;
