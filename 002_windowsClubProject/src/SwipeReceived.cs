@@ -129,11 +129,11 @@ namespace windowsClubProject
             
             swipeTime = DateTime.Now;
 
-            bool leisurebac5 = false;
+            bool mk4LegacyMode = false;
 
-            // MK4 legacy mode expects a HID-attached dock; leisurebac5 is passed to every database
+            // MK4 legacy mode expects a HID-attached dock; mk4LegacyMode is passed to every database
             // row and also skips the legacy duplicate check.
-            if (Properties.Settings.Default.dockLegacyMode == "MK4") { leisurebac5 = true; }
+            if (Properties.Settings.Default.dockLegacyMode == "MK4") { mk4LegacyMode = true; }
 
             // Example: a swipe at 12:00:03 after one accepted at 12:00:00 gives 3 seconds and is
             // turned away with the too-soon message.
@@ -158,7 +158,7 @@ namespace windowsClubProject
                         log.Info("Swipe while the docking station needs signing in: no band activated");
                         MainForm.RequestUpdateInfoLabel("This docking station needs signing in." + Environment.NewLine
                                                         + "Please ask a member of staff.", 6000);
-                        DatabaseQueries.WriteSwipeToDatabase("Docking station needs signing in", 0, 0, "", 0, swipeData, leisurebac5, myUTCTime, 0);
+                        DatabaseQueries.WriteSwipeToDatabase("Docking station needs signing in", 0, 0, "", 0, swipeData, mk4LegacyMode, myUTCTime, 0);
                         lastSwipeTime = System.DateTime.Now;
                         return;
                     }
@@ -199,11 +199,11 @@ namespace windowsClubProject
 
                     // & binds tighter than |, so this reads: no band, or MK4 mode without a HID
                     // dock attached.
-                    if (swipedBand.peerAddress == null | leisurebac5 & !MainForm.HIDAttachedState)
+                    if (swipedBand.peerAddress == null | mk4LegacyMode & !MainForm.HIDAttachedState)
                     {
                         log.Info("No available bands to activate");
                         MainForm.RequestUpdateInfoLabel(ResxFiles.GlobalStrings.NoBandText, 5000);
-                        DatabaseQueries.WriteSwipeToDatabase("No Bands Available", 0, 0, "", 0, swipeData, leisurebac5, myUTCTime, 0);
+                        DatabaseQueries.WriteSwipeToDatabase("No Bands Available", 0, 0, "", 0, swipeData, mk4LegacyMode, myUTCTime, 0);
                     }
                     else if (MainForm.HIDAttachedState && Properties.Settings.Default.dockLegacyMode != "MK4")
                     {
@@ -258,14 +258,14 @@ namespace windowsClubProject
 
                         // The duplicate check, keyed by the ID GenerateLegacyID builds from serial
                         // and band number, runs only outside MK4 mode.
-                        if (!leisurebac5)
+                        if (!mk4LegacyMode)
                         {
                             DatabaseQueries.CheckForActiveDuplicate(CommonFunctions.GenerateLegacyID(swipedBandSerial, swipedBandID));
                         }
 
                         // On an MK3 dock WaitForBandActivationNew returns true at once, so the row
                         // reads Band Activated OK as soon as the request is queued.
-                        DatabaseQueries.WriteSwipeToDatabase(bandDataActive, swipedBandSerial, swipedBandID, strPeer, swipedBandVersion, swipeData, leisurebac5, myUTCTime, timesUsed);
+                        DatabaseQueries.WriteSwipeToDatabase(bandDataActive, swipedBandSerial, swipedBandID, strPeer, swipedBandVersion, swipeData, mk4LegacyMode, myUTCTime, timesUsed);
                     }
                 }
                 else
