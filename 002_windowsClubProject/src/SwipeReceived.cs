@@ -314,8 +314,7 @@ namespace windowsClubProject
                     {
 
                         returnResult = true;
-                        string peerAddressString = BitConverter.ToString(peerAddress, 0, 6);
-                        log.Debug("HID MK4 - Confirmed wristband is now active - " + peerAddressString);
+                        log.Debug("HID MK4 - Confirmed wristband is now active - " + BitConverter.ToString(peerAddress, 0, 6));
                         break;
                     }
                 }
@@ -536,8 +535,7 @@ namespace windowsClubProject
                 log.Info("Evmetra Active card : " + LogSafe.Card(swipeData));
 
                 string cardNumber_Dirty = swipeData.Split(' ')[0].Replace("ENC", "");
-                string cardNumber_Clean = Regex.Replace(cardNumber_Dirty, "[^0-9]", "");
-                swipeData = cardNumber_Clean;
+                swipeData = Regex.Replace(cardNumber_Dirty, "[^0-9]", "");
 
                 log.Info("Result : " + LogSafe.Card(swipeData));
 
