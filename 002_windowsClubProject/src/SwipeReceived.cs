@@ -243,7 +243,7 @@ namespace windowsClubProject
 
                             // Start time in milliseconds (ticks / 10000); false means no
                             // confirmation arrived within the timeout.
-                            if (!WaitForBandActivationNew(DateTime.Now.Ticks / 10000, peer, hidDownloadProtect ? 30000 : 10000))
+                            if (!WaitForBandActivationNew(DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond, peer, hidDownloadProtect ? 30000 : 10000))
                             {
                                 bandDataActive = "Band Activation Failed";
                                 ParseBandStatus.activationFailedPeerAddress = peer; //stores which band just failed to activate
@@ -301,14 +301,14 @@ namespace windowsClubProject
                 // Milliseconds; the loop runs while fewer than timeoutMilli have passed since
                 // activationTime, e.g. started at 1,000,000 with 10000 it stops once now reaches
                 // 1,010,000.
-                long activateMilliNow = DateTime.Now.Ticks / 10000;
+                long activateMilliNow = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                 // wait 10 seconds for a response from the download manager and wristband status.
                 while (activateMilliNow - timeoutMilli < activationTime)
                 {
                     // get out of the loop if program is shutting down
                     if (CheckSwipeReset.WaitOne(100)) { break; }
-                    activateMilliNow = DateTime.Now.Ticks / 10000;
+                    activateMilliNow = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                     if (timeoutMilli > 10000) { DownloadManager.HIDPauseDownload = activateMilliNow; } //let the download know to stop - it will end soon anyway after the wristband is downloaded - we are short of time.
                     if (ParseBandStatus.confirmBandActive == false)
                     {
@@ -354,7 +354,7 @@ namespace windowsClubProject
 
                     // as close to the activation as possible: the download must not finish between the pause and
                     // the title write, or the wristband stays a guest wristband
-                    DownloadManager.HIDPauseDownload = DateTime.Now.Ticks / 10000;
+                    DownloadManager.HIDPauseDownload = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                     activationSent = DockCommandsMK4.ActivateBandMK4(peer, activeVendor, swipeTime);
 
@@ -375,7 +375,7 @@ namespace windowsClubProject
                     bandIDToActivate = bandID;
                     bandIDToActivateSerial = bandSerial;
                     bandActivateAttemptCount = 4;
-                    bandActivateTime = DateTime.Now.Ticks / 10000;
+                    bandActivateTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 }
                 else
                 {
