@@ -373,7 +373,7 @@ namespace windowsClubProject
                     )),
 
                     new JProperty("computer", new JObject(
-                        new JProperty("dotNetVersion", CommonFunctions.Get45or451FromRegistry()),
+                        new JProperty("dotNetVersion", CommonFunctions.GetDotNetVersionInfo()),
                         new JProperty("windowsVersion", CommonFunctions.GetWindowsVersionInfo()),
                         new JProperty("user", windowsClubProject.Platform.PlatformServices.System.UserName()),
                         new JProperty("timeZone", timeZone.StandardName),

@@ -416,7 +416,7 @@ namespace windowsClubProject
         /// <summary>
         /// The .NET runtime the program runs on, from the platform.
         /// </summary>
-        public static string Get45or451FromRegistry()
+        public static string GetDotNetVersionInfo()
         {
             return PlatformServices.System.RuntimeDescription();
         }
