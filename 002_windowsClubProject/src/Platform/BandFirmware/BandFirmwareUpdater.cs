@@ -313,8 +313,8 @@ public static class BandFirmwareUpdater
       void onEvent(byte? type, byte[] payload)
       {
         // The end event lets the wait below return before its timeout.
-        if (type == 0xC1) { stopped.Set(); return; } // GAP_END
-        if (type != 0xC0) return;                    // GAP_ADV_REPORT
+        if (type == DfuProtocol.EvtScanStopped) { stopped.Set(); return; } // GAP_END
+        if (type != DfuProtocol.EvtAdvReport) return;                    // GAP_ADV_REPORT
         var report = DfuAdvReport.Parse(payload);
         var firstHeard = heard.Add(report.Address);
         var gotName = report.Name.Length > 0 && named.Add(report.Address);
@@ -371,7 +371,7 @@ public static class BandFirmwareUpdater
     Action<byte?, byte[]> onEvent = (type, payload) =>
     {
       // Only the first matching report is used, and later reports are ignored once found is set.
-      if (type != 0xC0 || found != null) return; // GAP_ADV_REPORT
+      if (type != DfuProtocol.EvtAdvReport || found != null) return; // GAP_ADV_REPORT
       var report = DfuAdvReport.Parse(payload);
       if (!app.TryGetValue(report.Address.ToString(), out var match)) return;
       how = (match.reversed ? "reversed byte order" : "same byte order") + (match.bootloader ? ", in its bootloader" : "");

@@ -71,7 +71,7 @@ namespace windowsClubProject.Platform.BandFirmware
             var start = DateTime.UtcNow;
             var info = d.Ping(1);
             // The dongle speaks its own framing, capped at 4096.
-            maxObj = Math.Min(info.MaxObjectSize > 0 ? info.MaxObjectSize : 4096, 4096);
+            maxObj = Math.Min(info.MaxObjectSize > 0 ? info.MaxObjectSize : DfuProtocol.MaxObjectSize, DfuProtocol.MaxObjectSize);
             // A failed scan stop is ignored so that it cannot abort the update.
             try { d.ScanStop(); } catch (DongleException) { }
 
@@ -117,7 +117,7 @@ namespace windowsClubProject.Platform.BandFirmware
             // Status 5 is taken to mean the application address is not reachable, so the
             // bootloader address is tried with a single attempt.
             try { (mtu, mode) = d.Connect(target); }
-            catch (DongleCommandException e) when (e.Status == 5)
+            catch (DongleCommandException e) when (e.Status == DfuProtocol.StTimeout)
             {
                 // Possibly already in the bootloader, which advertises on its own address.
                 log($"{target} not found; trying its bootloader address");
@@ -129,8 +129,8 @@ namespace windowsClubProject.Platform.BandFirmware
 
             // Mode 2 means the band is already in its bootloader on the target address itself, so
             // no Buttonless step is needed.
-            if (mode == 2) { bootAddr = target; return; }
-            if (mode != 1)
+            if (mode == DfuProtocol.ModeBootloader) { bootAddr = target; return; }
+            if (mode != DfuProtocol.ModeApp)
                 throw new DongleException("band has no Secure DFU service (neither Buttonless DFU nor bootloader)");
 
             CheckCancel();
@@ -161,12 +161,12 @@ namespace windowsClubProject.Platform.BandFirmware
                 // Statuses 5, 10 and 7 count as not yet reachable and are retried after a
                 // one-second pause, while any other status propagates immediately.
                 try { (mtu, mode) = d.Connect(addr); }
-                catch (DongleCommandException e) when (e.Status == 5
-                    || e.Status == 10 || e.Status == 7)
+                catch (DongleCommandException e) when (e.Status == DfuProtocol.StTimeout
+                    || e.Status == DfuProtocol.StDisconnected || e.Status == DfuProtocol.StNrfError)
                 { last = e; Sleep(1000); continue; }
 
                 // A wrong mode is final: the link is closed and the error thrown without retrying.
-                if (mode != 2)
+                if (mode != DfuProtocol.ModeBootloader)
                 {
                     d.Disconnect();
                     throw new DongleException($"{addr} answered but is in mode '{DfuProtocol.ModeName(mode)}', not bootloader");
@@ -192,7 +192,7 @@ namespace windowsClubProject.Platform.BandFirmware
             {
                 // Only events of type 192 are parsed as advertising reports, and all others are
                 // ignored.
-                if (type == 192)
+                if (type == DfuProtocol.EvtAdvReport)
                 {
                     var r = DfuAdvReport.Parse(payload);
                     // Locked because the handler and the summary below both touch seen.
@@ -227,7 +227,7 @@ namespace windowsClubProject.Platform.BandFirmware
                 // A nonzero status means the band's offset or CRC disagreed with the expected
                 // values, and these are logged before the same data is written again.
                 var (status, bandOff, bandCrc) = d.WriteObject(objType, data, expOff, expCrc);
-                if (status == 0) return;
+                if (status == DfuProtocol.StOk) return;
                 log($"CRC mismatch on {what} (band at {bandOff}, crc 0x{bandCrc:X8}); retry {attempt}/{maxRetries}");
                 CheckCancel();
             }
@@ -241,11 +241,11 @@ namespace windowsClubProject.Platform.BandFirmware
             log($"Sending init packet ({img.Dat.Length} bytes)");
             // Object type 1 is written whole, with the expected offset equal to its length and the
             // CRC taken over all of it.
-            Write(1, img.Dat, (uint)img.Dat.Length, DfuProtocol.Crc32(img.Dat), "init packet");
+            Write(DfuProtocol.ObjCommand, img.Dat, (uint)img.Dat.Length, DfuProtocol.Crc32(img.Dat), "init packet");
 
             // Returns the band's maximum size for type 2 objects and the offset and CRC of the
             // data it already holds.
-            var (maxSize, off, crc) = d.Select(2);
+            var (maxSize, off, crc) = d.Select(DfuProtocol.ObjData);
             int objSize = (int)Math.Min(maxSize, (uint)maxObj);
             if (objSize == 0) throw new DongleException("band reported a maximum object size of 0");
             byte[] bin = img.Bin;
@@ -278,7 +278,7 @@ namespace windowsClubProject.Platform.BandFirmware
                 int end = Math.Min(start + objSize, total);
                 var chunk = bin.AsSpan(start, end - start);
                 uint chunkCrc = DfuProtocol.Crc32(chunk, runningCrc);
-                Write(2, chunk, (uint)end, chunkCrc, $"bytes {start:N0}-{end - 1:N0}");
+                Write(DfuProtocol.ObjData, chunk, (uint)end, chunkCrc, $"bytes {start:N0}-{end - 1:N0}");
                 runningCrc = chunkCrc;
                 start = end;
                 progress(index, count, img.Name, start, total);
