@@ -372,8 +372,7 @@ namespace windowsClubProject
         {
             // Stored as the text after 'maxswipe' with no numeric check, so 'maxswipe40' stores
             // '40'; the pool settings JSON is rewritten after the save.
-            string maxSwipeText = str.Substring(8);
-            Properties.Settings.Default.card_Max_Length = maxSwipeText;
+            Properties.Settings.Default.card_Max_Length = str.Substring(8);
             Properties.Settings.Default.Save();
             CommonFunctions.updatePoolSettingsJson();
         }
@@ -381,8 +380,7 @@ namespace windowsClubProject
         public static void setMinSwipeCharacters(string str)
         {
             // Same shape as the maximum: 'minswipe12' stores '12'.
-            string minSwipeText = str.Substring(8);
-            Properties.Settings.Default.card_Min_Length = minSwipeText;
+            Properties.Settings.Default.card_Min_Length = str.Substring(8);
             Properties.Settings.Default.Save();
             CommonFunctions.updatePoolSettingsJson();
         }
