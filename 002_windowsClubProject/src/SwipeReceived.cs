@@ -129,11 +129,11 @@ namespace windowsClubProject
             
             swipeTime = DateTime.Now;
 
-            bool leisurebac5 = false;
+            bool mk4LegacyMode = false;
 
-            // MK4 legacy mode expects a HID-attached dock; leisurebac5 is passed to every database
+            // MK4 legacy mode expects a HID-attached dock; mk4LegacyMode is passed to every database
             // row and also skips the legacy duplicate check.
-            if (Properties.Settings.Default.dockLegacyMode == "MK4") { leisurebac5 = true; }
+            if (Properties.Settings.Default.dockLegacyMode == "MK4") { mk4LegacyMode = true; }
 
             // Example: a swipe at 12:00:03 after one accepted at 12:00:00 gives 3 seconds and is
             // turned away with the too-soon message.
@@ -158,7 +158,7 @@ namespace windowsClubProject
                         log.Info("Swipe while the docking station needs signing in: no band activated");
                         MainForm.RequestUpdateInfoLabel("This docking station needs signing in." + Environment.NewLine
                                                         + "Please ask a member of staff.", 6000);
-                        DatabaseQueries.WriteSwipeToDatabase("Docking station needs signing in", 0, 0, "", 0, swipeData, leisurebac5, myUTCTime, 0);
+                        DatabaseQueries.WriteSwipeToDatabase("Docking station needs signing in", 0, 0, "", 0, swipeData, mk4LegacyMode, myUTCTime, 0);
                         lastSwipeTime = System.DateTime.Now;
                         return;
                     }
@@ -199,11 +199,11 @@ namespace windowsClubProject
 
                     // & binds tighter than |, so this reads: no band, or MK4 mode without a HID
                     // dock attached.
-                    if (swipedBand.peerAddress == null | leisurebac5 & !MainForm.HIDAttachedState)
+                    if (swipedBand.peerAddress == null | mk4LegacyMode & !MainForm.HIDAttachedState)
                     {
                         log.Info("No available bands to activate");
                         MainForm.RequestUpdateInfoLabel(ResxFiles.GlobalStrings.NoBandText, 5000);
-                        DatabaseQueries.WriteSwipeToDatabase("No Bands Available", 0, 0, "", 0, swipeData, leisurebac5, myUTCTime, 0);
+                        DatabaseQueries.WriteSwipeToDatabase("No Bands Available", 0, 0, "", 0, swipeData, mk4LegacyMode, myUTCTime, 0);
                     }
                     else if (MainForm.HIDAttachedState && Properties.Settings.Default.dockLegacyMode != "MK4")
                     {
@@ -243,7 +243,7 @@ namespace windowsClubProject
 
                             // Start time in milliseconds (ticks / 10000); false means no
                             // confirmation arrived within the timeout.
-                            if (!WaitForBandActivationNew(DateTime.Now.Ticks / 10000, peer, hidDownloadProtect ? 30000 : 10000))
+                            if (!WaitForBandActivationNew(DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond, peer, hidDownloadProtect ? 30000 : 10000))
                             {
                                 bandDataActive = "Band Activation Failed";
                                 ParseBandStatus.activationFailedPeerAddress = peer; //stores which band just failed to activate
@@ -258,14 +258,14 @@ namespace windowsClubProject
 
                         // The duplicate check, keyed by the ID GenerateLegacyID builds from serial
                         // and band number, runs only outside MK4 mode.
-                        if (!leisurebac5)
+                        if (!mk4LegacyMode)
                         {
                             DatabaseQueries.CheckForActiveDuplicate(CommonFunctions.GenerateLegacyID(swipedBandSerial, swipedBandID));
                         }
 
                         // On an MK3 dock WaitForBandActivationNew returns true at once, so the row
                         // reads Band Activated OK as soon as the request is queued.
-                        DatabaseQueries.WriteSwipeToDatabase(bandDataActive, swipedBandSerial, swipedBandID, strPeer, swipedBandVersion, swipeData, leisurebac5, myUTCTime, timesUsed);
+                        DatabaseQueries.WriteSwipeToDatabase(bandDataActive, swipedBandSerial, swipedBandID, strPeer, swipedBandVersion, swipeData, mk4LegacyMode, myUTCTime, timesUsed);
                     }
                 }
                 else
@@ -301,21 +301,20 @@ namespace windowsClubProject
                 // Milliseconds; the loop runs while fewer than timeoutMilli have passed since
                 // activationTime, e.g. started at 1,000,000 with 10000 it stops once now reaches
                 // 1,010,000.
-                long activateMilliNow = DateTime.Now.Ticks / 10000;
+                long activateMilliNow = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                 // wait 10 seconds for a response from the download manager and wristband status.
                 while (activateMilliNow - timeoutMilli < activationTime)
                 {
                     // get out of the loop if program is shutting down
                     if (CheckSwipeReset.WaitOne(100)) { break; }
-                    activateMilliNow = DateTime.Now.Ticks / 10000;
+                    activateMilliNow = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                     if (timeoutMilli > 10000) { DownloadManager.HIDPauseDownload = activateMilliNow; } //let the download know to stop - it will end soon anyway after the wristband is downloaded - we are short of time.
                     if (ParseBandStatus.confirmBandActive == false)
                     {
 
                         returnResult = true;
-                        string peerAddressString = BitConverter.ToString(peerAddress, 0, 6);
-                        log.Debug("HID MK4 - Confirmed wristband is now active - " + peerAddressString);
+                        log.Debug("HID MK4 - Confirmed wristband is now active - " + BitConverter.ToString(peerAddress, 0, 6));
                         break;
                     }
                 }
@@ -355,7 +354,7 @@ namespace windowsClubProject
 
                     // as close to the activation as possible: the download must not finish between the pause and
                     // the title write, or the wristband stays a guest wristband
-                    DownloadManager.HIDPauseDownload = DateTime.Now.Ticks / 10000;
+                    DownloadManager.HIDPauseDownload = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                     activationSent = DockCommandsMK4.ActivateBandMK4(peer, activeVendor, swipeTime);
 
@@ -376,7 +375,7 @@ namespace windowsClubProject
                     bandIDToActivate = bandID;
                     bandIDToActivateSerial = bandSerial;
                     bandActivateAttemptCount = 4;
-                    bandActivateTime = DateTime.Now.Ticks / 10000;
+                    bandActivateTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 }
                 else
                 {
@@ -536,8 +535,7 @@ namespace windowsClubProject
                 log.Info("Evmetra Active card : " + LogSafe.Card(swipeData));
 
                 string cardNumber_Dirty = swipeData.Split(' ')[0].Replace("ENC", "");
-                string cardNumber_Clean = Regex.Replace(cardNumber_Dirty, "[^0-9]", "");
-                swipeData = cardNumber_Clean;
+                swipeData = Regex.Replace(cardNumber_Dirty, "[^0-9]", "");
 
                 log.Info("Result : " + LogSafe.Card(swipeData));
 
