@@ -609,10 +609,10 @@ namespace windowsClubProject.Platform
 
                 // Reads the API's "error" field for the log and the messages below; it is null
                 // when the body is not JSON or has no such field.
-                string code2 = ErrorCode(result.Body);
+                string errorCode = ErrorCode(result.Body);
                 // Logs the transport error or the status, plus at most 300 characters of the body.
                 log.Info("Docking station sign-in: token exchange " + (result.Error?.Message ?? result.StatusCode + " " + result.Reason) +
-                    (code2 != null ? " (" + code2 + ")" : "") + (result.StatusCode != 200 && result.Body.Length > 0 ? ": " + (result.Body.Length > 300 ? result.Body.Substring(0, 300) : result.Body) : ""));
+                    (errorCode != null ? " (" + errorCode + ")" : "") + (result.StatusCode != 200 && result.Body.Length > 0 ? ": " + (result.Body.Length > 300 ? result.Body.Substring(0, 300) : result.Body) : ""));
                 // 503 and status 0, which here means no answer came, are the only retried cases.
                 // On the fourth try they fall through to the messages below.
                 if (result.StatusCode == 503 || result.StatusCode == 0)
@@ -628,13 +628,13 @@ namespace windowsClubProject.Platform
                 // will not help.
                 if (result.StatusCode == 400)
                 {
-                    return Fail("MELVIZA did not accept the sign-in (" + (code2 ?? "400") + "). Please start it again; if it keeps failing, contact MELVIZA support.");
+                    return Fail("MELVIZA did not accept the sign-in (" + (errorCode ?? "400") + "). Please start it again; if it keeps failing, contact MELVIZA support.");
                 }
                 if (result.StatusCode == 0)
                 {
                     return Fail("Couldn't reach MELVIZA to finish the sign-in. Please check the internet connection and try again.");
                 }
-                return Fail("MELVIZA couldn't finish the sign-in (" + result.StatusCode + (code2 != null ? " " + code2 : "") + "). Please try again later; if it keeps failing, contact MELVIZA support.");
+                return Fail("MELVIZA couldn't finish the sign-in (" + result.StatusCode + (errorCode != null ? " " + errorCode : "") + "). Please try again later; if it keeps failing, contact MELVIZA support.");
             }
         }
 
