@@ -229,8 +229,7 @@ public static class WindowsPatchCheck
             // shapes, or a value FromFileTimeUtc rejects, yield MinValue.
             if (v is byte[] b && b.Length == 8)
             {
-                DateTime local = DateTime.FromFileTimeUtc(BitConverter.ToInt64(b, 0)).ToLocalTime();
-                return local;
+                return DateTime.FromFileTimeUtc(BitConverter.ToInt64(b, 0)).ToLocalTime();
             }
         }
         catch { }
