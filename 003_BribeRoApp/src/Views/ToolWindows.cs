@@ -33,7 +33,7 @@ public static class TableGrid
     /// </summary>
     public static DataGrid Create(double fontSize = 13)
     {
-        var grid = new DataGrid
+        return new DataGrid
         {
             IsReadOnly = true,
             AutoGenerateColumns = false,
@@ -42,7 +42,6 @@ public static class TableGrid
             FontSize = fontSize,
             CanUserSortColumns = true
         };
-        return grid;
     }
 
     /// <summary>Refill the grid from a DataTable, creating one column per DataColumn.</summary>
