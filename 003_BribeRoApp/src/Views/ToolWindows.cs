@@ -94,10 +94,10 @@ public sealed class HistoryWindow : Window
         Height = 600;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-        // mk3 is true when dockLegacyMode is "MK4" or empty; it shows the Refresh button and date
+        // mk4 is true when dockLegacyMode is "MK4" or empty; it shows the Refresh button and date
         // label and picks the heading, while UpdateGrid branches separately on the exact value
         // "MK3".
-        bool mk3 = windowsClubProject.Properties.Settings.Default.dockLegacyMode is "MK4" or "";
+        bool mk4 = windowsClubProject.Properties.Settings.Default.dockLegacyMode is "MK4" or "";
             var refresh = Ui.Button("Refresh", () =>
         {
             // Refresh clears ApiActiveWristband.activeWristbandAPIDataReady and updates the date
@@ -105,8 +105,8 @@ public sealed class HistoryWindow : Window
             ApiActiveWristband.activeWristbandAPIDataReady = false;
             RefreshDateLabel();
         }, double.NaN);
-        refresh.IsVisible = mk3;
-        lastUpdated.IsVisible = mk3;
+        refresh.IsVisible = mk4;
+        lastUpdated.IsVisible = mk4;
         var close = Ui.Button("Close", () =>
         {
             // Puts the swipe-card prompt back on the main form's info label before the window
@@ -117,7 +117,7 @@ public sealed class HistoryWindow : Window
 
         var heading = new TextBlock
         {
-            Text = mk3 ? windowsClubProject.ResxFiles.GlobalStrings.MK4wristbandHistoryText : windowsClubProject.ResxFiles.GlobalStrings.wristbandHistoryText,
+            Text = mk4 ? windowsClubProject.ResxFiles.GlobalStrings.MK4wristbandHistoryText : windowsClubProject.ResxFiles.GlobalStrings.wristbandHistoryText,
             TextWrapping = TextWrapping.Wrap,
             FontSize = 16
         };
