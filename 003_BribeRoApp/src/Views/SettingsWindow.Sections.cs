@@ -313,7 +313,7 @@ namespace BribeRo.App.Views
                          .AppendLine("Voltage1  " + $"{DockStatusSlave.dockVoltage:N2} V")
                          .AppendLine("Voltage2  " + (MainForm.legacySlave ? $"{DockStatusSlave.dockVoltage2:N2} V" : "NA"))
                          .AppendLine("Current   " + $"{DockStatusSlave.dockCurrent:N0} mA")
-                         .Append("Version   " + Convert.ToInt16(DockStatusSlave.version));
+                         .Append("Version   " + DockStatusSlave.version);
             }
             else slaveInfo.Append("Not connected");
             dockDataSlave.Text = slaveInfo.ToString();
